@@ -1,0 +1,12 @@
+// ReSharper disable once CheckNamespace
+
+namespace LantaTix.Configurations
+{
+	public enum DeviceStatus
+	{
+		Unknown = 0,
+		Unavailable = 1,
+		Off = 2,
+		On = 3
+	}
+}
