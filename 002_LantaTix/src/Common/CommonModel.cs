@@ -3,7 +3,6 @@ using System.Linq;
 using SQLite;
 using Newtonsoft.Json;
 using LantaTix.Common;
-using LantaTix.Common.Packets;
 using Newtonsoft.Json.Linq;
 
 

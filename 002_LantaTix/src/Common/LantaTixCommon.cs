@@ -7,6 +7,7 @@ using SQLite;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
+using NullValueHandling = Newtonsoft.Json.NullValueHandling;
 using Flurl.Http;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;

@@ -54,5 +54,10 @@ namespace LantaTix.Common {
         public string Info2 { get { return null; } }
 
         public bool IsVisible { get { return false; } }
+
+        public void UpdateFromPlantDevice(IDisplayDevice newData) {
+            // Wireless buttons cannot be refreshed from device data.
+            throw new NotSupportedException();
+        }
     }
 }
