@@ -1,0 +1,530 @@
+// Stands in for Android.Views: the view tree, its state and events, layout inflation from the app's layouts, menus.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+using Android.App;
+using Android.Content;
+using Android.Content.Res;
+using Android.OS;
+using Android.Util;
+
+namespace Android.Views
+{
+	public enum ViewStates
+	{
+		Visible = 0,
+		Invisible = 4,
+		Gone = 8,
+	}
+
+	public interface IViewParent
+	{
+	}
+
+	public class View : Java.Lang.Object
+	{
+		internal readonly List<EventHandler> clickHandlers = new List<EventHandler>();
+		IOnClickListener clickListener;
+
+		public View(Context context)
+		{
+			Context = context;
+		}
+
+		public View(Context context, IAttributeSet attrs) : this(context)
+		{
+			if (attrs is XmlAttributeSet set)
+			{
+				if (set["id"] is string id)
+					Id = ResourceTable.Id("id", id.Substring(id.IndexOf('/') + 1));
+				Visibility = set["visibility"] switch { "gone" => ViewStates.Gone, "invisible" => ViewStates.Invisible, _ => ViewStates.Visible };
+				Enabled = set["enabled"] != "false";
+			}
+		}
+
+		public View(Context context, IAttributeSet attrs, int defStyleAttr) : this(context, attrs)
+		{
+		}
+
+		public Context Context { get; }
+
+		public int Id { get; set; }
+
+		public virtual ViewStates Visibility { get; set; }
+
+		public virtual bool Enabled { get; set; } = true;
+
+		public bool Clickable { get; set; }
+
+		public bool Selected { get; set; }
+
+		public Java.Lang.Object Tag { get; set; }
+
+		public IViewParent Parent { get; internal set; }
+
+		public Resources Resources => Context.Resources;
+
+		public event EventHandler Click
+		{
+			add => clickHandlers.Add(value);
+			remove => clickHandlers.Remove(value);
+		}
+
+		public event EventHandler<TouchEventArgs> Touch;
+
+		/// <summary>A finger goes down on the view or lifts from it.</summary>
+		internal bool PerformTouch(MotionEventActions action)
+		{
+			var e = new TouchEventArgs(new MotionEvent(action));
+			if (Touch != null)
+				Touch(this, e);
+			else
+				e.Handled = OnTouchEvent(e.Event);
+			return e.Handled;
+		}
+
+		public virtual bool OnTouchEvent(MotionEvent e) => false;
+
+		public class TouchEventArgs : EventArgs
+		{
+			internal TouchEventArgs(MotionEvent e)
+			{
+				Event = e;
+			}
+
+			public MotionEvent Event { get; }
+
+			public bool Handled { get; set; } = true;
+		}
+
+		public void SetOnClickListener(IOnClickListener listener)
+		{
+			clickListener = listener;
+		}
+
+		/// <summary>True when a tap here reaches a listener of this view.</summary>
+		internal virtual bool IsClickable => clickHandlers.Count > 0 || clickListener != null;
+
+		public virtual bool PerformClick()
+		{
+			foreach (var handler in clickHandlers.ToList())
+				handler(this, EventArgs.Empty);
+			clickListener?.OnClick(this);
+			return IsClickable;
+		}
+
+		public View FindViewById(int id) => id == 0 ? null : Find(v => v.Id == id);
+
+		public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
+
+		internal virtual View Find(Func<View, bool> match) => match(this) ? this : null;
+
+		/// <summary>The views shown inside this one, in order.</summary>
+		internal virtual IEnumerable<View> Children => Enumerable.Empty<View>();
+
+		/// <summary>The user enters text or a value into the view.</summary>
+		internal virtual void Enter(string text) => throw new InvalidOperationException(GetType().Name + " takes no text");
+
+		/// <summary>What the screen shows of this view besides its id and type, or null.</summary>
+		internal virtual string Shown => null;
+
+		public bool Post(Action action)
+		{
+			Looper.MainLooper.Post(action);
+			return true;
+		}
+
+		public bool PostDelayed(Action action, long delayMillis)
+		{
+			Looper.MainLooper.Post(action, delayMillis);
+			return true;
+		}
+
+		public void Invalidate()
+		{
+		}
+
+		public void ClearAnimation()
+		{
+		}
+
+		public int Width => 0;
+
+		public int Height => 0;
+
+		public int MeasuredWidth { get; private set; }
+
+		public virtual void Draw(Graphics.Canvas canvas) => OnDraw(canvas);
+
+		protected virtual void OnDraw(Graphics.Canvas canvas)
+		{
+		}
+
+		protected virtual void OnMeasure(int widthMeasureSpec, int heightMeasureSpec) => SetMeasuredDimension(MeasureSpec.GetSize(widthMeasureSpec), MeasureSpec.GetSize(heightMeasureSpec));
+
+		protected void SetMeasuredDimension(int measuredWidth, int measuredHeight)
+		{
+			MeasuredWidth = measuredWidth;
+		}
+
+		protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh)
+		{
+		}
+
+		public static class MeasureSpec
+		{
+			public static int GetSize(int measureSpec) => measureSpec & 0x3fffffff;
+
+			public static int MakeMeasureSpec(int size, MeasureSpecMode mode) => (size & 0x3fffffff) | (int)mode;
+		}
+
+		public void RequestLayout()
+		{
+		}
+
+		public ViewGroup.LayoutParams LayoutParameters { get; set; }
+
+		public void SetPadding(int left, int top, int right, int bottom)
+		{
+		}
+
+		public void SetBackgroundResource(int resid)
+		{
+		}
+
+		public interface IOnClickListener
+		{
+			void OnClick(View v);
+		}
+	}
+
+	public class ViewGroup : View, IViewParent
+	{
+		readonly List<View> children = new List<View>();
+
+		public ViewGroup(Context context) : base(context)
+		{
+		}
+
+		public ViewGroup(Context context, IAttributeSet attrs) : base(context, attrs)
+		{
+		}
+
+		public int ChildCount => children.Count;
+
+		public class LayoutParams : Java.Lang.Object
+		{
+			public const int MatchParent = -1;
+			public const int WrapContent = -2;
+
+			public LayoutParams(int width, int height)
+			{
+			}
+		}
+
+		public class MarginLayoutParams : LayoutParams
+		{
+			public MarginLayoutParams(int width, int height) : base(width, height)
+			{
+			}
+
+			public void SetMargins(int left, int top, int right, int bottom)
+			{
+			}
+		}
+
+		public View GetChildAt(int index) => children[index];
+
+		public void AddView(View child) => AddView(child, children.Count);
+
+		public void AddView(View child, int index)
+		{
+			children.Insert(index, child);
+			child.Parent = this;
+		}
+
+		public void RemoveView(View child)
+		{
+			if (children.Remove(child))
+				child.Parent = null;
+		}
+
+		public void RemoveAllViews()
+		{
+			foreach (var child in children.ToList())
+				RemoveView(child);
+		}
+
+		internal override IEnumerable<View> Children => children;
+
+		public virtual bool OnInterceptTouchEvent(MotionEvent ev) => false;
+
+		internal override View Find(Func<View, bool> match) => base.Find(match) ?? Children.Select(c => c.Find(match)).FirstOrDefault(v => v != null);
+	}
+
+	public class LayoutInflater : Java.Lang.Object
+	{
+		static Dictionary<string, Type> viewTypes;
+		readonly Context context;
+
+		internal LayoutInflater(Context context)
+		{
+			this.context = context;
+		}
+
+		public static LayoutInflater From(Context context) => context is Activity activity ? activity.LayoutInflater : new LayoutInflater(context);
+
+		public View Inflate(int resource, ViewGroup root) => Inflate(resource, root, root != null);
+
+		public View Inflate(int resource, ViewGroup root, bool attachToRoot)
+		{
+			View view;
+			if (resource == Android.Resource.Layout.SimpleSpinnerItem || resource == Android.Resource.Layout.SimpleSpinnerDropDownItem)
+				view = new Widget.TextView(context) { Id = Android.Resource.Id.Text1 };
+			else
+			{
+				var element = ResourceTable.File("layout", resource).Root;
+				if (element.Name.LocalName == "merge")
+				{
+					foreach (var child in element.Elements())
+						root.AddView(Create(child));
+					return root;
+				}
+				view = Create(element);
+			}
+			if (root != null && attachToRoot)
+			{
+				root.AddView(view);
+				return root;
+			}
+			return view;
+		}
+
+		View Create(XElement element)
+		{
+			var name = element.Name.LocalName;
+			if (name == "include")
+			{
+				var included = Inflate(ResourceTable.Id("layout", ((string)element.Attribute("layout")).Split('/')[1]), null);
+				var id = (string)element.Attribute(ResourceTable.AndroidNamespace + "id");
+				if (id != null)
+					included.Id = ResourceTable.Id("id", id.Substring(id.IndexOf('/') + 1));
+				return included;
+			}
+			if (name == "view")
+				name = (string)element.Attribute("class");
+			var type = ViewType(name);
+			var attrs = new XmlAttributeSet(element);
+			var view = type.GetConstructor(new[] { typeof(Context), typeof(IAttributeSet) }) != null
+				? (View)Activator.CreateInstance(type, context, attrs)
+				: (View)Activator.CreateInstance(type, context);
+			foreach (var child in element.Elements())
+				((ViewGroup)view).AddView(Create(child));
+			return view;
+		}
+
+		/// <summary>The view class a layout names: Java-style full names, C# full names, or platform short names.</summary>
+		static Type ViewType(string name)
+		{
+			if (viewTypes == null)
+			{
+				viewTypes = new Dictionary<string, Type>();
+				foreach (var type in typeof(View).Assembly.GetTypes().Concat(Application.AppAssembly.GetTypes()).Where(t => typeof(View).IsAssignableFrom(t) && !t.IsAbstract))
+				{
+					viewTypes.TryAdd(type.FullName.ToLowerInvariant(), type);
+					if (type.GetCustomAttribute<Runtime.RegisterAttribute>(false) is Runtime.RegisterAttribute register)
+						viewTypes.TryAdd(register.Name.ToLowerInvariant(), type);
+					if (type.Namespace == "Android.Widget" || type.Namespace == "Android.Views" || type.Namespace == "Android.Webkit")
+						viewTypes.TryAdd(type.Name.ToLowerInvariant(), type);
+				}
+			}
+			var key = name.ToLowerInvariant();
+			if (key.StartsWith("com."))
+				key = key.Substring(4);
+			return viewTypes.TryGetValue(key, out var found) ? found : throw new InflateException("Binary XML file: Error inflating class " + name);
+		}
+	}
+
+	public class InflateException : Exception
+	{
+		public InflateException(string message) : base(message)
+		{
+		}
+	}
+
+	public sealed class Window : Java.Lang.Object
+	{
+		public void SetSoftInputMode(SoftInput mode)
+		{
+		}
+
+		public void AddFlags(WindowManagerFlags flags)
+		{
+		}
+	}
+
+	[Flags]
+	public enum SoftInput
+	{
+		StateHidden = 2,
+		AdjustResize = 0x10,
+		AdjustPan = 0x20,
+	}
+
+	[Flags]
+	public enum WindowManagerFlags
+	{
+		KeepScreenOn = 0x80,
+	}
+
+	[Flags]
+	public enum GravityFlags
+	{
+		Center = 0x11,
+	}
+
+	public enum MeasureSpecMode
+	{
+		Unspecified = 0,
+		Exactly = 0x40000000,
+	}
+
+	public enum MotionEventActions
+	{
+		Down = 0,
+		Up = 1,
+	}
+
+	public sealed class MotionEvent : Java.Lang.Object
+	{
+		internal MotionEvent(MotionEventActions action)
+		{
+			Action = action;
+		}
+
+		public MotionEventActions Action { get; }
+	}
+
+	public class GestureDetector : Java.Lang.Object
+	{
+		readonly IOnGestureListener listener;
+
+		public GestureDetector(IOnGestureListener listener)
+		{
+			this.listener = listener;
+		}
+
+		public bool OnTouchEvent(MotionEvent e) => e.Action == MotionEventActions.Down ? listener.OnDown(e) : listener.OnSingleTapUp(e);
+
+		public interface IOnGestureListener
+		{
+			bool OnDown(MotionEvent e);
+
+			bool OnSingleTapUp(MotionEvent e);
+
+			bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY);
+
+			bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY);
+
+			void OnLongPress(MotionEvent e);
+
+			void OnShowPress(MotionEvent e);
+		}
+	}
+
+	public interface IMenuItem
+	{
+		int ItemId { get; }
+
+		string TitleFormatted { get; }
+
+		bool IsVisible { get; }
+
+		IMenuItem SetVisible(bool visible);
+	}
+
+	public interface IMenu
+	{
+		IMenuItem FindItem(int id);
+	}
+
+	sealed class MenuItem : Java.Lang.Object, IMenuItem
+	{
+		public int ItemId { get; internal set; }
+
+		public string TitleFormatted { get; internal set; }
+
+		public bool IsVisible { get; private set; } = true;
+
+		public IMenuItem SetVisible(bool visible)
+		{
+			IsVisible = visible;
+			return this;
+		}
+	}
+
+	sealed class Menu : Java.Lang.Object, IMenu
+	{
+		internal readonly List<MenuItem> Items = new List<MenuItem>();
+
+		internal Menu(Context context)
+		{
+		}
+
+		public IMenuItem FindItem(int id) => Items.FirstOrDefault(i => i.ItemId == id);
+	}
+
+	public class MenuInflater : Java.Lang.Object
+	{
+		internal MenuInflater(Context context)
+		{
+		}
+
+		public void Inflate(int menuRes, IMenu menu)
+		{
+			foreach (var item in ResourceTable.File("menu", menuRes).Descendants("item"))
+			{
+				var attrs = new XmlAttributeSet(item);
+				((Menu)menu).Items.Add(new MenuItem { ItemId = ResourceTable.Id("id", attrs["id"].Substring(attrs["id"].IndexOf('/') + 1)), TitleFormatted = attrs["title"] });
+				if (attrs["visible"] == "false")
+					((Menu)menu).Items.Last().SetVisible(false);
+			}
+		}
+	}
+}
+
+namespace Android
+{
+	/// <summary>The platform's own resources the app names.</summary>
+	public static class Resource
+	{
+		public static class Id
+		{
+			public const int Home = 0x0102002c;
+			public const int Text1 = 0x01020014;
+		}
+
+		public static class Layout
+		{
+			public const int SimpleSpinnerItem = 0x01090008;
+			public const int SimpleSpinnerDropDownItem = 0x01090009;
+		}
+	}
+}
+
+namespace Android.Views.InputMethods
+{
+	public enum ShowFlags
+	{
+		Implicit = 1,
+	}
+
+	public sealed class InputMethodManager : Java.Lang.Object
+	{
+		public bool ShowSoftInput(View view, ShowFlags flags) => true;
+
+		public bool HideSoftInputFromWindow(Android.OS.IBinder windowToken, int flags) => true;
+	}
+}
