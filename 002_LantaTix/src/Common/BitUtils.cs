@@ -161,7 +161,7 @@ namespace LantaTix.Common
 
 		#region Methods - MostSignificantNibble
 
-		public static int MostSignificantNibble(byte value)
+		public static int MostSignificantNibble(this byte value)
         {
             return (value & 0xF0) >> 4;
         }
@@ -170,7 +170,7 @@ namespace LantaTix.Common
 
         #region Methods - LeastSignificantNibble
 
-        public static int LeastSignificantNibble(byte value)
+        public static int LeastSignificantNibble(this byte value)
         {
             return value & 0x0F;
         }
@@ -182,7 +182,7 @@ namespace LantaTix.Common
         /// <summary>
         /// Returns 0 or 1. index is expected in 0..7; at 8 and above the result is always 0.
         /// </summary>
-        public static int Bit(byte value, int index)
+        public static int Bit(this byte value, int index)
         {
             return (value & (1 << index)) >> index;
         }
@@ -195,7 +195,7 @@ namespace LantaTix.Common
         /// Uppercase two-digit hex joined by separator, for example {0x0A, 0xFF} gives "0A FF". An
         /// empty sequence gives an empty string.
         /// </summary>
-        public static string EncodeHexString(IEnumerable<byte> bytes, string separator = " ")
+        public static string EncodeHexString(this IEnumerable<byte> bytes, string separator = " ")
         {
             if (bytes == null) throw new ArgumentNullException("bytes");
 

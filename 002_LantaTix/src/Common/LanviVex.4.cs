@@ -27,8 +27,8 @@ namespace LantaTix.Common
 		public static int FinderBluetoothManufacturerId = 1377;
 		public static int EnoceanBluetoothManufacturerId = 986;
 
-		public static readonly Uri AppsBase = new Uri("https://apps.iot.vendor.example/");
-		public static readonly Uri AuthBase = new Uri("https://accounts.iot.vendor.example/");
+		public static readonly Uri AppsBase = new Uri(Environment.GetEnvironmentVariable("LANTATIX_APPS_BASE") ?? "https://apps.iot.vendor.example/");
+		public static readonly Uri AuthBase = new Uri(Environment.GetEnvironmentVariable("LANTATIX_AUTH_BASE") ?? "https://accounts.iot.vendor.example/");
 	
 		
 		private static FinderDatabase database;
@@ -151,7 +151,7 @@ namespace LantaTix.Common
 			}
 		}
 
-		public static async Task<ApiResult> UpdateConfigurationsFromCloud(IFinderPlatform platform)
+		public static async Task<ApiResult1> UpdateConfigurationsFromCloud(IFinderPlatform platform)
 		{
 			if (!platform.ClientIsAuthenticated) {
 				throw new InvalidOperationException ("client not authenticated");
@@ -169,14 +169,14 @@ namespace LantaTix.Common
 						}
 					}
 				}
-				return new ApiResult(res, ErrorServer);
+				return new ApiResult1(res, ErrorServer);
 			} catch (Exception x) {
 				platform.Error("LanviVex: exception during device configuration cloud load", x, new object[0]);
-				return new ApiResult(x, ErrorNetwork);
+				return new ApiResult1(x, ErrorNetwork);
 			}
 		}
 
-		public static async Task<ApiResult> UpdateSharedConfigurationsFromCloud(IFinderPlatform platform)
+		public static async Task<ApiResult1> UpdateSharedConfigurationsFromCloud(IFinderPlatform platform)
 		{
 			if (!platform.ClientIsAuthenticated) {
 				throw new InvalidOperationException ("client not authenticated");
@@ -192,13 +192,13 @@ namespace LantaTix.Common
 						{
 							await database.UpdateDeviceConfigurationShared (DeviceConfigurationShared.Create ((JObject)value));
 						}
-						return new ApiResult(res);
+						return new ApiResult1(res);
 					}
 				}
-				return new ApiResult(res, ErrorServer);
+				return new ApiResult1(res, ErrorServer);
 			} catch (Exception x) {
 				platform.Error("LanviVex: exception during shared device configuration cloud load", x, new object[0]);
-				return new ApiResult(x, ErrorNetwork);
+				return new ApiResult1(x, ErrorNetwork);
 			}			
 		}
 
@@ -244,7 +244,7 @@ namespace LantaTix.Common
 			return dc;
 		}
 
-		public static async Task<ApiResult> DeleteConfiguration(IFinderPlatform platform, DeviceConfiguration dc)
+		public static async Task<ApiResult1> DeleteConfiguration(IFinderPlatform platform, DeviceConfiguration dc)
 		{
 			if (platform.ClientIsAuthenticated) {
 				if (dc.UserId > 0) {
@@ -259,22 +259,22 @@ namespace LantaTix.Common
 						var uri = new Uri (AppsBase, "device-configurations");
 						var res = await platform.SendApiRequest (uri, "POST", data);
 						if (!res.IsValidString) {
-							return new ApiResult(res, ErrorServer);
+							return new ApiResult1(res, ErrorServer);
 						} 
 					} catch(Exception x) {
 						platform.Error("LanviVex: exception during device configuration cloud delete {0}", x, new object[]{ dc });
-						return new ApiResult(x, ErrorNetwork);
+						return new ApiResult1(x, ErrorNetwork);
 					}															
 				} 
 			} 
 
 			await database.DeleteDeviceConfiguration (dc);
 
-			return new ApiResult();
+			return new ApiResult1();
 		}
 	
 		
-		public static async Task<ApiResult> DeleteConfigurationShared(IFinderPlatform platform, DeviceConfigurationShared dcs)
+		public static async Task<ApiResult1> DeleteConfigurationShared(IFinderPlatform platform, DeviceConfigurationShared dcs)
 		{
 			if (!platform.ClientIsAuthenticated) {
 				throw new InvalidOperationException ("client not authenticated");
@@ -293,14 +293,14 @@ namespace LantaTix.Common
 				
 				var uri = new Uri (AppsBase, "device-configurations-shared");
 				var res = await platform.SendApiRequest (uri, "POST", data);		
-				return res.IsValidString ? new ApiResult(res) : new ApiResult(res, ErrorServer);
+				return res.IsValidString ? new ApiResult1(res) : new ApiResult1(res, ErrorServer);
 			} catch(Exception x) {
 				platform.Error("LanviVex: exception during shared device configuration cloud delete {0}", x, new object[]{ dcs });
-				return new ApiResult(x, ErrorNetwork);
+				return new ApiResult1(x, ErrorNetwork);
 			}															
 		}
 
-		public static async Task<ApiResult<DeviceConfigurationShared>> ShareConfiguration(IFinderPlatform platform, DeviceConfiguration dc, string code)
+		public static async Task<ApiResult1<DeviceConfigurationShared>> ShareConfiguration(IFinderPlatform platform, DeviceConfiguration dc, string code)
 		{
 			if (!platform.ClientIsAuthenticated) {
 				throw new InvalidOperationException ("client not authenticated");
@@ -336,13 +336,13 @@ namespace LantaTix.Common
 				if (node != null) {
 					dcs.Update (node);
 					dcs = await database.UpdateDeviceConfigurationShared(dcs);
-					return new ApiResult<DeviceConfigurationShared>(res, dcs);
+					return new ApiResult1<DeviceConfigurationShared>(res, dcs);
 				}
 			}
 
 			await database.DeleteDeviceConfigurationShared (dcs);
 
-			return new ApiResult<DeviceConfigurationShared>(res, ErrorServer);
+			return new ApiResult1<DeviceConfigurationShared>(res, ErrorServer);
 		}
 
 	}

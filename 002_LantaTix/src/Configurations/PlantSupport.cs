@@ -99,7 +99,7 @@ namespace LantaTix.Configurations
 
 						// An all-zero key means no master key was packed.
 						if (deviceKey.Any(x => x != 0))
-							await db.CreateKey(device.Handle, Key.TypeMaster, deviceKey);
+							await db.CreateKey(device.Handle, Key.TypeMaster, deviceKey, null);
 					}
 					else
 					{
