@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using LantaTix.Common;
+using LantaTix.Configurations;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
+using Xunit;
+
+namespace LantaTix.Tests.Configurations
+{
+    public class BleDeviceEncoderTests
+    {
+        [Fact]
+        public async Task EncodeCommandAdvancesTheStoredCounterAndSignsTheCommandWithAesCcm()
+        {
+            var db = LanviVex.GetDatabase(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"), "en");
+            var device = new Device { Tag = "1372", Handle = Guid.NewGuid().ToString(), Address = "C0:FF:EE:12:34:56" };
+            var secret = Enumerable.Range(1, 16).Select(x => (byte)x).ToArray();
+            var encoder = BleDeviceEncoder.CreateWithKey(device, await db.CreateKey(device.Handle, Key.TypeMaster, secret, null));
+            var payload = new byte[] { 0xa2, 0x05, 0x07 };
+
+            await encoder.EncodeCommand(1, payload, 16);
+            var command = await encoder.EncodeCommand(1, payload, 16);
+
+            // Counter 0 -> 1 -> 129 (low byte kept at 128 or above) -> 130.
+            var expected = new byte[16];
+            expected[0] = 1;
+            expected[1] = 130;
+            payload.CopyTo(expected, 5);
+            var nonce = new byte[] { 0x05, 0x61, 0xEE, 0x12, 0x34, 0x56, 130, 0, 0, 0, 0, 0, 0 };
+            var ccm = new CcmBlockCipher(new AesEngine());
+            ccm.Init(true, new AeadParameters(new KeyParameter(secret), 32, nonce));
+            ccm.ProcessAadBytes(expected, 0, expected.Length);
+            ccm.DoFinal(expected, 12);
+
+            Assert.Equal(expected, command);
+            Assert.Equal(130, (await db.LoadKeyByDevice(device.Handle, Key.TypeMaster)).Counter);
+        }
+    }
+}
