@@ -12,7 +12,6 @@ using AndroidX.AppCompat.App;
 
 using LantaTix.Common;
 using LantaTix.Configurations;
-using LantaTix.Configurations.Support;
 
 using static Android.Widget.LinearLayout;
 

@@ -10,12 +10,10 @@ using Android.Views;
 using Android.Widget;
 
 using AndroidX.AppCompat.App;
-using AndroidX.Lifecycle;
 using AndroidX.RecyclerView.Widget;
 
 using LantaTix.Common;
 using LantaTix.Configurations;
-using LantaTix.Configurations.Support;
 
 using Java.Util;
 

@@ -215,7 +215,7 @@ namespace LantaTix
 
             // Test and configure need the master key. Without it the buttons are hidden but keep
             // their space, and the key error is shown in their place.
-            UXSupport.SetVisible(buttonsGroup, HasMasterKey, ViewStates.Invisible);
+            UXUtils.SetVisible(buttonsGroup, HasMasterKey, ViewStates.Invisible);
             masterKeyError.SetOppositeVisibility(buttonsGroup);
         }
 

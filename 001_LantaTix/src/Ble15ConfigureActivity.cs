@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using static Android.Widget.SeekBar;
 using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
-using ToolbarDrawerToggle = AndroidX.AppCompat.App.ActionBarDrawerToggle;
 
 namespace LantaTix
 {

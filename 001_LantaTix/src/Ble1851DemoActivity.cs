@@ -11,7 +11,6 @@ using Android.Views;
 using Android.Widget;
 using LantaTix.Common;
 using LantaTix.Configurations;
-using Java.Net;
 
 namespace LantaTix
 {

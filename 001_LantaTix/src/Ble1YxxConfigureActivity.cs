@@ -361,7 +361,7 @@ namespace LantaTix
 
         private bool Is1YxxWithButtonsConfigurationSupport()
         {
-            return LantaTix.Common.DeviceInfo.IsFinderButton(Device?.Tag, LantaTix.Common.Device1YxxFeatures.WithButtonConfigurationSupport1YP2, Device?.FirmwareVersion);
+            return LantaTix.Common.DeviceInfo.IsFinderButton(Device?.Tag, LantaTix.Common.Device1YxxFeatures.ButtonsConfigurationSupport, Device?.FirmwareVersion);
         }
 
         /// <summary>

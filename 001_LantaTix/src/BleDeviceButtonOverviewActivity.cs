@@ -8,7 +8,6 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.App;
-using AndroidX.Lifecycle;
 using AndroidX.RecyclerView.Widget;
 using LantaTix.Common;
 

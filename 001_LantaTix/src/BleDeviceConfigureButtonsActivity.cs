@@ -13,7 +13,6 @@ using AndroidX.Fragment.App;
 using Newtonsoft.Json;
 using Square.Picasso;
 
-using Finder.Android;
 using LantaTix.Configurations;
 using LantaTix.Common;
 

@@ -989,7 +989,7 @@ namespace LantaTix
         {
             // Decided by the device tag and firmware version, so the result can change once the
             // version step has filled in FirmwareVersion.
-            return Common.DeviceInfo.IsFinderButton(Device?.Tag, Device1YxxFeatures.Button, Device?.FirmwareVersion);
+            return Common.DeviceInfo.IsFinderButton(Device?.Tag, Device1YxxFeatures.ButtonsConfigurationSupport, Device?.FirmwareVersion);
         }
         #endregion
 

@@ -5,14 +5,12 @@ using Android.Widget;
 using Android.Views;
 
 using LantaTix.Common;
-using LantaTix.Common.Rest;
 using Fragment = AndroidX.Fragment.App.Fragment;
 using Android.Graphics.Drawables;
 using AndroidX.RecyclerView.Widget;
 using Android.Bluetooth;
 using Android.Content;
 using Android.Gms.Common.Apis;
-using LantaTix.Common.Ble.Packets;
 using Android.App;
 
 namespace LantaTix

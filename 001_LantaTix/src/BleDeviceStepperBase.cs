@@ -4,7 +4,6 @@ using Android.Content;
 using Android.OS;
 using Android.Util;
 using Android.Views;
-using Android.Views.Animations;
 using Android.Widget;
 using Android.Bluetooth.LE;
 using System;

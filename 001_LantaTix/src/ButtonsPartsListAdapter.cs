@@ -2,7 +2,6 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.Graphics.Drawables;
-using Android.Media;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
@@ -51,11 +50,11 @@ namespace LantaTix
 		{
 			switch (Items[position].UIItemType)
 			{
-				case UIItemTypes.Header:
+				case UIListItemType.LocalizableHeader:
 					return ItemTypeHeader;
-				case UIItemTypes.Empty:
+				case UIListItemType.Empty:
 					return ItemTypeEmpty;
-				case UIItemTypes.DeviceButton:
+				case UIListItemType.DeviceButton:
 					return ItemTypeDeviceButton;
 				// Any other item type falls back to the device-button row.
 				default:

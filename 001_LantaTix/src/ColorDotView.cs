@@ -4,7 +4,6 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using Android.OS;
-using Android.Graphics.Drawables.Shapes;
 using Android.Graphics;
 using Android.Graphics.Drawables;
 

@@ -34,7 +34,7 @@ namespace LantaTix
         public void ShowPlaceholderImage(int? imageResource = null)
         {
             // Invisible rather than gone keeps the layout height stable when switching.
-            UXSupport.SetVisible(progressContainer, false, ViewStates.Invisible);
+            UXUtils.SetVisible(progressContainer, false, ViewStates.Invisible);
 
             if (imageResource.HasValue)
             {
@@ -53,7 +53,7 @@ namespace LantaTix
         /// </summary>
         public void ShowProgress(int percentage = 0)
         {
-            UXSupport.SetVisible(progressContainer, true, ViewStates.Invisible);
+            UXUtils.SetVisible(progressContainer, true, ViewStates.Invisible);
 
             UXUtils.SetVisible(Image, false, ViewStates.Gone);
             Image.ClearAnimation();

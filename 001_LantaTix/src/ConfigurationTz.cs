@@ -9,7 +9,6 @@ using Android.Graphics;
 using Android.Views;
 using Android.Widget;
 
-using LantaTixCommon;
 
 #endregion
 

@@ -2,7 +2,6 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.Graphics.Drawables;
-using Android.Media;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
@@ -52,9 +51,9 @@ namespace LantaTix
 		{
 			switch (Items[position].UIItemType)
 			{
-				case UIItemTypes.Header:
+				case UIListItemType.LocalizableHeader:
 					return ItemTypeHeader;
-				case UIItemTypes.Device:
+				case UIListItemType.Device:
 					return ItemTypeDevice;
 				default:
 					// Unknown item types fall back to the device row. OnBindViewHolder then casts

@@ -6,16 +6,15 @@ using Android.Gms.Auth.Api;
 using Android.Gms.Auth.Api.SignIn;
 using Android.Gms.Common.Apis;
 using Android.OS;
-using Android.Preferences;
 using Android.Util;
 using Android.Views;
-using Android.Views.Animations;
 using Android.Widget;
 using AndroidX.AppCompat.App;
 using AndroidX.AppCompat.Widget;
 using AndroidX.Fragment.App;
 using Square.Picasso;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
+using LantaTix.Common;
 
 namespace LantaTix
 {

@@ -52,7 +52,7 @@ namespace LantaTix
                 if (data != null)
                     deviceData.SetConfigBytes(data);
 
-                DeviceConfiguration = ParcelableDeviceConfiguration.GetDeviceConfiguration(Intent.Extras, Parameters.DeviceConfiguration, forceConvert: true);
+                DeviceConfiguration = ParcelableDeviceConfiguration.GetDeviceConfiguration(Intent.Extras, Parameters.DeviceConfiguration, isOptional: true);
                 if (DeviceConfiguration != null)
                     deviceData.SetConfigBytes(DeviceConfiguration.Data);
             }
@@ -103,14 +103,14 @@ namespace LantaTix
             if (action == NfcAction.SyncDateAndTime)
             {
                 // A date-and-time-only write passes no PIN, unlike a program write.
-                var data = deviceData.GetConfigBytes(NfcCommand.DateAndTime, null);
+                var data = deviceData.GetConfigBytes(NfcCommand.UpdateCalendar, null);
                 Platform.Debug("Send = " + data.EncodeHexString(" "));
                 NfcVCommands.SendWriteMultipleBlocksReverse(tag, pageAddress, data, device);
             }
             else
             {
-                // ProgramIndex 0 is daily (ProgramA); any other value selects ProgramB.
-                var command = deviceData.ProgramIndex == 0 ? NfcCommand.ProgramA : NfcCommand.ProgramB;
+                // ProgramIndex 0 is daily; any other value selects weekly.
+                var command = deviceData.ProgramIndex == 0 ? NfcCommand.UpdateProgDaily : NfcCommand.UpdateProgWeekly;
                 var data = deviceData.GetConfigBytes(command, DevicePin);
                 Platform.Debug("Send = " + data.EncodeHexString(" "));
                 NfcVCommands.SendWriteMultipleBlocksReverse(tag, pageAddress, data, device);
@@ -124,7 +124,7 @@ namespace LantaTix
 
         protected override byte[] GetDeviceConfigurationData()
         {
-            return deviceData.GetConfigBytes(NfcCommand.Read, null);
+            return deviceData.GetConfigBytes(NfcCommand.None, null);
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace LantaTix
                 fragment.Arguments = new Bundle();
                 // Each fragment gets a snapshot of deviceData at creation time, not a live
                 // reference.
-                fragment.Arguments.PutByteArray(Parameters.DeviceData, mActivity.deviceData.GetConfigBytes(NfcCommand.Read, null));
+                fragment.Arguments.PutByteArray(Parameters.DeviceData, mActivity.deviceData.GetConfigBytes(NfcCommand.None, null));
 
                 if (position > 0)
                 {

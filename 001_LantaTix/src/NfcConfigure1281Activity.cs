@@ -52,7 +52,7 @@ namespace LantaTix
 
                 // DeviceConfiguration is applied after the intent's raw bytes, so when both are
                 // present its data wins.
-                DeviceConfiguration = ParcelableDeviceConfiguration.GetDeviceConfiguration(Intent.Extras, Parameters.DeviceConfiguration, forceConvert: true);
+                DeviceConfiguration = ParcelableDeviceConfiguration.GetDeviceConfiguration(Intent.Extras, Parameters.DeviceConfiguration, isOptional: true);
                 if (DeviceConfiguration != null)
                     deviceData.SetConfigBytes(DeviceConfiguration.Data);
             }
@@ -105,13 +105,13 @@ namespace LantaTix
             {
                 // Unlike the 1251 activity, both the time-only write and the full write here pass
                 // the device PIN.
-                var data = deviceData.GetConfigBytes(NfcCommand.DateAndTime, DevicePin);
+                var data = deviceData.GetConfigBytes(NfcCommand.UpdateCalendar, DevicePin);
                 Platform.Debug("Send = " + data.EncodeHexString(" "));
                 NfcVCommands.SendWriteMultipleBlocksReverse(tag, pageAddress, data, device);
             }
             else
             {
-                var data = deviceData.GetConfigBytes(NfcCommand.Sync, DevicePin);
+                var data = deviceData.GetConfigBytes(NfcCommand.UpdateAstro, DevicePin);
                 Platform.Debug("Send = " + data.EncodeHexString(" "));
                 NfcVCommands.SendWriteMultipleBlocksReverse(tag, pageAddress, data, device);
             }
@@ -122,7 +122,7 @@ namespace LantaTix
 
         protected override byte[] GetDeviceConfigurationData()
         {
-            return deviceData.GetConfigBytes(NfcCommand.Read, null);
+            return deviceData.GetConfigBytes(NfcCommand.None, null);
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace LantaTix
                     fragment = new NfcConfigure1281ScheduleFragment();
 
                 fragment.Arguments = new Bundle();
-                fragment.Arguments.PutByteArray(Parameters.DeviceData, mActivity.deviceData.GetConfigBytes(NfcCommand.Read, null));
+                fragment.Arguments.PutByteArray(Parameters.DeviceData, mActivity.deviceData.GetConfigBytes(NfcCommand.None, null));
                 mFragments[position] = fragment;
 
                 return fragment;

@@ -128,13 +128,13 @@ namespace LantaTix
             {
                 // A clock-only sync sends a different command and no PIN. Only the full setup
                 // write carries DevicePin.
-                byte[] data = DeviceData.GetConfiguration(NfcCommand.RecWeatherForecast, null);
+                byte[] data = DeviceData.GetConfiguration(NfcCommand.UpdateCalendar, null);
                 Platform.Debug("Send = " + BitUtils.EncodeHexString(data, " "));
                 NfcVCommands.SendWriteMultipleBlocksReverse(tag, uid, data, device);
             }
             else
             {
-                byte[] data = DeviceData.GetConfiguration(NfcCommand.SetDeviceSetup, DevicePin);
+                byte[] data = DeviceData.GetConfiguration(NfcCommand.UpdateProgram, DevicePin);
                 Platform.Debug("Send = " + BitUtils.EncodeHexString(data, " "));
                 NfcVCommands.SendWriteMultipleBlocksReverse(tag, uid, data, device);
             }

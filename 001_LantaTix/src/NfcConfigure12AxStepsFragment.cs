@@ -127,7 +127,7 @@ namespace LantaTix
 					break;
 				case ModeOnOff:
 					this.adapter.AddStep(new TimerStep() {
-						Type = TimerStepType.IntervalOn
+						Type = TimerStepType.On
 					});
 					break;
 				case ModePulse:
@@ -340,8 +340,8 @@ namespace LantaTix
 				holder.Day5.Checked = (step.Days & TimerStepDays.Friday) != 0;
 				holder.Day6.Checked = (step.Days & TimerStepDays.Saturday) != 0;
 				holder.Day7.Checked = (step.Days & TimerStepDays.Sunday) != 0;
-				holder.Channel1.Checked = (step.Channel == TimerStepChannel.K1);
-				holder.Channel2.Checked = (step.Channel == TimerStepChannel.K2);
+				holder.Channel1.Checked = (step.Channel == TimerStepChannel.ChA);
+				holder.Channel2.Checked = (step.Channel == TimerStepChannel.ChB);
 
                 holder.SetDaysCompact(step.SelectByDay(days));
 			}
@@ -415,8 +415,8 @@ namespace LantaTix
 
 					switch (channel)
 					{
-						case 1: step.Channel = TimerStepChannel.K1; break;
-						case 2: step.Channel = TimerStepChannel.K2; break;
+						case 1: step.Channel = TimerStepChannel.ChA; break;
+						case 2: step.Channel = TimerStepChannel.ChB; break;
 					}
 
 					this.Fragment.NotifyConfigurationChanged();
@@ -592,7 +592,7 @@ namespace LantaTix
 			private void UpdateView(TimerStepViewHolder holder, TimerStep step)
 			{
 				// Every type other than IntervalOff is shown as switch-on.
-				var isOn = step.Type == TimerStepType.IntervalOn || step.Type != TimerStepType.IntervalOff;
+				var isOn = step.Type == TimerStepType.On || step.Type != TimerStepType.Off;
 
 				holder.SwitchOn.Checked = isOn;
 				holder.SwitchOff.Checked = !isOn;
@@ -616,7 +616,7 @@ namespace LantaTix
 				if (holder.AdapterPosition >= 0 && isChecked) // Only update when checked; unchecked events are caused by logic used elsewhere.
 				{
 					var step = this.GetStep(holder.AdapterPosition);
-					step.Type = isChecked ? TimerStepType.IntervalOn : TimerStepType.IntervalOff;
+					step.Type = isChecked ? TimerStepType.On : TimerStepType.Off;
 					this.Fragment.NotifyConfigurationChanged();
 					this.UpdateView(holder, step);
 				}
@@ -627,7 +627,7 @@ namespace LantaTix
 				if (holder.AdapterPosition >= 0 && isChecked) // Only update when checked; unchecked events are caused by logic used elsewhere.
 				{
 					var step = this.GetStep(holder.AdapterPosition);
-					step.Type = isChecked ? TimerStepType.IntervalOff : TimerStepType.IntervalOn;
+					step.Type = isChecked ? TimerStepType.Off : TimerStepType.On;
 					this.Fragment.NotifyConfigurationChanged();
 					this.UpdateView(holder, step);
 				}

@@ -5,7 +5,6 @@ using Android.OS;
 using Android.Widget;
 using Android.Views;
 using LantaTix.Common;
-using La.Finder.Droid;
 
 namespace LantaTix
 {

@@ -1,4 +1,5 @@
 using Android.App;
+using Android.Content;
 using Android.Graphics.Drawables;
 using Android.OS;
 using Android.Views;

@@ -13,7 +13,6 @@ using Android.Content.PM;
 using Android.Util;
 using static Android.Bluetooth.BluetoothAdapter;
 using Android.Bluetooth.LE;
-using LantaTix.Common.Extensions;
 using Java.Util;
 using static Android.Bluetooth.BluetoothGattCharacteristic;
 using static Android.Bluetooth.BluetoothDevice;
@@ -140,7 +139,7 @@ namespace LantaTix
 
                 // Auto-pair is offered only for 15xx devices outside scenario mode; hidden stays
                 // Invisible so the layout keeps its space.
-                UXSupport.SetVisible(FindViewById<View>(Resource.Id.autoPairOption), is15xx && !isScenario, ViewStates.Invisible);
+                UXUtils.SetVisible(FindViewById<View>(Resource.Id.autoPairOption), is15xx && !isScenario, ViewStates.Invisible);
             }
 
             button1.SetBackgroundResource(Resource.Color.roundbutton_nonselected);

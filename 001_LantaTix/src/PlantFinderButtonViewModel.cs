@@ -85,7 +85,7 @@ namespace LantaTix
         protected async Task ExecuteUpdateItemsAsync(Device device)
         {
             var version = BleDeviceSupport.GetDeviceFirmwareVersion (device.Tag, device.Data);
-            var includeConfigure = DeviceInfo.IsFinderButton (device.Tag, Device1YxxFeatures.Version1, version);
+            var includeConfigure = DeviceInfo.IsFinderButton (device.Tag, Device1YxxFeatures.ButtonsConfigurationSupport, version);
             // Delete is offered only when the button has no linked devices, e.g. a count of 2
             // hides it.
             var includeDelete = DeviceButtonDeviceCount == 0;

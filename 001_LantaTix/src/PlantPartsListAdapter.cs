@@ -2,7 +2,6 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.Graphics.Drawables;
-using Android.Media;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
@@ -49,17 +48,17 @@ namespace LantaTix
 		{
 			switch (Items[position].UIItemType)
 			{
-				case UIItemTypes.Header:
+				case UIListItemType.LocalizableHeader:
 					return ItemTypeHeader;
-				case UIItemTypes.Empty:
+				case UIListItemType.Empty:
 					return ItemTypeEmpty;
-				case UIItemTypes.Device:
+				case UIListItemType.Device:
 					return ItemTypeDevice;
-				case UIItemTypes.VirtualButton:
+				case UIListItemType.VirtualButton:
 					return ItemTypeVirtualButton;
-				case UIItemTypes.DeviceButton:
+				case UIListItemType.DeviceButton:
 					return ItemTypeDeviceButton;
-				case UIItemTypes.FinderButton:
+				case UIListItemType.FinderButton:
 					return ItemTypeFinderButton;
 				default:
 					throw new InvalidOperationException("Unknown item type: " + Items[position].UIItemType);
@@ -203,7 +202,7 @@ namespace LantaTix
 					info1.Text = string.Format(buttonUseCountFormat, item.DeviceCount ?? 0);
 				}
 				info1.Visibility = ViewStates.Visible;
-				if (item.UIItemType == UIItemTypes.FinderButton)
+				if (item.UIItemType == UIListItemType.FinderButton)
 				{
 					// info2 is written only for a non-blank value, so a recycled row can keep the
 					// text of an earlier item. The ?? cannot apply here.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Android.App;
 using Android.Content;

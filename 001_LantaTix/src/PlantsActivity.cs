@@ -9,7 +9,6 @@ using AndroidX.AppCompat.App;
 using AndroidX.AppCompat.Widget;
 using AndroidX.RecyclerView.Widget;
 using Google.Android.Material.FloatingActionButton;
-using Google.Android.Material.Snackbar;
 using LantaTix.Common;
 using System.Collections.Generic;
 using System.Threading.Tasks;

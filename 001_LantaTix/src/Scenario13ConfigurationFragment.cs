@@ -8,7 +8,6 @@ using LantaTix.Common;
 using LantaTix.Configurations;
 using Newtonsoft.Json;
 using System;
-using Environment = Android.OS.Environment;
 
 namespace LantaTix
 {

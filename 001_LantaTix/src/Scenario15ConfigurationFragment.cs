@@ -6,7 +6,6 @@ using LantaTix.Common;
 using LantaTix.Configurations;
 using Newtonsoft.Json;
 using System;
-using Environment = Android.OS.Environment;
 using View = Android.Views.View;
 
 namespace LantaTix

@@ -16,7 +16,6 @@ using Android.Bluetooth;
 using Java.Util;
 using LantaTix.Common;
 using LantaTix.Configurations;
-using LantaTix.Common.Extensions;
 
 namespace LantaTix
 {

@@ -7,7 +7,6 @@ using Android.Util;
 using Android.Content;
 using Android.Content.Res;
 using Android.Views;
-using Android.Views.Animations;
 using Android.Graphics;
 using Android.OS;
 using AndroidX.Core.Content;

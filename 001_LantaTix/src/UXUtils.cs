@@ -117,7 +117,7 @@ namespace LantaTix
 		/// <summary>
 		/// Falls back to defaultValue for null or any text Int32.TryParse rejects.
 		/// </summary>
-		public static int ParseInt32(string value, int defaultValue = 0)
+		public static int ParseInt32(this string value, int defaultValue = 0)
 		{
 			int output;
 			return (value != null && Int32.TryParse(value, out output)) ? output : defaultValue;
@@ -132,7 +132,7 @@ namespace LantaTix
 		/// Parses "h:mm", e.g. "2:05" gives 125; returns 0 without a colon or with an empty hour
 		/// part. Non-numeric parts or an empty minute part throw FormatException.
 		/// </summary>
-		public static int ParseMinutes(string value)
+		public static int ParseMinutes(this string value)
 		{
 			if (!String.IsNullOrEmpty(value) && value.IndexOf(':') >= 0)
 			{

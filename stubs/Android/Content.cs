@@ -17,6 +17,7 @@ namespace Android.Content
 		public const string LayoutInflaterService = "layout_inflater";
 		public const string InputMethodService = "input_method";
 		public const string NotificationService = "notification";
+		public const string BluetoothService = "bluetooth";
 
 		public virtual Resources Resources => Resources.Instance;
 
@@ -53,6 +54,7 @@ namespace Android.Content
 			LayoutInflaterService => LayoutInflater.From(this),
 			InputMethodService => new Views.InputMethods.InputMethodManager(),
 			NotificationService => new NotificationManager(),
+			BluetoothService => new Bluetooth.BluetoothManager(),
 			_ => null,
 		};
 
@@ -146,6 +148,12 @@ namespace Android.Content
 		public Intent(string action)
 		{
 			Action = action;
+		}
+
+		public Intent(string action, Net.Uri uri)
+		{
+			Action = action;
+			Data = uri;
 		}
 
 		public Intent(Context packageContext, Type type)
@@ -335,6 +343,8 @@ namespace Android.Content.Res
 {
 	public sealed class AssetManager : Java.Lang.Object
 	{
+		public string[] List(string path) => ResourceTable.Names("Assets/" + path + "/");
+
 		public Stream Open(string fileName) => ResourceTable.Open("Assets/" + fileName) ?? throw new Java.IO.FileNotFoundException(fileName);
 	}
 }

@@ -221,6 +221,12 @@ namespace Android.App
 			d.ItemClick = position => handler?.Invoke(d, new DialogClickEventArgs(position));
 		});
 
+		public TBuilder SetItems(string[] items, IDialogInterfaceOnClickListener listener) => With(d =>
+		{
+			d.Items = items;
+			d.ItemClick = position => listener?.OnClick(d, position);
+		});
+
 		public TDialog Create()
 		{
 			var dialog = create(context);
@@ -261,6 +267,44 @@ namespace AndroidX.AppCompat.App
 			public Builder(Context context) : base(context, c => new AlertDialog(c))
 			{
 			}
+		}
+	}
+}
+
+namespace Android.Widget
+{
+	/// <summary>A menu popped up over a view; shown as a dialog whose items the user picks by number.</summary>
+	public class PopupMenu : Java.Lang.Object
+	{
+		readonly Context context;
+
+		public PopupMenu(Context context, View anchor)
+		{
+			this.context = context;
+		}
+
+		public IMenu Menu { get; } = new Views.Menu(null);
+
+		public MenuInflater MenuInflater => new MenuInflater(context);
+
+		public event EventHandler<MenuItemClickEventArgs> MenuItemClick;
+
+		public void Show()
+		{
+			var items = ((Views.Menu)Menu).Items.Where(i => i.IsVisible).ToList();
+			new Android.App.AlertDialog.Builder(context)
+				.SetItems(items.Select(i => i.TitleFormatted).ToArray(), (sender, e) => MenuItemClick?.Invoke(this, new MenuItemClickEventArgs(items[e.Which])))
+				.Show();
+		}
+
+		public class MenuItemClickEventArgs : EventArgs
+		{
+			internal MenuItemClickEventArgs(IMenuItem item)
+			{
+				Item = item;
+			}
+
+			public IMenuItem Item { get; }
 		}
 	}
 }

@@ -78,6 +78,8 @@ namespace AndroidX.Fragment.App
 
 		public bool IsAdded => FragmentManager != null && State != LifeState.Destroyed;
 
+		public bool IsResumed => State == LifeState.Resumed;
+
 		public Android.Content.Res.Resources Resources => Activity.Resources;
 
 		public LayoutInflater LayoutInflater => Activity.LayoutInflater;
@@ -382,6 +384,12 @@ namespace AndroidX.Fragment.App
 		}
 
 		public int CommitAllowingStateLoss() => Commit();
+
+		public void CommitNow()
+		{
+			manager.Commit(this);
+			manager.ExecutePendingTransactions();
+		}
 	}
 
 	public class DialogFragment : Fragment, IDialogInterfaceOnCancelListener, IDialogInterfaceOnDismissListener

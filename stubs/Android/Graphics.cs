@@ -81,11 +81,41 @@ namespace Android.Graphics
 	{
 		public RectF(float left, float top, float right, float bottom)
 		{
+			Left = left;
+			Top = top;
+			Right = right;
+			Bottom = bottom;
 		}
+
+		public float Left { get; }
+
+		public float Top { get; }
+
+		public float Right { get; }
+
+		public float Bottom { get; }
+
+		public float Width() => Right - Left;
+
+		public float Height() => Bottom - Top;
+
+		public bool Contains(float x, float y) => Left < Right && Top < Bottom && x >= Left && x < Right && y >= Top && y < Bottom;
 	}
 
 	public class Rect : Java.Lang.Object
 	{
+		public Rect()
+		{
+		}
+
+		public Rect(int left, int top, int right, int bottom)
+		{
+			Left = left;
+			Top = top;
+			Right = right;
+			Bottom = bottom;
+		}
+
 		public int Left { get; set; }
 
 		public int Top { get; set; }
@@ -140,6 +170,10 @@ namespace Android.Graphics
 		}
 
 		public void DrawBitmap(Bitmap bitmap, Rect src, RectF dst, Paint paint)
+		{
+		}
+
+		public void DrawBitmap(Bitmap bitmap, Rect src, Rect dst, Paint paint)
 		{
 		}
 

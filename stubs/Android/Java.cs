@@ -56,7 +56,21 @@ namespace Java.Util
 		public string Language { get; private set; }
 	}
 
-	public sealed class UUID : Java.Lang.Object
+	public class TimeZone : Java.Lang.Object
+	{
+		public static TimeZone Default { get; } = new TimeZone();
+
+		public int GetOffset(long date) => (int)System.TimeZoneInfo.Local.GetUtcOffset(DateTimeOffset.FromUnixTimeMilliseconds(date)).TotalMilliseconds;
+	}
+
+	public class Calendar : Java.Lang.Object
+	{
+		public static Calendar Instance => new Calendar();
+
+		public long TimeInMillis { get; } = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+	}
+
+	public sealed class UUID : Java.Lang.Object, Java.IO.ISerializable
 	{
 		readonly string value;
 

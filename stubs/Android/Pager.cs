@@ -113,3 +113,17 @@ namespace AndroidX.Fragment.App
 		}
 	}
 }
+
+namespace AndroidX.ViewPager.Widget
+{
+	public class PagerTabStrip : ViewGroup
+	{
+		public PagerTabStrip(Context context, IAttributeSet attrs) : base(context, attrs)
+		{
+		}
+
+		public void SetTabIndicatorColorResource(int resId)
+		{
+		}
+	}
+}

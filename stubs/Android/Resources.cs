@@ -43,6 +43,9 @@ namespace Android.Content.Res
 
 		internal static Stream Open(string path) => app.GetManifestResourceNames().Where(n => n.Replace('\\', '/') == path).Select(app.GetManifestResourceStream).FirstOrDefault();
 
+		/// <summary>The names of the embedded files directly in a folder.</summary>
+		internal static string[] Names(string folder) => app.GetManifestResourceNames().Select(n => n.Replace('\\', '/')).Where(n => n.StartsWith(folder) && n.IndexOf('/', folder.Length) < 0).Select(n => n.Substring(folder.Length)).ToArray();
+
 		internal static int Id(string kind, string name) => ids.TryGetValue((kind, name), out var id) ? id : 0;
 
 		internal static (string kind, string name) Name(int id) => names.TryGetValue(id, out var name) ? name : throw new Resources.NotFoundException("Resource ID #0x" + id.ToString("x"));
@@ -80,6 +83,8 @@ namespace Android.Content.Res
 		internal static readonly Resources Instance = new Resources();
 
 		public DisplayMetrics DisplayMetrics { get; } = new DisplayMetrics();
+
+		public AssetManager Assets { get; } = new AssetManager();
 
 		public string GetString(int id) => ResourceTable.Text(ResourceTable.Value(id));
 
@@ -133,7 +138,7 @@ namespace Android.Content.Res
 
 		string Get(int index) => entries.Where(e => e.index == index).Select(e => e.value).FirstOrDefault();
 
-		public Color GetColor(int index, Color defaultValue) => Get(index) is string value ? Color.ParseColor(value) : defaultValue;
+		public Color GetColor(int index, int defValue) => Get(index) is string value ? Color.ParseColor(value) : new Color(defValue);
 
 		public void Recycle()
 		{
@@ -143,6 +148,22 @@ namespace Android.Content.Res
 
 namespace Android.Util
 {
+	/// <summary>The system log, kept as logcat.txt in the app's home folder.</summary>
+	public static class Log
+	{
+		static void Write(string level, string tag, string message, object[] args)
+		{
+			lock (typeof(Log))
+				System.IO.File.AppendAllText(System.IO.Path.Combine(Application.Home, "logcat.txt"), level + "/" + tag + ": " + (args.Length > 0 ? string.Format(message, args) : message) + "\n");
+		}
+
+		public static void Debug(string tag, string message, params object[] args) => Write("D", tag, message, args);
+
+		public static void Warn(string tag, string message, params object[] args) => Write("W", tag, message, args);
+
+		public static void Error(string tag, string message, params object[] args) => Write("E", tag, message, args);
+	}
+
 	public interface IAttributeSet
 	{
 	}

@@ -58,6 +58,30 @@ namespace Android.Views
 
 		public bool Clickable { get; set; }
 
+		public bool LongClickable { get; set; }
+
+		public bool Focusable { get; set; }
+
+		public int PaddingLeft => 0;
+
+		public int PaddingTop => 0;
+
+		public int PaddingRight => 0;
+
+		public int PaddingBottom => 0;
+
+		public void SetLayerType(LayerType layerType, Graphics.Paint paint)
+		{
+		}
+
+		public void SetWillNotDraw(bool willNotDraw)
+		{
+		}
+
+		public void SetBackgroundColor(Graphics.Color color)
+		{
+		}
+
 		public bool Selected { get; set; }
 
 		public Java.Lang.Object Tag { get; set; }
@@ -145,6 +169,12 @@ namespace Android.Views
 		public void Invalidate()
 		{
 		}
+
+		public static View Inflate(Context context, int resource, ViewGroup root) => LayoutInflater.From(context).Inflate(resource, root);
+
+		public bool RequestFocus() => true;
+
+		public IBinder WindowToken => null;
 
 		public void ClearAnimation()
 		{
@@ -385,6 +415,12 @@ namespace Android.Views
 		Center = 0x11,
 	}
 
+	public enum LayerType
+	{
+		None = 0,
+		Software = 1,
+	}
+
 	public enum MeasureSpecMode
 	{
 		Unspecified = 0,
@@ -405,6 +441,10 @@ namespace Android.Views
 		}
 
 		public MotionEventActions Action { get; }
+
+		public float GetX() => 0;
+
+		public float GetY() => 0;
 	}
 
 	public class GestureDetector : Java.Lang.Object

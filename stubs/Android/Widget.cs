@@ -70,6 +70,10 @@ namespace Android.Widget
 		{
 		}
 
+		public void SetCompoundDrawablesWithIntrinsicBounds(int left, int top, int right, int bottom)
+		{
+		}
+
 		public event EventHandler<TextChangedEventArgs> TextChanged;
 
 		public event EventHandler<AfterTextChangedEventArgs> AfterTextChanged;
@@ -184,9 +188,23 @@ namespace Android.Widget
 
 	public class ToggleButton : CompoundButton
 	{
+		public ToggleButton(Context context) : base(context, null)
+		{
+		}
+
 		public ToggleButton(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}
+
+		public ToggleButton(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs)
+		{
+		}
+
+		public string TextOn { get; set; }
+
+		public string TextOff { get; set; }
+
+		internal override string Shown => (Checked ? "[x] " : "[ ] ") + "\"" + (Checked ? TextOn : TextOff) + "\"";
 	}
 
 	public class RadioButton : CompoundButton
@@ -270,6 +288,10 @@ namespace Android.Widget
 			Source = (attrs as XmlAttributeSet)?.Get(Content.Res.ResourceTable.AndroidNamespace, "src");
 		}
 
+		public ImageView(Context context, IAttributeSet attrs, int defStyleAttr) : this(context, attrs)
+		{
+		}
+
 		/// <summary>Where the shown image came from: a drawable name, a file or a URL.</summary>
 		internal string Source { get; set; }
 
@@ -316,6 +338,8 @@ namespace Android.Widget
 				OnProgressChanged(false);
 			}
 		}
+
+		public void IncrementProgressBy(int diff) => Progress += diff;
 
 		internal virtual void OnProgressChanged(bool fromUser)
 		{
@@ -457,6 +481,8 @@ namespace Android.Widget
 
 	public class ArrayAdapter : BaseAdapter
 	{
+		public static ArrayAdapter CreateFromResource(Context context, int textArrayResId, int textViewResId) => new ArrayAdapter(context, textViewResId, context.Resources.GetStringArray(textArrayResId));
+
 		readonly Context context;
 		readonly int resource;
 		readonly List<object> items;
@@ -586,6 +612,10 @@ namespace Android.Widget
 
 	public class ListView : AdapterView
 	{
+		public ListView(Context context) : base(context, null)
+		{
+		}
+
 		public ListView(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}

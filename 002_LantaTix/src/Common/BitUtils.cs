@@ -150,7 +150,7 @@ namespace LantaTix.Common
 		/// Upper bound is checked first, so if min is greater than max any value above max returns
 		/// max.
 		/// </summary>
-		public static int Clamp(int value, int min, int max)
+		public static int Clamp(this int value, int min, int max)
 		{
 			if (value > max) return max;
 			else if (value < min) return min;

@@ -7,6 +7,7 @@ namespace LantaTix.Common
 	/// </summary>
 	public enum NfcCommand : byte
 	{
+		None = 0,
 		// ReSharper disable once InconsistentNaming
 		UpdateParameters = 128,
 		UpdateAstro = 128,
