@@ -143,7 +143,7 @@ namespace LantaTix
 						}
 					}
 					var buttons = (await db.ListDeviceButtonsByPlant (Plant.Handle))
-						.Select (x => new PlantDeviceButton (x));
+						.Select (x => new PlantDeviceButton (x, null));
 
 					// The list is cleared and refilled, so repeated refreshes never duplicate
 					// rows.

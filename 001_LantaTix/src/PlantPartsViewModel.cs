@@ -144,7 +144,7 @@ namespace LantaTix
                     else
                     {
                         items.AddRange(
-                            deviceButtons.Select(x => new PlantDeviceButton(x)));
+                            deviceButtons.Select(x => new PlantDeviceButton(x, null)));
                     }
                 }
 

@@ -20,6 +20,8 @@ namespace Android.Widget
 
 		public int Value { get; set; }
 
+		public bool WrapSelectorWheel { get; set; }
+
 		internal override void Enter(string text) => Value = Math.Clamp(int.Parse(text), MinValue, MaxValue);
 
 		internal override string Shown => Value + " (" + MinValue + ".." + MaxValue + ")";

@@ -98,6 +98,8 @@ namespace Android.Views
 
 		public event EventHandler<TouchEventArgs> Touch;
 
+		internal bool HasTouch => Touch != null;
+
 		/// <summary>A finger goes down on the view or lifts from it.</summary>
 		internal bool PerformTouch(MotionEventActions action)
 		{
