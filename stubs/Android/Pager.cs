@@ -28,6 +28,9 @@ namespace AndroidX.ViewPager.Widget
 			get => adapter;
 			set
 			{
+				for (int position = 0; adapter != null && position < adapter.Items.Count; position++)
+					adapter.DestroyItem(this, position, adapter.Items[position]);
+				RemoveAllViews();
 				adapter = value;
 				adapter.pager = this;
 				Looper.MainLooper.Post(adapter.Populate);
@@ -50,7 +53,7 @@ namespace AndroidX.ViewPager.Widget
 
 		internal override void Enter(string text) => CurrentItem = int.Parse(text);
 
-		internal override IEnumerable<View> Children => base.Children.Skip(currentItem).Take(1);
+		internal override IEnumerable<View> ShownChildren => Children.Skip(currentItem).Take(1);
 
 		internal override string Shown => "page " + currentItem + " of " + adapter?.Count + ": " + adapter?.GetPageTitleFormatted(currentItem);
 
@@ -67,6 +70,7 @@ namespace AndroidX.ViewPager.Widget
 
 	public abstract class PagerAdapter : Java.Lang.Object
 	{
+		internal readonly List<Java.Lang.Object> Items = new List<Java.Lang.Object>();
 		internal ViewPager pager;
 
 		public abstract int Count { get; }
@@ -84,8 +88,8 @@ namespace AndroidX.ViewPager.Widget
 		/// <summary>Makes every page, as a pager with all pages in reach would.</summary>
 		internal void Populate()
 		{
-			for (int position = pager.ChildCount; position < Count; position++)
-				InstantiateItem(pager, position);
+			for (int position = Items.Count; position < Count && pager.Adapter == this; position++)
+				Items.Add(InstantiateItem(pager, position));
 		}
 	}
 }
@@ -111,6 +115,8 @@ namespace AndroidX.Fragment.App
 			manager.BeginTransaction().Add(view.Id, fragment).Commit();
 			return fragment;
 		}
+
+		public override void DestroyItem(ViewGroup container, int position, Java.Lang.Object @object) => manager.BeginTransaction().Remove((Fragment)@object).Commit();
 	}
 }
 

@@ -101,7 +101,7 @@ namespace Host
 			return roots.SelectMany(Visible);
 		}
 
-		static IEnumerable<View> Visible(View view) => view.Visibility != ViewStates.Visible ? Enumerable.Empty<View>() : new[] { view }.Concat(view.Children.SelectMany(Visible));
+		static IEnumerable<View> Visible(View view) => view.Visibility != ViewStates.Visible ? Enumerable.Empty<View>() : new[] { view }.Concat(view.ShownChildren.SelectMany(Visible));
 
 		/// <summary>Finds a view by id name, "text" or class name, with #n for the nth.</summary>
 		public static View Find(string name)
@@ -169,7 +169,7 @@ namespace Host
 				list.ClickItem(position);
 			else
 			{
-				var row = view.Children.ElementAt(position);
+				var row = view.ShownChildren.ElementAt(position);
 				(row.IsClickable ? row : row.Find(v => v.IsClickable)).PerformClick();
 			}
 		});
@@ -246,11 +246,11 @@ namespace Host
 				text.AppendLine((shown != null ? " " + shown : "") + (view.Enabled ? "" : " (disabled)"));
 				depth++;
 			}
-			int row = 0;
-			foreach (var child in view.Children)
+			var all = view.Children.ToList();
+			foreach (var child in view.ShownChildren)
 			{
 				if (view is AdapterView || view is AndroidX.RecyclerView.Widget.RecyclerView)
-					text.Append(' ', depth * 2).AppendLine("[" + row++ + "]");
+					text.Append(' ', depth * 2).AppendLine("[" + all.IndexOf(child) + "]");
 				Describe(child, text, view is AdapterView || view is AndroidX.RecyclerView.Widget.RecyclerView ? depth + 1 : depth);
 			}
 		}

@@ -150,6 +150,9 @@ namespace Android.Views
 		/// <summary>The views shown inside this one, in order.</summary>
 		internal virtual IEnumerable<View> Children => Enumerable.Empty<View>();
 
+		/// <summary>The children the screen shows: all of them, but a spinner's selected item and a pager's current page.</summary>
+		internal virtual IEnumerable<View> ShownChildren => Children;
+
 		/// <summary>The user enters text or a value into the view.</summary>
 		internal virtual void Enter(string text) => throw new InvalidOperationException(GetType().Name + " takes no text");
 

@@ -663,7 +663,7 @@ namespace Android.Widget
 
 		internal override void ClickItem(int position) => SetSelection(position);
 
-		internal override IEnumerable<View> Children => base.Children.Skip(SelectedItemPosition).Take(1);
+		internal override IEnumerable<View> ShownChildren => Children.Skip(SelectedItemPosition).Take(1);
 	}
 }
 
