@@ -11,6 +11,8 @@ using Xunit;
 
 namespace LantaTix.Tests.Configurations
 {
+    // LanviVex keeps one database per process, the one the app on the phone opened first.
+    [Collection("Phone")]
     public class BleDeviceEncoderTests
     {
         [Fact]
