@@ -174,8 +174,6 @@ namespace AndroidX.RecyclerView.Widget
 			public View ItemView { get; }
 
 			public int AdapterPosition => position;
-
-			public int LayoutPosition => position;
 		}
 
 		public abstract class LayoutManager : Java.Lang.Object

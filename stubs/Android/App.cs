@@ -11,7 +11,7 @@ using Android.Views;
 
 namespace Android.App
 {
-	public class Application : ContextWrapper
+	public class Application : Context
 	{
 		internal static Assembly AppAssembly { get; private set; }
 
@@ -50,7 +50,7 @@ namespace Android.App
 		Destroyed,
 	}
 
-	public class Activity : ContextWrapper
+	public class Activity : Context
 	{
 		readonly List<(int requestCode, Result resultCode, Intent data)> results = new List<(int, Result, Intent)>();
 		internal readonly List<Dialog> Dialogs = new List<Dialog>();
@@ -65,9 +65,7 @@ namespace Android.App
 
 		public string Title { get; set; }
 
-		public bool IsFinishing { get; private set; }
-
-		public bool IsDestroyed => State == LifeState.Destroyed;
+		internal bool IsFinishing { get; private set; }
 
 		public Window Window { get; } = new Window();
 
@@ -124,25 +122,13 @@ namespace Android.App
 
 		public virtual bool OnCreateOptionsMenu(IMenu menu) => true;
 
-		public virtual bool OnPrepareOptionsMenu(IMenu menu) => true;
-
 		public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
-
-		public virtual void InvalidateOptionsMenu()
-		{
-			if (OptionsMenu != null)
-				Looper.MainLooper.Post(CreateOptionsMenu);
-		}
 
 		public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [Runtime.GeneratedEnum] Permission[] grantResults)
 		{
 		}
 
 		protected internal virtual void OnCreate(Bundle savedInstanceState)
-		{
-		}
-
-		protected internal virtual void OnRestart()
 		{
 		}
 
@@ -184,11 +170,10 @@ namespace Android.App
 		}
 
 		/// <summary>Asks the activity (and its fragments) for the options menu.</summary>
-		internal virtual void CreateOptionsMenu()
+		void CreateOptionsMenu()
 		{
 			var menu = new Menu(this);
-			if (OnCreateOptionsMenu(menu))
-				OnPrepareOptionsMenu(menu);
+			OnCreateOptionsMenu(menu);
 			OptionsMenu = menu;
 		}
 
@@ -200,8 +185,6 @@ namespace Android.App
 					OnCreate(null);
 					break;
 				case LifeState.Started:
-					if (State == LifeState.Stopped)
-						OnRestart();
 					OnStart();
 					break;
 				case LifeState.Resumed:
@@ -349,7 +332,7 @@ namespace Android.App
 		Redelivery = 1,
 	}
 
-	public abstract class Service : ContextWrapper
+	public abstract class Service : Context
 	{
 		static readonly Dictionary<Type, Service> running = new Dictionary<Type, Service>();
 		int lastStartId;

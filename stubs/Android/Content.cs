@@ -21,8 +21,6 @@ namespace Android.Content
 
 		public virtual Resources Resources => Resources.Instance;
 
-		public virtual Context ApplicationContext => Application.Context;
-
 		public string PackageName => Application.PackageNameValue;
 
 		public PackageManager PackageManager { get; } = new PackageManager();
@@ -79,10 +77,6 @@ namespace Android.Content
 		public TypedArray ObtainStyledAttributes(Util.IAttributeSet set, int[] attrs) => new TypedArray(this, set, attrs);
 	}
 
-	public class ContextWrapper : Context
-	{
-	}
-
 	public abstract class BroadcastReceiver : Java.Lang.Object
 	{
 		internal static readonly List<(Context context, BroadcastReceiver receiver, IntentFilter filter)> Registered = new List<(Context, BroadcastReceiver, IntentFilter)>();
@@ -127,8 +121,6 @@ namespace Android.Content
 		}
 
 		internal Type Type { get; }
-
-		public string ClassName => Type.FullName;
 	}
 
 	public class Intent : Java.Lang.Object
@@ -174,7 +166,7 @@ namespace Android.Content
 
 		public string Action { get; set; }
 
-		public ComponentName Component { get; set; }
+		internal ComponentName Component { get; set; }
 
 		public Net.Uri Data { get; set; }
 
@@ -215,14 +207,6 @@ namespace Android.Content
 
 		public static Intent CreateChooser(Intent target, string title) => target;
 
-		public bool HasExtra(string name) => extras != null && extras.ContainsKey(name);
-
-		public Intent PutExtras(Bundle values)
-		{
-			Values.PutAll(values);
-			return this;
-		}
-
 		internal Intent Put(string name, object value)
 		{
 			Values.values[name] = value;
@@ -251,13 +235,9 @@ namespace Android.Content
 
 		public int GetIntExtra(string name, int defaultValue) => Get(name, defaultValue);
 
-		public long GetLongExtra(string name, long defaultValue) => Get(name, defaultValue);
-
 		public bool GetBooleanExtra(string name, bool defaultValue) => Get(name, defaultValue);
 
 		public byte[] GetByteArrayExtra(string name) => Get<byte[]>(name, null);
-
-		public Bundle GetBundleExtra(string name) => Get<Bundle>(name, null);
 
 		public Java.Lang.Object GetParcelableExtra(string name) => Get<Java.Lang.Object>(name, null);
 

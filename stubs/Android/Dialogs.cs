@@ -18,16 +18,6 @@ namespace Android.Content
 		void OnClick(IDialogInterface dialog, int which);
 	}
 
-	public interface IDialogInterfaceOnCancelListener
-	{
-		void OnCancel(IDialogInterface dialog);
-	}
-
-	public interface IDialogInterfaceOnDismissListener
-	{
-		void OnDismiss(IDialogInterface dialog);
-	}
-
 	public enum DialogButtonType
 	{
 		Positive = -1,
@@ -40,8 +30,6 @@ namespace Android.App
 {
 	public class Dialog : Java.Lang.Object, IDialogInterface
 	{
-		bool cancelable = true;
-
 		public Dialog(Context context)
 		{
 			Context = context;
@@ -56,16 +44,11 @@ namespace Android.App
 
 		internal virtual string Title => null;
 
-		public bool IsShowing { get; private set; }
+		internal bool IsShowing { get; private set; }
 
 		public void SetContentView(View view)
 		{
 			Content = view;
-		}
-
-		public void SetCancelable(bool flag)
-		{
-			cancelable = flag;
 		}
 
 		public T FindViewById<T>(int id) where T : View => (T)Content?.FindViewById(id);
@@ -90,8 +73,6 @@ namespace Android.App
 		/// <summary>Back pressed over the dialog.</summary>
 		internal void Cancel()
 		{
-			if (!cancelable)
-				return;
 			Fragment?.OnCancel(this);
 			Dismiss();
 		}
@@ -194,8 +175,6 @@ namespace Android.App
 		public TBuilder SetMessage(int messageId) => SetMessage(Text(messageId));
 
 		public TBuilder SetView(View view) => With(d => d.SetContentView(view));
-
-		public TBuilder SetCancelable(bool cancelable) => With(d => d.SetCancelable(cancelable));
 
 		TBuilder SetButton(DialogButtonType type, string text, Action<TDialog> click) => With(d => d.Buttons[type] = d.Button(context, text, () => click(d)));
 

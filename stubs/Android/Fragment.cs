@@ -14,7 +14,7 @@ namespace AndroidX.Fragment.App
 		readonly Dictionary<int, Fragment> fragmentRequests = new Dictionary<int, Fragment>();
 		FragmentManager manager;
 
-		public FragmentManager SupportFragmentManager => manager ??= new FragmentManager(this, null);
+		public FragmentManager SupportFragmentManager => manager ??= new FragmentManager(this);
 
 		internal override void DispatchState(LifeState state) => manager?.Dispatch(state);
 
@@ -31,32 +31,13 @@ namespace AndroidX.Fragment.App
 				fragment.OnActivityResult(requestCode & 0xffff, (int)resultCode, data);
 		}
 
-		public override void OnBackPressed()
-		{
-			if (manager != null && manager.BackStackEntryCount > 0)
-				manager.PopBackStack();
-			else
-				base.OnBackPressed();
-		}
-
-		internal override void CreateOptionsMenu()
-		{
-			base.CreateOptionsMenu();
-			foreach (var fragment in manager?.Added.Where(f => f.hasOptionsMenu).ToList() ?? new List<Fragment>())
-				fragment.OnCreateOptionsMenu(OptionsMenu, MenuInflater);
-		}
-
-		/// <summary>The activity first, then its fragments with a menu, as on a phone.</summary>
-		internal bool SelectMenuItem(IMenuItem item) => OnOptionsItemSelected(item) || (manager?.Added.Where(f => f.hasOptionsMenu).ToList() ?? new List<Fragment>()).Any(f => f.OnOptionsItemSelected(item));
 	}
 
 	public class Fragment : Java.Lang.Object
 	{
 		internal LifeState State;
-		internal bool hasOptionsMenu;
 		internal int containerId;
 		internal ViewGroup container;
-		FragmentManager childManager;
 
 		public FragmentActivity Activity => FragmentManager?.Activity;
 
@@ -70,13 +51,7 @@ namespace AndroidX.Fragment.App
 
 		public FragmentManager FragmentManager { get; internal set; }
 
-		public FragmentManager ChildFragmentManager => childManager ??= new FragmentManager(Activity, this);
-
 		public Fragment TargetFragment { get; private set; }
-
-		public int TargetRequestCode { get; private set; }
-
-		public bool IsAdded => FragmentManager != null && State != LifeState.Destroyed;
 
 		public bool IsResumed => State == LifeState.Resumed;
 
@@ -87,13 +62,6 @@ namespace AndroidX.Fragment.App
 		public void SetTargetFragment(Fragment fragment, int requestCode)
 		{
 			TargetFragment = fragment;
-			TargetRequestCode = requestCode;
-		}
-
-		public void SetHasOptionsMenu(bool hasMenu)
-		{
-			hasOptionsMenu = hasMenu;
-			Activity?.InvalidateOptionsMenu();
 		}
 
 		public string GetString(int resId) => Resources.GetString(resId);
@@ -112,14 +80,6 @@ namespace AndroidX.Fragment.App
 
 		public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
 
-		public virtual void OnViewCreated(View view, Bundle savedInstanceState)
-		{
-		}
-
-		public virtual void OnActivityCreated(Bundle savedInstanceState)
-		{
-		}
-
 		public virtual void OnStart()
 		{
 		}
@@ -129,18 +89,6 @@ namespace AndroidX.Fragment.App
 		}
 
 		public virtual void OnPause()
-		{
-		}
-
-		public virtual void OnStop()
-		{
-		}
-
-		public virtual void OnDestroyView()
-		{
-		}
-
-		public virtual void OnDestroy()
 		{
 		}
 
@@ -155,12 +103,6 @@ namespace AndroidX.Fragment.App
 		public virtual void OnActivityResult(int requestCode, int resultCode, Intent data)
 		{
 		}
-
-		public virtual void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater)
-		{
-		}
-
-		public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
 
 		/// <summary>Steps the fragment up or down to the state, one lifecycle call at a time.</summary>
 		internal void Move(LifeState target)
@@ -178,19 +120,14 @@ namespace AndroidX.Fragment.App
 							State = LifeState.Created;
 							View = OnCreateView(Activity.LayoutInflater, container, null);
 							ShowView();
-							if (View != null)
-								OnViewCreated(View, null);
-							OnActivityCreated(null);
 							break;
 						case 1:
 							OnStart();
 							State = LifeState.Started;
-							childManager?.Dispatch(State);
 							break;
 						case 2:
 							OnResume();
 							State = LifeState.Resumed;
-							childManager?.Dispatch(State);
 							break;
 					}
 				}
@@ -199,23 +136,16 @@ namespace AndroidX.Fragment.App
 					switch (Rank(State))
 					{
 						case 3:
-							childManager?.Dispatch(LifeState.Paused);
 							OnPause();
 							State = LifeState.Paused;
 							break;
 						case 2:
-							childManager?.Dispatch(LifeState.Stopped);
-							OnStop();
 							State = LifeState.Stopped;
 							break;
 						default:
-							childManager?.Dispatch(LifeState.Destroyed);
 							if (State != LifeState.Initialized)
 							{
-								if (View != null)
-									OnDestroyView();
 								HideView();
-								OnDestroy();
 								OnDetach();
 							}
 							State = LifeState.Destroyed;
@@ -240,46 +170,29 @@ namespace AndroidX.Fragment.App
 
 	public class FragmentManager : Java.Lang.Object
 	{
-		internal readonly List<Fragment> Added = new List<Fragment>();
+		readonly List<Fragment> added = new List<Fragment>();
 		readonly List<FragmentTransaction> pending = new List<FragmentTransaction>();
-		readonly Stack<(FragmentTransaction transaction, List<Fragment> removed)> backStack = new Stack<(FragmentTransaction, List<Fragment>)>();
-		readonly Fragment parent;
 		LifeState state;
 
-		internal FragmentManager(FragmentActivity activity, Fragment parent)
+		internal FragmentManager(FragmentActivity activity)
 		{
 			Activity = activity;
-			this.parent = parent;
-			state = parent?.State ?? activity.State;
+			state = activity.State;
 		}
 
 		internal FragmentActivity Activity { get; }
 
-		public int BackStackEntryCount => backStack.Count;
-
 		public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
 
-		public Fragment FindFragmentByTag(string tag) => Added.LastOrDefault(f => f.Tag == tag);
+		public Fragment FindFragmentByTag(string tag) => added.LastOrDefault(f => f.Tag == tag);
 
-		public bool ExecutePendingTransactions()
+		internal void ExecutePendingTransactions()
 		{
 			var transactions = pending.ToList();
 			pending.Clear();
 			foreach (var transaction in transactions)
 				Execute(transaction);
-			return transactions.Count > 0;
 		}
-
-		public void PopBackStack() => Looper.MainLooper.Post(() =>
-		{
-			if (backStack.Count == 0)
-				return;
-			var (transaction, removed) = backStack.Pop();
-			foreach (var fragment in transaction.Operations.Select(o => o.fragment).Where(Added.Contains).ToList())
-				Remove(fragment);
-			foreach (var fragment in removed)
-				Add(fragment, fragment.containerId, fragment.Tag);
-		});
 
 		internal void Commit(FragmentTransaction transaction)
 		{
@@ -291,31 +204,22 @@ namespace AndroidX.Fragment.App
 		{
 			this.state = state;
 			ExecutePendingTransactions();
-			foreach (var fragment in Added.ToList())
+			foreach (var fragment in added.ToList())
 				fragment.Move(state);
 		}
 
 		void Execute(FragmentTransaction transaction)
 		{
-			var removed = new List<Fragment>();
 			foreach (var (kind, containerId, fragment, tag) in transaction.Operations)
 			{
 				if (kind == "replace")
-					foreach (var old in Added.Where(f => f.containerId == containerId).ToList())
-					{
+					foreach (var old in added.Where(f => f.containerId == containerId).ToList())
 						Remove(old);
-						removed.Add(old);
-					}
 				if (kind == "remove")
-				{
 					Remove(fragment);
-					removed.Add(fragment);
-				}
 				else
 					Add(fragment, containerId, tag);
 			}
-			if (transaction.BackStack)
-				backStack.Push((transaction, removed));
 		}
 
 		void Add(Fragment fragment, int containerId, string tag)
@@ -323,21 +227,16 @@ namespace AndroidX.Fragment.App
 			fragment.FragmentManager = this;
 			fragment.Tag = tag;
 			fragment.containerId = containerId;
-			fragment.container = containerId == 0 ? null : (ViewGroup)(parent?.View ?? Activity.Content)?.FindViewById(containerId);
+			fragment.container = containerId == 0 ? null : (ViewGroup)Activity.Content?.FindViewById(containerId);
 			fragment.State = LifeState.Initialized;
-			Added.Add(fragment);
-			fragment.Move(state == LifeState.Initialized ? LifeState.Initialized : state);
-			if (fragment.hasOptionsMenu)
-				Activity.InvalidateOptionsMenu();
+			added.Add(fragment);
+			fragment.Move(state);
 		}
 
-		internal void Remove(Fragment fragment)
+		void Remove(Fragment fragment)
 		{
-			if (!Added.Remove(fragment))
-				return;
-			fragment.Move(LifeState.Destroyed);
-			if (fragment.hasOptionsMenu)
-				Activity.InvalidateOptionsMenu();
+			if (added.Remove(fragment))
+				fragment.Move(LifeState.Destroyed);
 		}
 	}
 
@@ -350,8 +249,6 @@ namespace AndroidX.Fragment.App
 		{
 			this.manager = manager;
 		}
-
-		internal bool BackStack { get; private set; }
 
 		FragmentTransaction With(string kind, int containerId, Fragment fragment, string tag)
 		{
@@ -371,19 +268,11 @@ namespace AndroidX.Fragment.App
 
 		public FragmentTransaction Remove(Fragment fragment) => With("remove", 0, fragment, null);
 
-		public FragmentTransaction AddToBackStack(string name)
-		{
-			BackStack = true;
-			return this;
-		}
-
 		public int Commit()
 		{
 			manager.Commit(this);
 			return 0;
 		}
-
-		public int CommitAllowingStateLoss() => Commit();
 
 		public void CommitNow()
 		{
@@ -392,13 +281,11 @@ namespace AndroidX.Fragment.App
 		}
 	}
 
-	public class DialogFragment : Fragment, IDialogInterfaceOnCancelListener, IDialogInterfaceOnDismissListener
+	public class DialogFragment : Fragment
 	{
 		bool dismissed;
 
 		public Dialog Dialog { get; private set; }
-
-		public bool Cancelable { get; set; } = true;
 
 		public virtual Dialog OnCreateDialog(Bundle savedInstanceState) => new Dialog(Activity);
 
@@ -427,7 +314,6 @@ namespace AndroidX.Fragment.App
 		{
 			Dialog = OnCreateDialog(null);
 			Dialog.Fragment = this;
-			Dialog.SetCancelable(Cancelable);
 			if (View != null)
 				Dialog.SetContentView(View);
 			Dialog.Show();

@@ -3,18 +3,8 @@ using System;
 
 namespace Java.Lang
 {
-	public class Object : IDisposable
+	public class Object
 	{
-		public IntPtr Handle => IntPtr.Zero;
-
-		public void Dispose()
-		{
-			Dispose(true);
-		}
-
-		protected virtual void Dispose(bool disposing)
-		{
-		}
 	}
 
 	public interface ICharSequence
@@ -34,11 +24,6 @@ namespace Java.Lang
 		public int Length() => value.Length;
 
 		public override string ToString() => value;
-	}
-
-	public interface IRunnable
-	{
-		void Run();
 	}
 
 	public class Thread : Object

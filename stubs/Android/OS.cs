@@ -8,7 +8,7 @@ namespace Android.OS
 {
 	public sealed class Looper : Java.Lang.Object
 	{
-		readonly SortedDictionary<(long due, long seq), (Action action, object token)> queue = new SortedDictionary<(long, long), (Action, object)>();
+		readonly SortedDictionary<(long due, long seq), Action> queue = new SortedDictionary<(long, long), Action>();
 		readonly System.Threading.Thread thread;
 		long sequence;
 		bool running;
@@ -21,8 +21,6 @@ namespace Android.OS
 
 		public static Looper MainLooper { get; } = new Looper();
 
-		public static Looper MyLooper() => MainLooper.IsCurrent ? MainLooper : null;
-
 		internal bool IsCurrent => System.Threading.Thread.CurrentThread == thread;
 
 		/// <summary>Raised on the UI thread with an exception the app left unhandled there.</summary>
@@ -30,21 +28,13 @@ namespace Android.OS
 
 		static long Now => Environment.TickCount64;
 
-		internal void Post(Action action, long delayMillis = 0, object token = null)
+		internal void Post(Action action, long delayMillis = 0)
 		{
 			lock (queue)
 			{
-				queue.Add((Now + Math.Max(0, delayMillis), sequence++), (action, token));
+				queue.Add((Now + Math.Max(0, delayMillis), sequence++), action);
 				Monitor.PulseAll(queue);
 			}
-		}
-
-		internal void Remove(Func<(Action action, object token), bool> match)
-		{
-			lock (queue)
-				foreach (var key in new List<(long, long)>(queue.Keys))
-					if (match(queue[key]))
-						queue.Remove(key);
 		}
 
 		/// <summary>True when nothing runs on the UI thread and nothing is due within the horizon.</summary>
@@ -84,7 +74,7 @@ namespace Android.OS
 					using (var first = queue.GetEnumerator())
 					{
 						first.MoveNext();
-						action = first.Current.Value.action;
+						action = first.Current.Value;
 						queue.Remove(first.Current.Key);
 					}
 					running = true;
@@ -161,24 +151,36 @@ namespace Android.OS
 
 		public bool Post(Action action)
 		{
-			looper.Post(action, 0, this);
+			looper.Post(action);
 			return true;
 		}
 
 		public bool PostDelayed(Action action, long delayMillis)
 		{
-			looper.Post(action, delayMillis, this);
+			looper.Post(action, delayMillis);
 			return true;
 		}
 
-		public void RemoveCallbacks(Action action) => looper.Remove(entry => entry.token == this && entry.action == action);
-
-		public void RemoveCallbacksAndMessages(Java.Lang.Object token) => looper.Remove(entry => entry.token == this);
 	}
 
-	public class BaseBundle : Java.Lang.Object
+	public sealed class Bundle : Java.Lang.Object
 	{
 		internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+		public Bundle()
+		{
+		}
+
+		public Bundle(Bundle other)
+		{
+			PutAll(other);
+		}
+
+		public void PutAll(Bundle other)
+		{
+			foreach (var entry in other.values)
+				values[entry.Key] = entry.Value;
+		}
 
 		T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out var value) && value is T typed ? typed : defaultValue;
 
@@ -211,30 +213,10 @@ namespace Android.OS
 		public bool GetBoolean(string key) => Get(key, false);
 
 		public bool GetBoolean(string key, bool defaultValue) => Get(key, defaultValue);
-	}
-
-	public sealed class Bundle : BaseBundle
-	{
-		public Bundle()
-		{
-		}
-
-		public Bundle(Bundle other)
-		{
-			PutAll(other);
-		}
-
-		public void PutAll(Bundle other)
-		{
-			foreach (var entry in other.values)
-				values[entry.Key] = entry.Value;
-		}
 
 		public void PutByteArray(string key, byte[] value) => values[key] = value;
 
 		public byte[] GetByteArray(string key) => values.TryGetValue(key, out var value) ? value as byte[] : null;
-
-		public void PutParcelable(string key, IParcelable value) => values[key] = value;
 
 		public Java.Lang.Object GetParcelable(string key) => values.TryGetValue(key, out var value) ? value as Java.Lang.Object : null;
 	}

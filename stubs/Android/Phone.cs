@@ -185,7 +185,7 @@ namespace Host
 				? new Android.Views.MenuItem { ItemId = Android.Resource.Id.Home }
 				: activity.OptionsMenu?.Items.FirstOrDefault(i => i.IsVisible && (i.ItemId == ResourceTable.Id("id", name) || i.TitleFormatted == name))
 					?? throw new InvalidOperationException("no menu item " + name);
-			if (!(activity is AndroidX.Fragment.App.FragmentActivity fragments ? fragments.SelectMenuItem(item) : activity.OnOptionsItemSelected(item)))
+			if (!activity.OnOptionsItemSelected(item))
 				Print("(menu item " + name + " not handled)");
 		});
 

@@ -19,14 +19,9 @@ namespace Android.Views
 		Gone = 8,
 	}
 
-	public interface IViewParent
-	{
-	}
-
 	public class View : Java.Lang.Object
 	{
 		internal readonly List<EventHandler> clickHandlers = new List<EventHandler>();
-		IOnClickListener clickListener;
 
 		public View(Context context)
 		{
@@ -82,11 +77,9 @@ namespace Android.Views
 		{
 		}
 
-		public bool Selected { get; set; }
-
 		public Java.Lang.Object Tag { get; set; }
 
-		public IViewParent Parent { get; internal set; }
+		internal ViewGroup Parent { get; set; }
 
 		public Resources Resources => Context.Resources;
 
@@ -125,19 +118,13 @@ namespace Android.Views
 			public bool Handled { get; set; } = true;
 		}
 
-		public void SetOnClickListener(IOnClickListener listener)
-		{
-			clickListener = listener;
-		}
-
 		/// <summary>True when a tap here reaches a listener of this view.</summary>
-		internal virtual bool IsClickable => clickHandlers.Count > 0 || clickListener != null;
+		internal virtual bool IsClickable => clickHandlers.Count > 0;
 
 		public virtual bool PerformClick()
 		{
 			foreach (var handler in clickHandlers.ToList())
 				handler(this, EventArgs.Empty);
-			clickListener?.OnClick(this);
 			return IsClickable;
 		}
 
@@ -215,10 +202,6 @@ namespace Android.Views
 			public static int MakeMeasureSpec(int size, MeasureSpecMode mode) => (size & 0x3fffffff) | (int)mode;
 		}
 
-		public void RequestLayout()
-		{
-		}
-
 		public ViewGroup.LayoutParams LayoutParameters { get; set; }
 
 		public void SetPadding(int left, int top, int right, int bottom)
@@ -228,14 +211,9 @@ namespace Android.Views
 		public void SetBackgroundResource(int resid)
 		{
 		}
-
-		public interface IOnClickListener
-		{
-			void OnClick(View v);
-		}
 	}
 
-	public class ViewGroup : View, IViewParent
+	public class ViewGroup : View
 	{
 		readonly List<View> children = new List<View>();
 
@@ -247,8 +225,6 @@ namespace Android.Views
 		{
 		}
 
-		public int ChildCount => children.Count;
-
 		public class LayoutParams : Java.Lang.Object
 		{
 			public const int MatchParent = -1;
@@ -259,18 +235,7 @@ namespace Android.Views
 			}
 		}
 
-		public class MarginLayoutParams : LayoutParams
-		{
-			public MarginLayoutParams(int width, int height) : base(width, height)
-			{
-			}
 
-			public void SetMargins(int left, int top, int right, int bottom)
-			{
-			}
-		}
-
-		public View GetChildAt(int index) => children[index];
 
 		public void AddView(View child) => AddView(child, children.Count);
 

@@ -33,7 +33,6 @@ namespace Android.Widget
 			set
 			{
 				text = value ?? "";
-				TextChanged?.Invoke(this, new TextChangedEventArgs(text));
 				AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs(new Editable(text)));
 			}
 		}
@@ -73,8 +72,6 @@ namespace Android.Widget
 		public void SetCompoundDrawablesWithIntrinsicBounds(int left, int top, int right, int bottom)
 		{
 		}
-
-		public event EventHandler<TextChangedEventArgs> TextChanged;
 
 		public event EventHandler<AfterTextChangedEventArgs> AfterTextChanged;
 
@@ -245,13 +242,17 @@ namespace Android.Widget
 
 	public class FrameLayout : ViewGroup
 	{
-		public new class LayoutParams : MarginLayoutParams
+		public new class LayoutParams : ViewGroup.LayoutParams
 		{
 			public LayoutParams(int width, int height) : base(width, height)
 			{
 			}
 
 			public GravityFlags Gravity { get; set; }
+
+			public void SetMargins(int left, int top, int right, int bottom)
+			{
+			}
 		}
 
 		public FrameLayout(Context context) : base(context)
@@ -356,8 +357,6 @@ namespace Android.Widget
 
 		public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
 
-		public event EventHandler<StartTrackingTouchEventArgs> StartTrackingTouch;
-
 		public event EventHandler<StopTrackingTouchEventArgs> StopTrackingTouch;
 
 		internal override void OnProgressChanged(bool fromUser) => ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(this, Progress, fromUser));
@@ -365,7 +364,6 @@ namespace Android.Widget
 		/// <summary>The user drags the thumb to a value and lets go.</summary>
 		internal void Drag(int value)
 		{
-			StartTrackingTouch?.Invoke(this, new StartTrackingTouchEventArgs(this));
 			base.Progress = value;
 			OnProgressChanged(true);
 			StopTrackingTouch?.Invoke(this, new StopTrackingTouchEventArgs(this));
@@ -391,16 +389,6 @@ namespace Android.Widget
 			public int Progress { get; }
 
 			public bool FromUser { get; }
-		}
-
-		public class StartTrackingTouchEventArgs : EventArgs
-		{
-			internal StartTrackingTouchEventArgs(SeekBar seekBar)
-			{
-				SeekBar = seekBar;
-			}
-
-			public SeekBar SeekBar { get; }
 		}
 
 		public class StopTrackingTouchEventArgs : EventArgs
@@ -718,16 +706,6 @@ namespace Android.Text
 		ClassNumber = 2,
 	}
 
-	public class TextChangedEventArgs : EventArgs
-	{
-		internal TextChangedEventArgs(string text)
-		{
-			Text = text;
-		}
-
-		public IEnumerable<char> Text { get; }
-	}
-
 	public class AfterTextChangedEventArgs : EventArgs
 	{
 		internal AfterTextChangedEventArgs(IEditable editable)
@@ -750,23 +728,19 @@ namespace Android.Views.InputMethods
 
 namespace Android.Text.Style
 {
-	public abstract class CharacterStyle : Java.Lang.Object
-	{
-	}
-
-	public abstract class ClickableSpan : CharacterStyle
+	public abstract class ClickableSpan : Java.Lang.Object
 	{
 		public abstract void OnClick(View widget);
 	}
 
-	public class ForegroundColorSpan : CharacterStyle
+	public class ForegroundColorSpan : Java.Lang.Object
 	{
 		public ForegroundColorSpan(Graphics.Color color)
 		{
 		}
 	}
 
-	public class RelativeSizeSpan : CharacterStyle
+	public class RelativeSizeSpan : Java.Lang.Object
 	{
 		public RelativeSizeSpan(float proportion)
 		{
