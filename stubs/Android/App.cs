@@ -248,14 +248,12 @@ namespace Android.App
 			{
 				if (top.State == LifeState.Resumed)
 					top.Move(LifeState.Paused);
-				top.OnNewIntent(intent);
+				top.OnNewIntent(Delivered(intent));
 				Show(top);
 				return;
 			}
 			var activity = (Activity)Activator.CreateInstance(type);
-			activity.Intent = new Intent(intent);
-			foreach (var key in activity.Intent.Extras?.KeySet() ?? new string[0])
-				activity.Intent.Put(key, Parcel.Copy(intent.Extras.values[key]));
+			activity.Intent = Delivered(intent);
 			activity.Caller = caller;
 			activity.RequestCode = requestCode;
 			activity.Title = Content.Res.ResourceTable.Resolve(type.GetCustomAttribute<ActivityAttribute>()?.Label);
@@ -269,9 +267,18 @@ namespace Android.App
 				top.Move(LifeState.Stopped);
 		}
 
+		/// <summary>The intent as the started activity gets it: a copy, its parcelables written and read back.</summary>
+		static Intent Delivered(Intent intent)
+		{
+			var copy = new Intent(intent);
+			foreach (var key in copy.Extras?.KeySet() ?? new string[0])
+				copy.Put(key, Parcel.Copy(intent.Extras.values[key]));
+			return copy;
+		}
+
 		static void Show(Activity activity)
 		{
-			if (activity.State != LifeState.Started)
+			if (activity.State == LifeState.Created || activity.State == LifeState.Stopped)
 				activity.Move(LifeState.Started);
 			activity.Move(LifeState.Resumed);
 		}
