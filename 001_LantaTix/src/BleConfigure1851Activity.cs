@@ -120,14 +120,14 @@ namespace LantaTix
                     // Services discovered is what starts the init chain at STATE_INIT_LUX.
                     activity.Step(null, null, false);
                 }
-                else if (action == BleService.ActionGattDataAvailable)
+                else if (action == BleService.ActionDataAvaiable)
                 {
                     if (status == GattStatus.Success)
                     {
                         activity.Step(uuid, intent.GetByteArrayExtra(Parameters.Data), false);
                     }
                 }
-                else if (action == BleService.ActionGattDataWritten)
+                else if (action == BleService.ActionDataWritten)
                 {
                     if (status == GattStatus.Success)
                     {
