@@ -60,16 +60,30 @@ namespace Android.Content
 
 		public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
 		{
-			BroadcastReceiver.Registered.Add((this, receiver, filter));
+			lock (BroadcastReceiver.Registered)
+				BroadcastReceiver.Registered.Add((this, receiver, filter));
 			return null;
 		}
 
-		public void UnregisterReceiver(BroadcastReceiver receiver) => BroadcastReceiver.Registered.RemoveAll(r => r.receiver == receiver);
+		public void UnregisterReceiver(BroadcastReceiver receiver)
+		{
+			lock (BroadcastReceiver.Registered)
+				BroadcastReceiver.Registered.RemoveAll(r => r.receiver == receiver);
+		}
 
+		/// <summary>May be sent from any thread; each receiver still registered gets it on the UI thread.</summary>
 		public void SendBroadcast(Intent intent)
 		{
-			foreach (var (context, receiver, filter) in BroadcastReceiver.Registered.Where(r => r.filter.Actions.Contains(intent.Action)).ToList())
-				Looper.MainLooper.Post(() => receiver.OnReceive(context, intent));
+			lock (BroadcastReceiver.Registered)
+				foreach (var registration in BroadcastReceiver.Registered.Where(r => r.filter.Actions.Contains(intent.Action)).ToList())
+					Looper.MainLooper.Post(() =>
+					{
+						bool registered;
+						lock (BroadcastReceiver.Registered)
+							registered = BroadcastReceiver.Registered.Contains(registration);
+						if (registered)
+							registration.receiver.OnReceive(registration.context, intent);
+					});
 		}
 
 		public bool BindService(Intent service, IServiceConnection connection, Bind flags) => Service.Bind(this, service, connection);

@@ -163,7 +163,7 @@ namespace Host
 		public static void Select(string name, int position) => Run(() =>
 		{
 			var view = Find(name);
-			if (view is Spinner || view is AndroidX.ViewPager.Widget.ViewPager)
+			if (view is AndroidX.ViewPager.Widget.ViewPager)
 				view.Enter(position.ToString());
 			else if (view is AdapterView list)
 				list.ClickItem(position);

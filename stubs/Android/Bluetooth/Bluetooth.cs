@@ -83,11 +83,14 @@ namespace Android.Bluetooth
 		}
 	}
 
+	public enum BluetoothDeviceType
+	{
+		Le = 2,
+	}
+
 	public sealed class BluetoothManager : Java.Lang.Object
 	{
-		internal static readonly BluetoothManager Instance = new BluetoothManager();
-
-		public BluetoothAdapter Adapter { get; } = new BluetoothAdapter();
+		public BluetoothAdapter Adapter => BluetoothAdapter.DefaultAdapter;
 	}
 
 	/// <summary>The phone's adapter: off until an app enables it; state changes are broadcast.</summary>
@@ -99,15 +102,20 @@ namespace Android.Bluetooth
 		const int SwitchOnMillis = 200;
 
 		readonly LE.BluetoothLeScanner scanner = new LE.BluetoothLeScanner();
+		readonly LE.BluetoothLeAdvertiser advertiser = new LE.BluetoothLeAdvertiser();
 		State state = State.Off;
 
-		internal BluetoothAdapter()
+		BluetoothAdapter()
 		{
 		}
+
+		public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
 
 		public bool IsEnabled => state == State.On;
 
 		public LE.BluetoothLeScanner BluetoothLeScanner => IsEnabled ? scanner : null;
+
+		public LE.BluetoothLeAdvertiser BluetoothLeAdvertiser => IsEnabled ? advertiser : null;
 
 		public bool Enable()
 		{
@@ -138,6 +146,22 @@ namespace Android.Bluetooth
 
 		/// <summary>Classic discovery never runs here, so there is nothing to cancel.</summary>
 		public bool CancelDiscovery() => true;
+
+		/// <summary>The old LE scan: each advert heard comes as its raw AD structures.</summary>
+		public bool StartLeScan(ILeScanCallback callback)
+		{
+			if (!IsEnabled)
+				return false;
+			scanner.Listen(callback, device => callback.OnLeScan(new BluetoothDevice(device.Address), device.Rssi, device.Advertise().GetBytes()));
+			return true;
+		}
+
+		public void StopLeScan(ILeScanCallback callback) => scanner.StopListening(callback);
+
+		public interface ILeScanCallback
+		{
+			void OnLeScan(BluetoothDevice device, int rssi, byte[] scanRecord);
+		}
 	}
 
 	public sealed class BluetoothDevice : Java.Lang.Object
@@ -151,6 +175,8 @@ namespace Android.Bluetooth
 
 		/// <summary>The name the device advertises; null while it is out of range.</summary>
 		public string Name => Radio.Find(Address)?.Advertise().Name;
+
+		public BluetoothDeviceType Type => BluetoothDeviceType.Le;
 
 		public BluetoothGatt ConnectGatt(Context context, bool autoConnect, BluetoothGattCallback callback, BluetoothTransports transport)
 		{

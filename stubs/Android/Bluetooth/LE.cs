@@ -1,4 +1,4 @@
-// Stands in for Android.Bluetooth.LE: the scanner and the scan results it hears from the simulated radio.
+// Stands in for Android.Bluetooth.LE: the scanner and the scan results it hears from the simulated radio, and the phone's own advertiser.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,13 +48,19 @@ namespace Android.Bluetooth.LE
 	public sealed class BluetoothLeScanner : Java.Lang.Object
 	{
 		readonly BinderThread binder = new BinderThread();
-		readonly Dictionary<ScanCallback, Action<SimulatedDevice>> scans = new Dictionary<ScanCallback, Action<SimulatedDevice>>();
+		readonly Dictionary<object, Action<SimulatedDevice>> scans = new Dictionary<object, Action<SimulatedDevice>>();
 
 		internal BluetoothLeScanner()
 		{
 		}
 
-		public void StartScan(IList<ScanFilter> filters, ScanSettings settings, ScanCallback callback)
+		public void StartScan(IList<ScanFilter> filters, ScanSettings settings, ScanCallback callback) =>
+			Listen(callback, device => callback.OnScanResult(ScanCallbackType.AllMatches, new ScanResult(device)));
+
+		public void StopScan(ScanCallback callback) => StopListening(callback);
+
+		/// <summary>Reports each advert heard until the scan of this callback stops; a second start of it does nothing.</summary>
+		internal void Listen(object callback, Action<SimulatedDevice> report)
 		{
 			Action<SimulatedDevice> listener = device => binder.Post(() =>
 			{
@@ -62,7 +68,7 @@ namespace Android.Bluetooth.LE
 				lock (scans)
 					scanning = scans.ContainsKey(callback);
 				if (scanning)
-					callback.OnScanResult(ScanCallbackType.AllMatches, new ScanResult(device));
+					report(device);
 			});
 			lock (scans)
 			{
@@ -73,7 +79,7 @@ namespace Android.Bluetooth.LE
 			Radio.Listen(listener);
 		}
 
-		public void StopScan(ScanCallback callback)
+		internal void StopListening(object callback)
 		{
 			Action<SimulatedDevice> listener;
 			lock (scans)
@@ -121,6 +127,102 @@ namespace Android.Bluetooth.LE
 		public IList<OS.ParcelUuid> ServiceUuids { get; }
 
 		public byte[] GetManufacturerSpecificData(int manufacturerId) => advert.ManufacturerData != null && advert.ManufacturerId == manufacturerId ? advert.ManufacturerData.ToArray() : null;
+	}
+}
+
+namespace Android.Bluetooth.LE
+{
+	public enum AdvertiseMode
+	{
+		LowLatency = 2,
+	}
+
+	public enum AdvertiseTx
+	{
+		PowerHigh = 3,
+	}
+
+	public enum AdvertiseFailure
+	{
+		InternalError = 4,
+	}
+
+	/// <summary>The phone's own adverts: the devices in range hear each one as it starts.</summary>
+	public sealed class BluetoothLeAdvertiser : Java.Lang.Object
+	{
+		internal BluetoothLeAdvertiser()
+		{
+		}
+
+		public void StartAdvertising(AdvertiseSettings settings, AdvertiseData advertiseData, AdvertiseCallback callback)
+		{
+			Radio.Transmit(advertiseData.Advert);
+			OS.Looper.MainLooper.Post(() => callback.OnStartSuccess(settings));
+		}
+
+		/// <summary>The advert was heard as it started; stopping sends nothing more.</summary>
+		public void StopAdvertising(AdvertiseCallback callback)
+		{
+		}
+	}
+
+	public abstract class AdvertiseCallback : Java.Lang.Object
+	{
+		public virtual void OnStartSuccess(AdvertiseSettings settingsInEffect)
+		{
+		}
+
+		public virtual void OnStartFailure(AdvertiseFailure errorCode)
+		{
+		}
+	}
+
+	public sealed class AdvertiseSettings : Java.Lang.Object
+	{
+		AdvertiseSettings()
+		{
+		}
+
+		public sealed class Builder : Java.Lang.Object
+		{
+			public Builder SetAdvertiseMode(AdvertiseMode advertiseMode) => this;
+
+			public Builder SetTxPowerLevel(AdvertiseTx txPowerLevel) => this;
+
+			public Builder SetConnectable(bool connectable) => this;
+
+			public Builder SetTimeout(int timeoutMillis) => this;
+
+			public AdvertiseSettings Build() => new AdvertiseSettings();
+		}
+	}
+
+	/// <summary>What the phone advertises; it never includes its name or power level here.</summary>
+	public sealed class AdvertiseData : Java.Lang.Object
+	{
+		internal Advert Advert { get; } = new Advert();
+
+		AdvertiseData()
+		{
+		}
+
+		public sealed class Builder : Java.Lang.Object
+		{
+			readonly AdvertiseData data = new AdvertiseData();
+
+			public Builder SetIncludeDeviceName(bool includeDeviceName) => this;
+
+			public Builder SetIncludeTxPowerLevel(bool includeTxPowerLevel) => this;
+
+			public Builder AddManufacturerData(int manufacturerId, byte[] manufacturerSpecificData)
+			{
+				data.Advert.ManufacturerId = manufacturerId;
+				data.Advert.ManufacturerData = manufacturerSpecificData.ToArray();
+				return this;
+			}
+
+			public AdvertiseData Build() => data;
+		}
 	}
 }
 

@@ -24,7 +24,7 @@ namespace Host.Ble
 			Remove(device.Address);
 			lock (devices)
 				devices.Add(device);
-			Heard(device);
+			Advertised(device);
 		}
 
 		/// <summary>Takes a device out of range; its connections drop.</summary>
@@ -59,13 +59,20 @@ namespace Host.Ble
 		}
 
 		/// <summary>Every listening scanner hears the device's advert as it is now.</summary>
-		internal static void Heard(SimulatedDevice device)
+		internal static void Advertised(SimulatedDevice device)
 		{
 			Action<SimulatedDevice>[] all;
 			lock (listeners)
 				all = listeners.ToArray();
 			foreach (var listener in all)
 				listener(device);
+		}
+
+		/// <summary>Every device in range hears the phone's advert.</summary>
+		internal static void Transmit(Advert advert)
+		{
+			foreach (var device in InRange())
+				device.Receive(advert);
 		}
 
 		static SimulatedDevice[] InRange()
@@ -77,7 +84,7 @@ namespace Host.Ble
 		static void Advertise()
 		{
 			foreach (var device in InRange())
-				Heard(device);
+				Advertised(device);
 		}
 	}
 }

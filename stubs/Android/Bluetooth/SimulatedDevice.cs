@@ -16,6 +16,26 @@ namespace Host.Ble
 		public int ManufacturerId { get; set; }
 
 		public byte[] ManufacturerData { get; set; }
+
+		/// <summary>The advert's AD structures as sent over the air: local name, 128-bit service UUIDs, manufacturer data.</summary>
+		public byte[] GetBytes()
+		{
+			var bytes = new List<byte>();
+			void Structure(byte type, IEnumerable<byte> data)
+			{
+				var value = data.ToArray();
+				bytes.Add((byte)(value.Length + 1));
+				bytes.Add(type);
+				bytes.AddRange(value);
+			}
+			if (Name != null)
+				Structure(0x09, System.Text.Encoding.UTF8.GetBytes(Name));
+			if (ServiceUuids.Length > 0)
+				Structure(0x07, ServiceUuids.SelectMany(u => Convert.FromHexString(u.ToString("N")).Reverse()));
+			if (ManufacturerData != null)
+				Structure(0xff, new[] { (byte)ManufacturerId, (byte)(ManufacturerId >> 8) }.Concat(ManufacturerData));
+			return bytes.ToArray();
+		}
 	}
 
 	/// <summary>A characteristic of the device's GATT server and the value it holds.</summary>
@@ -101,6 +121,11 @@ namespace Host.Ble
 		{
 		}
 
+		/// <summary>The device heard an advert the phone sent.</summary>
+		protected virtual void Heard(Advert advert)
+		{
+		}
+
 		/// <summary>The last central disconnected.</summary>
 		protected virtual void Disconnected()
 		{
@@ -115,7 +140,7 @@ namespace Host.Ble
 		}
 
 		/// <summary>The advert changed: scanners hear it at once.</summary>
-		protected void Changed() => Radio.Heard(this);
+		protected void Changed() => Radio.Advertised(this);
 
 		internal Characteristic Find(Java.Util.UUID uuid) => Characteristics.FirstOrDefault(c => c.Uuid == Guid.Parse(uuid.ToString()));
 
@@ -123,6 +148,12 @@ namespace Host.Ble
 		{
 			lock (this)
 				return Advert;
+		}
+
+		internal void Receive(Advert advert)
+		{
+			lock (this)
+				Heard(advert);
 		}
 
 		internal void Connect(BluetoothGatt central)
