@@ -119,7 +119,7 @@ namespace Android.Bluetooth
 
 		public bool Enable()
 		{
-			lock (scanner)
+			lock (this)
 			{
 				if (state != State.Off)
 					return true;
@@ -128,7 +128,7 @@ namespace Android.Bluetooth
 			Host.Phone.RunInBackground(() =>
 			{
 				Thread.Sleep(SwitchOnMillis);
-				lock (scanner)
+				lock (this)
 					Switch(State.On);
 			});
 			return true;
@@ -397,7 +397,7 @@ namespace Android.Bluetooth
 
 		public Java.Util.UUID Uuid { get; }
 
-		public IList<BluetoothGattCharacteristic> Characteristics { get; }
+		internal IList<BluetoothGattCharacteristic> Characteristics { get; }
 
 		public BluetoothGattCharacteristic GetCharacteristic(Java.Util.UUID uuid) => Characteristics.FirstOrDefault(c => c.Uuid.Equals(uuid));
 	}
@@ -442,9 +442,9 @@ namespace Android.Bluetooth
 
 		public Java.Util.UUID Uuid { get; } = Java.Util.UUID.FromString(SimulatedDevice.ClientConfiguration.ToString());
 
-		public BluetoothGattCharacteristic Characteristic { get; }
+		internal BluetoothGattCharacteristic Characteristic { get; }
 
-		public byte[] GetValue() => value;
+		internal byte[] GetValue() => value;
 
 		public bool SetValue(byte[] value)
 		{

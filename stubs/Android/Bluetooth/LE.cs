@@ -230,7 +230,7 @@ namespace Android.OS
 {
 	public sealed class ParcelUuid : Java.Lang.Object
 	{
-		public ParcelUuid(Java.Util.UUID uuid)
+		internal ParcelUuid(Java.Util.UUID uuid)
 		{
 			Uuid = uuid;
 		}

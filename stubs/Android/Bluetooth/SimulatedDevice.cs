@@ -90,7 +90,7 @@ namespace Host.Ble
 
 		public string Address { get; }
 
-		public int Rssi { get; set; } = -60;
+		public int Rssi => -60;
 
 		internal List<Characteristic> Characteristics { get; } = new List<Characteristic>();
 
