@@ -68,13 +68,13 @@ namespace Host
 	public static partial class Phone
 	{
 		/// <summary>Delivers a push message to the app's GCM listener service, as Play Services would.</summary>
-		public static void ReceivePushMessage(string from, IDictionary<string, string> data)
+		public static void ReceivePushMessage(string from, IDictionary<string, string> data) => Run(() =>
 		{
 			var message = new Bundle();
 			foreach (var entry in data)
 				message.PutString(entry.Key, entry.Value);
 			var listener = Application.AppAssembly.GetTypes().Single(t => t.IsSubclassOf(typeof(GcmListenerService)));
 			Application.Context.StartService(new Intent(Application.Context, listener).PutExtras(message).PutExtra(GcmListenerService.ExtraFrom, from));
-		}
+		});
 	}
 }
