@@ -11,6 +11,8 @@ using Xunit;
 
 namespace LantaTix.Tests.Configurations
 {
+    // LanviVex keeps the first database it opens: in the phone's collection the app has opened its own first.
+    [Collection("Phone")]
     public class BleDeviceEncoderTests
     {
         [Fact]
