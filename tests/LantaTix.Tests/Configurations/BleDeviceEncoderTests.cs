@@ -11,7 +11,7 @@ using Xunit;
 
 namespace LantaTix.Tests.Configurations
 {
-    // LanviVex keeps the first database it opens: in the phone's collection the app has opened its own first.
+    // LanviVex keeps one database per process, the one the app on the phone opened first.
     [Collection("Phone")]
     public class BleDeviceEncoderTests
     {
