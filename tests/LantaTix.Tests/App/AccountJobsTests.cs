@@ -194,8 +194,7 @@ namespace LantaTix.Tests.App
             using (var client = new HttpClient())
             {
                 var reply = await client.PostAsJsonAsync(new Uri(LanviVex.AuthBase, "/_api/v1/auth/mobile/register"), new { username = email, email, password, firstname, lastname });
-                var user = (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
-                return user;
+                return (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
             }
         }
 
