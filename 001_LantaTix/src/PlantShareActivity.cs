@@ -150,7 +150,7 @@ namespace LantaTix
             {
                 this.Plant = await db.LoadPlant(this.Intent.GetIntExtra(Parameters.PlantId, 0));
 
-                if (this.Intent.GetBooleanExtra(Parameters.RecipientIsMyDorriria, false))
+                if (this.Intent.GetBooleanExtra(Parameters.RecipientIsMyYesly, false))
                 {
                     this.ShareInfo.RecipientEmail = LanviVex.Configuration.UserEmail;
                     this.ShareInfo.RecipientGivenName = LanviVex.Configuration.UserGivenName;
@@ -160,7 +160,7 @@ namespace LantaTix
 
             // Read-only comes from either intent flag; the recipient fragment reads it when its
             // view is created.
-            this.IsReadOnly = this.Intent.GetBooleanExtra(Parameters.RecipientIsMyDorriria, false) || this.Intent.GetBooleanExtra(Parameters.RecipientIsReadOnly, false);
+            this.IsReadOnly = this.Intent.GetBooleanExtra(Parameters.RecipientIsMyYesly, false) || this.Intent.GetBooleanExtra(Parameters.RecipientIsReadOnly, false);
         }
 
         /// <summary>

@@ -197,7 +197,7 @@ namespace LantaTix
         }
 
         ///<inheritdoc/>
-        bool IFinderPlatform.ClientIsAuthenticated
+        public bool ClientIsAuthenticated
         {
             // Authentication depends only on whether a mobile token is available, which needs a
             // loaded configuration; it does not contact the server.

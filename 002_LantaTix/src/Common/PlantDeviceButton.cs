@@ -5,7 +5,7 @@ namespace LantaTix.Common {
     /// Key is optional, and without it ButtonNumber is null.
     /// </summary>
     public class PlantDeviceButton : IDisplayDeviceButton {
-        public PlantDeviceButton(DeviceButton deviceButton, Key key) {
+        public PlantDeviceButton(DeviceButton deviceButton, Key key = null) {
             if(deviceButton == null) {
                 throw new ArgumentNullException("deviceButton");
             }
