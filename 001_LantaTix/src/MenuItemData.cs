@@ -1,0 +1,6 @@
+namespace LantaTix
+{
+    public class MenuItemData
+    {
+    }
+}
