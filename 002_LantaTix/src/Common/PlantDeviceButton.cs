@@ -5,7 +5,7 @@ namespace LantaTix.Common {
     /// Key is optional, and without it ButtonNumber is null.
     /// </summary>
     public class PlantDeviceButton : IDisplayDeviceButton {
-        public PlantDeviceButton(DeviceButton deviceButton, Key key = null) {
+        public PlantDeviceButton(DeviceButton deviceButton, Key key) {
             if(deviceButton == null) {
                 throw new ArgumentNullException("deviceButton");
             }
