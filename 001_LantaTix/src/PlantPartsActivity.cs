@@ -11,11 +11,11 @@ using System.Threading.Tasks;
 namespace LantaTix
 {
     /// <summary>
-    /// The plant's own screen: its parts by kind, each opening the screen that reads it, and the
-    /// plant's devices, settings and sharing in the menu.
+    /// The plant's own screen: its parts by kind with the live state of those in range, and the
+    /// plant's settings and sharing in the menu.
     /// </summary>
     [Activity(Theme = "@style/LantaTix", ScreenOrientation = Android.Content.PM.ScreenOrientation.Portrait)]
-    public class PlantPartsActivity : BaseBleActivity
+    public class PlantPartsActivity : BaseActivity
     {
         BleScannerHelper scannerHelper;
 
@@ -91,11 +91,6 @@ namespace LantaTix
 
                     return true;
 
-                case Resource.Id.menu_plant_devices:
-                    StartPlantActivity(typeof(PlantDevicesActivity));
-
-                    return true;
-
                 case Resource.Id.menu_plant_settings:
                     StartPlantActivity(typeof(PlantSettingsActivity));
 
@@ -128,10 +123,6 @@ namespace LantaTix
 
             layoutManager = new LinearLayoutManager(this);
             adapter = new PlantPartsListAdapter(this, viewModel);
-            adapter.ItemClick += (object sender, RecyclerClickEventArgs<Common.IDisplayItem> e) =>
-            {
-                HandleItemClick(e.Item);
-            };
 
             list = FindViewById<RecyclerView>(Resource.Id.list);
             list.HasFixedSize = true;
@@ -169,8 +160,6 @@ namespace LantaTix
             if (scannerHelper.CheckForPermissions() && scannerHelper.Setup())
             {
                 scannerHelper.Scan(true);
-
-                AwakeDevices(null, 10000);
             }
         }
 
@@ -199,55 +188,6 @@ namespace LantaTix
         string OnOff(DeviceStatus status)
         {
             return status == DeviceStatus.On ? channelOn : channelOff;
-        }
-
-        void HandleItemClick(Common.IDisplayItem e)
-        {
-            Intent intent = null;
-
-            switch (e.UIItemType)
-            {
-                case "DEVICE":
-                    var device = (e as Common.PlantDevice).Device;
-
-                    if (Common.DeviceInfo.Is13xxFamilyTag(device.Tag))
-                    {
-                        intent = new Intent(this, typeof(Ble13OverviewActivity));
-                    }
-                    else if (Common.DeviceInfo.Is15xxFamilyTag(device.Tag))
-                    {
-                        intent = new Intent(this, typeof(Ble15OverviewActivity));
-                    }
-                    intent?.PutExtra(Parameters.DeviceId, device.Id);
-                    break;
-
-                case "VIRTUAL-BUTTON":
-                    intent = new Intent(this, typeof(PlantVirtualButtonOverviewActivity));
-                    break;
-
-                case "DEVICE-BUTTON":
-                    intent = new Intent(this, typeof(PlantDeviceButtonOverviewActivity));
-                    break;
-
-                case "FINDER-BUTTON":
-                    intent = new Intent(this, typeof(PlantFinderButtonOverviewActivity));
-                    break;
-            }
-
-            if (intent != null)
-            {
-                var button = e as Common.IDisplayDeviceButton;
-
-                if (button != null)
-                {
-                    intent.PutExtra(Parameters.ButtonId, button.Id);
-                    intent.PutExtra(Parameters.ButtonDeviceCount, button.DeviceCount ?? 0);
-                }
-                intent.PutExtra(Parameters.PlantId, Plant.Id);
-                intent.PutExtra(Parameters.PlantHandle, Plant.Handle);
-
-                StartActivity(intent);
-            }
         }
 
         void StartPlantActivity(System.Type activity)
