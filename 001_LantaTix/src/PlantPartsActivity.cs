@@ -139,12 +139,10 @@ namespace LantaTix
 
         private async Task UpdateData()
         {
-            if (Plant == null)
+            // Reloaded on every resume, so a name changed in the settings shows on return.
+            using (var db = Platform.GetDatabase(this))
             {
-                using (var db = Platform.GetDatabase(this))
-                {
-                    Plant = await db.LoadPlant(Intent.GetIntExtra(Parameters.PlantId, 0));
-                }
+                Plant = await db.LoadPlant(Intent.GetIntExtra(Parameters.PlantId, 0));
             }
 
             SupportActionBar.Title = Title = Plant.Name;
