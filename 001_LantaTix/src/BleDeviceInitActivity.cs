@@ -574,7 +574,7 @@ namespace LantaTix
                 btm.Read(BleDeviceData.UuidChannel1.ToUUID(), (u, d) => HandleChannelRead(1, d));
 
                 // The 1321 has one channel, so only other 13xx devices read channel 2.
-                if (DeviceInfo.Is13xxFamily && (Device.Tag != Device.Tag1321))
+                if (DeviceInfo.Is13xxFamily && (Device.Tag != DeviceInfo.Finder1321))
                 {
                     btm.Read(BleDeviceData.UuidChannel2.ToUUID(), (u, d) => HandleChannelRead(2, d));
                 }
@@ -649,10 +649,10 @@ namespace LantaTix
                 // Only these 13xx tags are deserialized here.
                 switch (origin.Tag)
                 {
-                    case Device.Tag1321: data = Device13xx1ChData.Deserialize(origin); break;
-                    case Device.Tag1322: data = Device13xx2ChData.Deserialize(origin); break;
-                    case Device.Tag1372: data = Device13xx2ChData.Deserialize(origin); break;
-                    case Device.Tag13S2: data = Device13xx2ChData.Deserialize(origin); break;
+                    case DeviceInfo.Finder1321: data = Device13xx1ChData.Deserialize(origin); break;
+                    case DeviceInfo.Finder1322: data = Device13xx2ChData.Deserialize(origin); break;
+                    case DeviceInfo.Finder1372: data = Device13xx2ChData.Deserialize(origin); break;
+                    case DeviceInfo.Finder13S2: data = Device13xx2ChData.Deserialize(origin); break;
                 }
 
                 data.Normalize();
@@ -664,7 +664,7 @@ namespace LantaTix
 
                 // A 1321 target has a single channel, so channel 2 is sent only to two-channel
                 // models.
-                if (Device.Tag != Device.Tag1321)
+                if (Device.Tag != DeviceInfo.Finder1321)
                 {
                     var channel2Configuration = await Encoder.EncodeCommand((byte)BleCommand.Channel, data.GetChannelBytes(Device.Tag, 2), UiStep1YP2Configuration);
 
@@ -708,10 +708,10 @@ namespace LantaTix
 
                         switch (Device.Tag)
                         {
-                            case Device.Tag1321:
-                            case Device.Tag1322:
-                            case Device.Tag1372:
-                            case Device.Tag13S2:
+                            case DeviceInfo.Finder1321:
+                            case DeviceInfo.Finder1322:
+                            case DeviceInfo.Finder1372:
+                            case DeviceInfo.Finder13S2:
                             {
                                 scenarioArgument[21] = (byte)scenarioConfiguration.Channel1;
                                 scenarioArgument[22] = (byte)scenarioConfiguration.Channel2;
@@ -719,7 +719,7 @@ namespace LantaTix
                             }
 
                             case "1571":
-                            case Device.Tag1521:
+                            case DeviceInfo.Finder1521:
                             case "1521LED":
                             {
                                 scenarioArgument[21] = (byte)scenarioConfiguration.Channel1;
@@ -753,7 +753,7 @@ namespace LantaTix
 
                 var deviceButtons = await db.ListDeviceButtonsByDevice(origin.Handle, 1);
 
-                if (DeviceInfo.Is13xxFamily && (Device.Tag != Device.Tag1321))
+                if (DeviceInfo.Is13xxFamily && (Device.Tag != DeviceInfo.Finder1321))
                 {
                     var deviceButtons2 = await db.ListDeviceButtonsByDevice(origin.Handle, 2);
                     deviceButtons = deviceButtons.Concat(deviceButtons2).ToList();
@@ -773,7 +773,7 @@ namespace LantaTix
 
                 var finderButton = await db.ListFinderButtonsByDevice(origin.Handle, 1);
 
-                if (DeviceInfo.Is13xxFamily && (Device.Tag != Device.Tag1321))
+                if (DeviceInfo.Is13xxFamily && (Device.Tag != DeviceInfo.Finder1321))
                 {
                     var finderButton2 = await db.ListFinderButtonsByDevice(origin.Handle, 2);
                     finderButton = finderButton.Concat(finderButton2).ToList();
@@ -892,7 +892,7 @@ namespace LantaTix
 
                 var deviceKeys = await db.ListDeviceButtonsByDevice(origin.Handle, 1);
 
-                if (DeviceInfo.Is13xxFamily && (Device.Tag != Device.Tag1321))
+                if (DeviceInfo.Is13xxFamily && (Device.Tag != DeviceInfo.Finder1321))
                 {
                     var deviceKeys2 = await db.ListDeviceButtonsByDevice(origin.Handle, 2);
                     deviceKeys = deviceKeys.Concat(deviceKeys2).ToList();
@@ -911,7 +911,7 @@ namespace LantaTix
 
                 var finderKeys = await db.ListFinderButtonsByDevice(origin.Handle, 1);
 
-                if (DeviceInfo.Is13xxFamily && (Device.Tag != Device.Tag1321))
+                if (DeviceInfo.Is13xxFamily && (Device.Tag != DeviceInfo.Finder1321))
                 {
                     var finderKeys2 = await db.ListFinderButtonsByDevice(origin.Handle, 2);
                     finderKeys = finderKeys.Concat(finderKeys2).ToList();

@@ -31,6 +31,7 @@ namespace LantaTix
         public interface IScenarioManager
         {
             void ScenarioClick(ScenarioInfo item);
+            void ScenarioDelete(ScenarioInfo item) { }
         }
 
         private class ScenarioViewHolder : RecyclerView.ViewHolder

@@ -7,6 +7,9 @@ namespace LantaTix.Configurations
 		Unknown = 0,
 		Unavailable = 1,
 		Off = 2,
-		On = 3
+		On = 3,
+		Active = On,
+		Double = On,
+		AlarmButtonPressed = On
 	}
 }
