@@ -5,6 +5,7 @@ using Android.Content.PM;
 using Android.Gms.Common;
 using Android.Gms.Vision;
 using Android.Gms.Vision.Barcodes;
+using Android.Graphics;
 using Android.OS;
 using Android.Util;
 using AndroidX.AppCompat.Widget;

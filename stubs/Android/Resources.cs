@@ -82,7 +82,7 @@ namespace Android.Content.Res
 	{
 		internal static readonly Resources Instance = new Resources();
 
-		public DisplayMetrics DisplayMetrics { get; } = new DisplayMetrics();
+		public Util.DisplayMetrics DisplayMetrics { get; } = new Util.DisplayMetrics();
 
 		public AssetManager Assets { get; } = new AssetManager();
 
@@ -110,11 +110,6 @@ namespace Android.Content.Res
 			{
 			}
 		}
-	}
-
-	public sealed class DisplayMetrics : Java.Lang.Object
-	{
-		public float Density => 1;
 	}
 
 	/// <summary>Values of a view's XML attributes read by the styleable's attribute ids.</summary>
@@ -166,6 +161,15 @@ namespace Android.Util
 
 	public interface IAttributeSet
 	{
+	}
+
+	public sealed class DisplayMetrics : Java.Lang.Object
+	{
+		public float Density => 1;
+
+		public int WidthPixels;
+
+		public int HeightPixels;
 	}
 
 	/// <summary>The attributes of one element of a layout file.</summary>

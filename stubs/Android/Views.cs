@@ -354,6 +354,30 @@ namespace Android.Views
 		}
 	}
 
+	public interface IWindowManager
+	{
+		Display DefaultDisplay { get; }
+	}
+
+	sealed class PhoneWindowManager : Java.Lang.Object, IWindowManager
+	{
+		public Display DefaultDisplay { get; } = new Display();
+	}
+
+	/// <summary>The screen of a common phone: 1080 by 1920 pixels.</summary>
+	public sealed class Display : Java.Lang.Object
+	{
+		internal Display()
+		{
+		}
+
+		public void GetMetrics(Util.DisplayMetrics outMetrics)
+		{
+			outMetrics.WidthPixels = 1080;
+			outMetrics.HeightPixels = 1920;
+		}
+	}
+
 	public sealed class Window : Java.Lang.Object
 	{
 		public void SetSoftInputMode(SoftInput mode)

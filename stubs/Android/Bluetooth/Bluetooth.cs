@@ -174,7 +174,7 @@ namespace Android.Bluetooth
 		public string Address { get; }
 
 		/// <summary>The name the device advertises; null while it is out of range.</summary>
-		public string Name => Radio.Find(Address)?.Advertise().Name;
+		public string Name => Radio.Find(Address)?.Advertise()?.Name;
 
 		public BluetoothDeviceType Type => BluetoothDeviceType.Le;
 

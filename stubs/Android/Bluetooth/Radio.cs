@@ -8,7 +8,8 @@ namespace Host.Ble
 {
 	/// <summary>
 	/// The devices in range. A listening scanner hears each device's advert when it starts
-	/// listening, when the device comes in range or changes, and again every advertising interval.
+	/// listening, when the device comes in range or changes, and again every advertising interval;
+	/// a device with no advert (null) is silent.
 	/// </summary>
 	static class Radio
 	{
@@ -49,7 +50,8 @@ namespace Host.Ble
 			lock (listeners)
 				listeners.Add(listener);
 			foreach (var device in InRange())
-				listener(device);
+				if (device.Advertise() != null)
+					listener(device);
 		}
 
 		internal static void StopListening(Action<SimulatedDevice> listener)
@@ -61,6 +63,8 @@ namespace Host.Ble
 		/// <summary>Every listening scanner hears the device's advert as it is now.</summary>
 		internal static void Advertised(SimulatedDevice device)
 		{
+			if (device.Advertise() == null)
+				return;
 			Action<SimulatedDevice>[] all;
 			lock (listeners)
 				all = listeners.ToArray();
