@@ -27,6 +27,11 @@ namespace LantaTix.Tests.App
         /// <summary>Each test leaves the app signed out, as the other screens' tests expect.</summary>
         public void Dispose()
         {
+            SignOut(phone);
+        }
+
+        internal static void SignOut(PhoneFixture phone)
+        {
             phone.BackToMain();
             if (LanviVex.IsAuthenticated)
             {
@@ -186,10 +191,10 @@ namespace LantaTix.Tests.App
             Assert.False(LanviVex.IsAuthenticated);
         }
 
-        private static string NewEmail() => Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.org";
+        internal static string NewEmail() => Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.org";
 
         /// <summary>Creates an account straight on the server, as another phone would.</summary>
-        private static async Task<JsonElement> CreateUser(string email, string password, string firstname = null, string lastname = null)
+        internal static async Task<JsonElement> CreateUser(string email, string password, string firstname = null, string lastname = null)
         {
             using (var client = new HttpClient())
             {
@@ -214,7 +219,7 @@ namespace LantaTix.Tests.App
             Phone.Type("passwordEdit", password);
         }
 
-        private static void SignIn(string user, string password)
+        internal static void SignIn(string user, string password)
         {
             Phone.Tap("\"Sign in\"");
             Phone.Tap("activityChooserButtonLogin");
@@ -224,13 +229,13 @@ namespace LantaTix.Tests.App
         }
 
         /// <summary>The app's cloud calls end off the UI thread, so the test waits for what they lead to.</summary>
-        private static void Until(Func<bool> done)
+        internal static void Until(Func<bool> done)
         {
             for (int i = 0; i < 100 && !done(); i++)
                 Phone.Wait(100);
         }
 
-        private static void Shows(int mark, string line)
+        internal static void Shows(int mark, string line)
         {
             Func<bool> shown = () => { lock (Phone.Printed) return Phone.Printed.Skip(mark).Contains(line); };
             Until(shown);
