@@ -129,7 +129,7 @@ namespace LantaTix
 
 		public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
 		{
-			if (requestCode == REQUEST_PERMISSIONS)
+			if (requestCode == BleScannerHelper.REQUEST_PERMISSIONS)
 			{
 				// Only the first result is checked. An empty result array counts as denied and
 				// closes the wizard.

@@ -160,15 +160,15 @@ namespace LantaTix
                     break;
                 case UiStepForcedUpgrade:
                     fragment = new BleDeviceUpgradeForcedUpgradeFragment();
-                    ShowNext(visible: false);
+                    ShowNext(isDisabled: false);
                     HideBack();
                     break;
                 case UiStepShowVersion:
                     fragment = new BleDeviceUpgradeShowVersionFragment();
-                    ShowNext(visible: false);
+                    ShowNext(isDisabled: false);
                     if (!isUpgrade)
                     {
-                        ShowBack(message: Resource.String.action_skip);
+                        ShowBack(text: Resource.String.action_skip);
                     }
                     else
                     {
@@ -178,12 +178,12 @@ namespace LantaTix
                 case UiStepDone:
                     fragment = new BleDeviceUpgradeDoneFragment();
                     (fragment as BleDeviceUpgradeDoneFragment).Update(Device, firmwareVersion);
-                    ShowNext(visible: false);
+                    ShowNext(isDisabled: false);
                     HideBack();
                     break;
                 case UiStepError:
                     fragment = new BleDeviceUpgradeErrorFragment();
-                    ShowNext(visible: false);
+                    ShowNext(isDisabled: false);
                     HideBack();
                     break;
             }
@@ -342,7 +342,7 @@ namespace LantaTix
 
                 if (existing == null)
                 {
-                    existing = await db.CreateDevice(Device, Plant.Handle, forceMaster: true);
+                    existing = await db.CreateDevice(Device, Plant.Handle, isTransient: true);
                 }
                 else
                 {

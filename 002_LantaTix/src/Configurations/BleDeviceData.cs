@@ -15,6 +15,7 @@ namespace LantaTix.Configurations {
         public const byte CommandAssociateSlaveKey = 0x51;
         public const byte CommandClearMasterKey = 0x52;
         public const byte CommandClearSlaveKey = 0x53;
+        public const byte CmdReset = CommandClearMasterKey;
 
         public const byte CommandAssociateEnocean = 0x60;
         public const byte CommandClearEnocean = 0x61;
@@ -24,6 +25,7 @@ namespace LantaTix.Configurations {
         public const byte CommandClearScenario = 0x64;
 
         public const byte CommandCheckKeyMaster = 0x70;
+        public const byte CmdDataIO = CommandCheckKeyMaster;
         public const byte CommandCheckKeySlave = 0x71;
         public const byte CommandCheckKeyEnocean = 0x72;
         

@@ -7,6 +7,7 @@ namespace LantaTix.Configurations
 		Unknown = 0,
 		Unavailable = 1,
 		Off = 2,
-		On = 3
+		On = 3,
+		Magnet = On
 	}
 }
