@@ -5,6 +5,8 @@ namespace LantaTix.Configurations
 	public enum TimerStepChannel
 	{
 		ChA = 0,
-		ChB = 1
+		K1 = ChA,
+		ChB = 1,
+		K2 = ChB
 	}
 }
