@@ -286,7 +286,7 @@ namespace LantaTix
 
                     // create a config intent
 
-                    newActivityIntent = ConfigureNavigation.CreateConfigureIntent(this, Device.Tag, name: null, description: null);
+                    newActivityIntent = ConfigureNavigation.CreateConfigureIntent(this, Device.Tag, name: null, address: null);
                     // Both extras are attached only when an intent was created.
                     if (newActivityIntent != null)
                     {
@@ -350,7 +350,7 @@ namespace LantaTix
 
         public void NewDeviceConfiguration()
         {
-            Intent intent = ConfigureNavigation.CreateConfigureIntent(this, Device.Tag, name: null, description: null);
+            Intent intent = ConfigureNavigation.CreateConfigureIntent(this, Device.Tag, name: null, address: null);
             StartActivity(intent);
         }
 
@@ -415,7 +415,7 @@ namespace LantaTix
 
         public void OpenDeviceConfiguration(DeviceConfiguration dc)
         {
-            Intent intent = ConfigureNavigation.CreateConfigureIntent(this, Device.Tag, name: null, description: null);
+            Intent intent = ConfigureNavigation.CreateConfigureIntent(this, Device.Tag, name: null, address: null);
             intent.PutExtra(Parameters.DeviceConfiguration, new ParcelableDeviceConfiguration(dc));
 
             StartActivity(intent);
@@ -423,7 +423,7 @@ namespace LantaTix
 
         public void OpenDeviceConfiguration(DeviceConfigurationShared dcs)
         {
-            Intent intent = ConfigureNavigation.CreateConfigureIntent(this, Device.Tag, name: null, description: null);
+            Intent intent = ConfigureNavigation.CreateConfigureIntent(this, Device.Tag, name: null, address: null);
             // A shared entry is turned into a plain DeviceConfiguration before being passed on.
             intent.PutExtra(Parameters.DeviceConfiguration, new ParcelableDeviceConfiguration(dcs.CreateDeviceConfiguration()));
 
