@@ -66,7 +66,7 @@ namespace LantaTix
 
                 // DeviceConfiguration is applied after the intent's raw bytes, so when both are
                 // present its data wins.
-                DeviceConfiguration = ParcelableDeviceConfiguration.GetDeviceConfiguration(Intent.Extras, Parameters.DeviceConfiguration, forceConvert: true);
+                DeviceConfiguration = ParcelableDeviceConfiguration.GetDeviceConfiguration(Intent.Extras, Parameters.DeviceConfiguration, isOptional: true);
                 if (DeviceConfiguration != null)
                     deviceData.SetConfigBytes(DeviceConfiguration.Data, null);
             }

@@ -5,8 +5,6 @@ namespace LantaTix.Configurations
 	public enum TimerStepChannel
 	{
 		ChA = 0,
-		K1 = ChA,
-		ChB = 1,
-		K2 = ChB
+		ChB = 1
 	}
 }

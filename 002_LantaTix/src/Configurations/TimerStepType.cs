@@ -9,9 +9,7 @@ namespace LantaTix.Configurations
 	{
 		Undefined = 0,
 		On = 1,
-		IntervalOn = On,
 		Off = 2,
-		IntervalOff = Off,
 		Pulse = 3,
 		AstroOn = 4,
 		AstroOff = 5

@@ -14,7 +14,7 @@ namespace LantaTix.Tests.Configurations
             for (var day = 0; day < 8; day++)
                 data.Program[day] = 0x0000F0F0F0F0F0F0L + day;
 
-            var weekly = data.GetConfigBytes(NfcCommand.ProgramB, "0042");
+            var weekly = data.GetConfigBytes(NfcCommand.UpdateProgWeekly, "0042");
             var copy = new Device1251Data(weekly);
 
             Assert.Equal(new byte[] { 131, (byte)(NfcCommonFlags.LegalTimeBrazil | NfcCommonFlags.ProgWeekly | NfcCommonFlags.PinEnabled) }, weekly[..2]);
@@ -26,7 +26,7 @@ namespace LantaTix.Tests.Configurations
             Assert.Equal(1, copy.ProgramIndex);
 
             data.IsProgramWeekly = true;
-            var daily = data.GetConfigBytes(NfcCommand.ProgramA, null);
+            var daily = data.GetConfigBytes(NfcCommand.UpdateProgDaily, null);
             Assert.Equal(new byte[] { 130, (byte)NfcCommonFlags.LegalTimeBrazil }, daily[..2]);
         }
     }

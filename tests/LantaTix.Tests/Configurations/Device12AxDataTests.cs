@@ -19,11 +19,11 @@ namespace LantaTix.Tests.Configurations
                 PostalCode = "G",
                 MonthOff = 7, DayOff = 15, MonthOn = 8, DayOn = 31,
             };
-            data.ReplacePulseSteps(new[] { new TimerStep { Type = TimerStepType.Pulse, Minutes = 1439, Duration = 90, Channel = TimerStepChannel.K2, Days = TimerStepDays.Sunday } });
-            data.ReplaceOnOffSteps(new[] { new TimerStep { Type = TimerStepType.IntervalOn, Minutes = 450, Days = TimerStepDays.Monday | TimerStepDays.Friday } });
-            data.ReplaceAstroSteps(new[] { new TimerStep { Type = TimerStepType.AstroOff, Offset = -5, Channel = TimerStepChannel.K2 } });
+            data.ReplacePulseSteps(new[] { new TimerStep { Type = TimerStepType.Pulse, Minutes = 1439, Duration = 90, Channel = TimerStepChannel.ChB, Days = TimerStepDays.Sunday } });
+            data.ReplaceOnOffSteps(new[] { new TimerStep { Type = TimerStepType.On, Minutes = 450, Days = TimerStepDays.Monday | TimerStepDays.Friday } });
+            data.ReplaceAstroSteps(new[] { new TimerStep { Type = TimerStepType.AstroOff, Offset = -5, Channel = TimerStepChannel.ChB } });
 
-            var setup = data.GetConfiguration(NfcCommand.SetDeviceSetup, "1234");
+            var setup = data.GetConfiguration(NfcCommand.UpdateProgram, "1234");
             var copy = new Device12AxData(setup);
 
             Assert.Equal(22 + 3 * 4, setup.Length);
@@ -39,7 +39,7 @@ namespace LantaTix.Tests.Configurations
             Assert.Equal((1439, 90, TimerStepDays.Sunday), (copy.GetPulseSteps()[0].Minutes, copy.GetPulseSteps()[0].Duration, copy.GetPulseSteps()[0].Days));
             Assert.Equal(("G ", 7, 15, 8, 31), (copy.PostalCode, (int)copy.MonthOff, (int)copy.DayOff, (int)copy.MonthOn, (int)copy.DayOn));
 
-            var clock = data.GetConfiguration(NfcCommand.RecWeatherForecast, null);
+            var clock = data.GetConfiguration(NfcCommand.UpdateCalendar, null);
             Assert.Equal(new byte[] { 129, (byte)NfcCommonFlags.LegalTimeEurope }, clock[..2]);
             Assert.Equal(new byte[] { 23, 59, 58, 24, 12, 24 }, clock[4..]);
         }
