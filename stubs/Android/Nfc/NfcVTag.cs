@@ -80,14 +80,16 @@ namespace Host
 		public byte[] Transceive(byte[] request)
 		{
 			var chip = layout.Chip;
-			var extension = (request[0] & FlagProtocolExtension) != 0;
+			// a chip with two-byte block numbers takes requests only with the protocol extension flag, the others only without
+			if (((request[0] & FlagProtocolExtension) != 0) != chip.TwoByteAddress)
+				return Error(0x03);
 			var command = request[1];
 			if (command == 0x2B)
-				return chip.TwoByteAddress && !extension ? Error(0x0F) : SystemInfo(extension);
+				return SystemInfo();
 
 			var index = 2;
 			var block = (int)request[index++];
-			if (extension)
+			if (chip.TwoByteAddress)
 				block |= request[index++] << 8;
 
 			switch (command)
@@ -110,13 +112,13 @@ namespace Host
 			}
 		}
 
-		byte[] SystemInfo(bool twoByteSize)
+		byte[] SystemInfo()
 		{
 			var size = layout.Chip.Blocks - 1;
 			var info = new List<byte> { 0x00, 0x0F };
 			info.AddRange(Uid);
 			info.AddRange(new byte[] { 0x00, 0x00, (byte)size });
-			if (twoByteSize)
+			if (layout.Chip.TwoByteAddress)
 				info.Add((byte)(size >> 8));
 			info.AddRange(new byte[] { 0x03, layout.Chip.ProductCode });
 			return info.ToArray();
