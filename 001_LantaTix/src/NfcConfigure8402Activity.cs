@@ -71,11 +71,12 @@ namespace LantaTix
                     deviceData.SetConfigBytes(DeviceConfiguration.Data, null);
             }
 
-            SetContentView(Resource.Layout.activity_device_nfc_configure8402);
+            // The 1281 layout holds the same toolbar, write button and pager.
+            SetContentView(Resource.Layout.activity_device_nfc_configure1281);
 
             Title = string.Format(Resources.GetString(Resource.String.device_configure_title), DeviceInfo.Name);
 
-            var button = FindViewById<Button>(Resource.Id.configure8402_button);
+            var button = FindViewById<Button>(Resource.Id.configure1251_button);
             button.Text = string.Format(Resources.GetString(Resource.String.device_button_write), DeviceInfo.Name);
             button.Click += (sender, e) =>
             {
@@ -89,7 +90,7 @@ namespace LantaTix
             FindViewById<PagerTabStrip>(Resource.Id.pager_tab_strip)
                 .SetTabIndicatorColorResource(Resource.Color.lantatixYellow);
 
-            pager = FindViewById<ViewPager>(Resource.Id.configure8402_pager);
+            pager = FindViewById<ViewPager>(Resource.Id.configure1251_pager);
             pager.Adapter = new PagerAdapter(this);
         }
 
@@ -174,7 +175,7 @@ namespace LantaTix
                 fragment.Arguments = new Bundle();
                 fragment.Arguments.PutByteArray(Parameters.DeviceData, mActivity.deviceData.GetConfigBytes(NfcCommand.None, null));
                 fragment.Arguments.PutInt(Parameters.DeviceFirmwareVersion, mActivity.deviceData.FirmwareVersion);
-                fragment.Arguments.PutInt(NfcConfigure8402ChannelFragment.ParameterChannel, position + 1);
+                fragment.Arguments.PutInt(Parameters.DeviceChannel, position + 1);
                 mFragments[position] = fragment;
 
                 return fragment;
@@ -188,7 +189,7 @@ namespace LantaTix
 
             public override Java.Lang.ICharSequence GetPageTitleFormatted(int position)
             {
-                return new SpannableString(string.Format(mActivity.Resources.GetString(Resource.String.device_8402_channel), position + 1));
+                return new SpannableString(mActivity.Resources.GetString(position == 0 ? Resource.String.timer_channel_1 : Resource.String.timer_channel_2));
             }
 
             /// <summary>
@@ -209,22 +210,20 @@ namespace LantaTix
     /// </summary>
     public class NfcConfigure8402ChannelFragment : ConfigurationFragment
     {
-        public static readonly string ParameterChannel = "com.zentavik.Toolbox.NfcConfigure8402ChannelFragment.Channel";
-
         private int mChannel;
         private readonly int[] mScales = new int[2];
         private readonly int[] mTimes = new int[2];
         private ConfigurationSpinner mFunction;
         private TimeValue[] mTimeValues;
-        private ConfigurationSpinner mCountMode;
-        private ConfigurationSpinner mPause;
-        private ConfigurationSpinner mReset;
+        private ConfigurationCheckbox mCountMode;
+        private ConfigurationCheckbox mPause;
+        private ConfigurationCheckbox mReset;
 
         public override Android.Views.View OnCreateView(Android.Views.LayoutInflater inflater, Android.Views.ViewGroup container, Bundle savedInstanceState)
         {
             var rootView = base.OnCreateView(inflater, container, savedInstanceState);
 
-            mChannel = Arguments.GetInt(ParameterChannel, 1);
+            mChannel = Arguments.GetInt(Parameters.DeviceChannel, 1);
             var firmwareVersion = Arguments.GetInt(Parameters.DeviceFirmwareVersion, Device8402Data.DefaultFirmwareVersion);
             var data = Arguments.GetByteArray(Parameters.DeviceData);
             var config = data != null ? new Device8402Data(data, firmwareVersion) : new Device8402Data();
@@ -244,7 +243,7 @@ namespace LantaTix
             };
             AddConfigurationView(mFunction);
 
-            mTimeValues = new[] { Resource.String.device_8402_t1, Resource.String.device_8402_t2 }.Select((title, i) => new TimeValue(this, i + 1)
+            mTimeValues = new[] { Resource.String.device_8402_time1, Resource.String.device_8402_time2 }.Select((title, i) => new TimeValue(this, i + 1)
             {
                 Title = Resources.GetString(title),
                 Value = FormatTime(mScales[i], mTimes[i]),
@@ -254,20 +253,19 @@ namespace LantaTix
             foreach (var timeValue in mTimeValues)
                 AddConfigurationView(timeValue);
 
-            mCountMode = CreateSwitch(Resource.String.device_8402_count_mode, first ? config.Ch1CountMode : config.Ch2CountMode);
-            mPause = CreateSwitch(Resource.String.device_8402_pause, first ? config.Ch1Pause : config.Ch2Pause);
-            mReset = CreateSwitch(Resource.String.device_8402_reset, first ? config.Ch1Reset : config.Ch2Reset);
+            mCountMode = CreateCheckbox(Resource.String.device_8402_count_mode, first ? config.Ch1CountMode : config.Ch2CountMode);
+            mPause = CreateCheckbox(Resource.String.device_8402_pause, first ? config.Ch1Pause : config.Ch2Pause);
+            mReset = CreateCheckbox(Resource.String.reset, first ? config.Ch1Reset : config.Ch2Reset);
 
             return rootView;
         }
 
-        private ConfigurationSpinner CreateSwitch(int title, int value)
+        private ConfigurationCheckbox CreateCheckbox(int title, int value)
         {
-            var view = new ConfigurationSpinner(Activity)
+            var view = new ConfigurationCheckbox(Activity)
             {
                 Title = Resources.GetString(title),
-                EntriesReference = Resource.Array.configure_switch,
-                Position = value
+                Checked = value == 1
             };
             AddConfigurationView(view);
             return view;
@@ -338,9 +336,9 @@ namespace LantaTix
                 config.Ch1Scale2 = mScales[1];
                 config.Ch1T1 = mTimes[0];
                 config.Ch1T2 = mTimes[1];
-                config.Ch1CountMode = mCountMode.Position;
-                config.Ch1Pause = mPause.Position;
-                config.Ch1Reset = mReset.Position;
+                config.Ch1CountMode = mCountMode.Checked ? 1 : 0;
+                config.Ch1Pause = mPause.Checked ? 1 : 0;
+                config.Ch1Reset = mReset.Checked ? 1 : 0;
             }
             else
             {
@@ -349,9 +347,9 @@ namespace LantaTix
                 config.Ch2Scale2 = mScales[1];
                 config.Ch2T1 = mTimes[0];
                 config.Ch2T2 = mTimes[1];
-                config.Ch2CountMode = mCountMode.Position;
-                config.Ch2Pause = mPause.Position;
-                config.Ch2Reset = mReset.Position;
+                config.Ch2CountMode = mCountMode.Checked ? 1 : 0;
+                config.Ch2Pause = mPause.Checked ? 1 : 0;
+                config.Ch2Reset = mReset.Checked ? 1 : 0;
             }
         }
 
