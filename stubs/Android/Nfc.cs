@@ -12,16 +12,19 @@ namespace Android.Nfc
 
 		static readonly NfcAdapter adapter = new NfcAdapter();
 
+		/// <summary>The activity that takes tags while in the foreground, and the intent it takes them with.</summary>
+		internal static (Activity Activity, PendingIntent Intent) Dispatch { get; private set; }
+
 		public static NfcAdapter GetDefaultAdapter(Context context) => adapter;
 
 		public bool IsEnabled => true;
 
-		public void EnableForegroundDispatch(Activity activity, PendingIntent intent, IntentFilter[] filters, string[][] techLists)
-		{
-		}
+		public void EnableForegroundDispatch(Activity activity, PendingIntent intent, IntentFilter[] filters, string[][] techLists) => Dispatch = (activity, intent);
 
 		public void DisableForegroundDispatch(Activity activity)
 		{
+			if (Dispatch.Activity == activity)
+				Dispatch = default;
 		}
 	}
 

@@ -149,7 +149,9 @@ namespace Android.App
 {
 	public sealed class PendingIntent : Java.Lang.Object
 	{
-		public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent();
+		public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent { Intent = new Intent(intent) };
+
+		internal Intent Intent { get; private set; }
 	}
 
 	[Flags]

@@ -100,10 +100,10 @@ namespace Android.Views
 
 		internal bool HasTouch => Touch != null;
 
-		/// <summary>A finger goes down on the view or lifts from it.</summary>
-		internal bool PerformTouch(MotionEventActions action)
+		/// <summary>A finger goes down on the view, moves on it or lifts from it, at x, y from its top left corner.</summary>
+		internal bool PerformTouch(MotionEventActions action, float x = 0, float y = 0)
 		{
-			var e = new TouchEventArgs(new MotionEvent(action));
+			var e = new TouchEventArgs(new MotionEvent(action, x, y));
 			if (Touch != null)
 				Touch(this, e);
 			else
@@ -185,9 +185,18 @@ namespace Android.Views
 		{
 		}
 
-		public int Width => 0;
+		public int Width { get; private set; }
 
-		public int Height => 0;
+		public int Height { get; private set; }
+
+		/// <summary>Gives the view its size on the screen, as a layout pass does.</summary>
+		internal void Layout(int width, int height)
+		{
+			int oldWidth = Width, oldHeight = Height;
+			Width = width;
+			Height = height;
+			OnSizeChanged(width, height, oldWidth, oldHeight);
+		}
 
 		public int MeasuredWidth { get; private set; }
 
@@ -436,32 +445,51 @@ namespace Android.Views
 	{
 		Down = 0,
 		Up = 1,
+		Move = 2,
 	}
 
 	public sealed class MotionEvent : Java.Lang.Object
 	{
-		internal MotionEvent(MotionEventActions action)
+		readonly float x, y;
+
+		internal MotionEvent(MotionEventActions action, float x, float y)
 		{
 			Action = action;
+			this.x = x;
+			this.y = y;
 		}
 
 		public MotionEventActions Action { get; }
 
-		public float GetX() => 0;
+		public float GetX() => x;
 
-		public float GetY() => 0;
+		public float GetY() => y;
 	}
 
 	public class GestureDetector : Java.Lang.Object
 	{
 		readonly IOnGestureListener listener;
+		MotionEvent down;
 
 		public GestureDetector(IOnGestureListener listener)
 		{
 			this.listener = listener;
 		}
 
-		public bool OnTouchEvent(MotionEvent e) => e.Action == MotionEventActions.Down ? listener.OnDown(e) : listener.OnSingleTapUp(e);
+		/// <summary>A move after the finger went down is a scroll from where it went down.</summary>
+		public bool OnTouchEvent(MotionEvent e)
+		{
+			switch (e.Action)
+			{
+				case MotionEventActions.Down:
+					down = e;
+					return listener.OnDown(e);
+				case MotionEventActions.Move:
+					return listener.OnScroll(down, e, down.GetX() - e.GetX(), down.GetY() - e.GetY());
+				default:
+					return listener.OnSingleTapUp(e);
+			}
+		}
 
 		public interface IOnGestureListener
 		{

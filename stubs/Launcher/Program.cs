@@ -1,5 +1,7 @@
 // Stands in for the phone's launcher and touch screen: starts the app and runs the user's typed commands, one a line.
 using System;
+using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using Host;
 
@@ -14,6 +16,7 @@ static class Program
 				continue;
 			string Arg(int i) => words.Length > i ? words[i] : throw new ArgumentException("usage: " + words[0] + " needs more");
 			string Rest(int i) => string.Join(' ', words, i, words.Length - i);
+			(float, float) Point(string xy) => (float.Parse(xy.Split(',')[0], CultureInfo.InvariantCulture), float.Parse(xy.Split(',')[1], CultureInfo.InvariantCulture));
 			try
 			{
 				switch (words[0])
@@ -28,6 +31,8 @@ static class Program
 					case "menu": Phone.Menu(Rest(1)); break;
 					case "back": Phone.Back(); break;
 					case "dialog": Phone.Dialog(Arg(1)); break;
+					case "nfc": Phone.Nfc(Arg(1)); break;
+					case "touch": Phone.Touch(Arg(1), Rest(2).Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Point).ToArray()); break;
 					case "start": Phone.Start(Arg(1)); break;
 					case "wait": Phone.Wait(int.Parse(Arg(1))); break;
 					case "quit": return;

@@ -46,14 +46,9 @@ namespace Host
 
 		public byte[] Memory { get; }
 
-		public string Model { get; }
-
-		public static bool IsModel(string model) => model != null && Models.ContainsKey(model);
-
 		public NfcVTag(string model)
 		{
-			layout = Models[model];
-			Model = model;
+			layout = Models.TryGetValue(model, out var known) ? known : throw new ArgumentException("no NFC device of model " + model);
 
 			var serial = new byte[5];
 			Random.Shared.NextBytes(serial);
@@ -62,9 +57,9 @@ namespace Host
 			Memory = Enumerable.Repeat((byte)0xFF, layout.Chip.Blocks * 4).ToArray();
 			Array.Clear(Memory, 0, ReadOffset);
 			Encoding.ASCII.GetBytes(model).CopyTo(Memory, 16);
-			// the 8402 keeps its firmware version in byte 25
+			// the 8402 keeps its firmware version in byte 25: blank (0xFF) on the earlier firmware
 			if (model == "8402")
-				Memory[25] = 1;
+				Memory[25] = 0xFF;
 			layout.Settings.CopyTo(Memory, ReadOffset);
 		}
 
