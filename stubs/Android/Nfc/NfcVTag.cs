@@ -40,9 +40,8 @@ namespace Host
 		};
 
 		readonly Layout layout;
-
 		/// <summary>The UID as sent on air, low byte first.</summary>
-		public byte[] Uid { get; }
+		readonly byte[] uid;
 
 		public byte[] Memory { get; }
 
@@ -52,7 +51,7 @@ namespace Host
 
 			var serial = new byte[5];
 			Random.Shared.NextBytes(serial);
-			Uid = serial.Concat(new byte[] { layout.Chip.ProductCode, 0x02, 0xE0 }).ToArray();
+			uid = serial.Concat(new byte[] { layout.Chip.ProductCode, 0x02, 0xE0 }).ToArray();
 
 			Memory = Enumerable.Repeat((byte)0xFF, layout.Chip.Blocks * 4).ToArray();
 			Array.Clear(Memory, 0, ReadOffset);
@@ -111,7 +110,7 @@ namespace Host
 		{
 			var size = layout.Chip.Blocks - 1;
 			var info = new List<byte> { 0x00, 0x0F };
-			info.AddRange(Uid);
+			info.AddRange(uid);
 			info.AddRange(new byte[] { 0x00, 0x00, (byte)size });
 			if (layout.Chip.TwoByteAddress)
 				info.Add((byte)(size >> 8));
