@@ -65,20 +65,25 @@ namespace LantaTix.Tests.App
         }
 
         [Fact]
-        public void Timer1251DailyProgrammeIsWrittenWithTheDevicesPin()
+        public void Timer1251WeeklyProgrammeIsWrittenWithTheDevicesPin()
         {
             var device = Phone.NfcTag("1251");
             // the owner set a PIN on the device
             device.Memory[33] |= 1;
             OpenHub("Timer 1251");
             Phone.Tap("button_personalize");
+            Phone.Tap("\"Programme\"");
+            Phone.Dialog("1");
             Phone.Select("configure1251_pager", 1);
 
             // The dial is 1000 px square: its centre unlocks editing; on the ring (877, 686) is
-            // 07:00 and (686, 877) 09:30.
+            // 07:00 and (686, 877) 09:30; the top corners copy and paste.
             Phone.Touch("timer", (500, 500));
             Phone.Touch("timer", (877, 686), (686, 877));
             Phone.Touch("timer", (500, 500));
+            Phone.Touch("timer", (50, 50));
+            Phone.Select("configure1251_pager", 2);
+            Phone.Touch("timer", (950, 50));
             Phone.Tap("configure1251_button");
             Phone.Nfc("1251");
             Phone.Type("action_pin", "123");
@@ -88,8 +93,8 @@ namespace LantaTix.Tests.App
             CloseWhenDone();
 
             var written = new Device1251Data(device.Memory[256..316]);
-            Assert.Equal((byte)NfcCommand.UpdateProgDaily, device.Memory[256]);
-            Assert.Equal(0b11111L << 14, written.Program[0]);
+            Assert.Equal((byte)NfcCommand.UpdateProgWeekly, device.Memory[256]);
+            Assert.Equal(new[] { 0L, 0b11111L << 14, 0b11111L << 14, 0, 0, 0, 0, 0 }, written.Program);
             Assert.True(written.ChronoRegFlags.HasFlag(NfcCommonFlags.PinEnabled));
         }
 
