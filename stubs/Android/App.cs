@@ -69,6 +69,8 @@ namespace Android.App
 
 		public Window Window { get; } = new Window();
 
+		public IWindowManager WindowManager { get; } = new WindowManager();
+
 		/// <summary>The content view set by SetContentView.</summary>
 		internal View Content { get; private set; }
 

@@ -82,7 +82,7 @@ namespace Android.Content.Res
 	{
 		internal static readonly Resources Instance = new Resources();
 
-		public DisplayMetrics DisplayMetrics { get; } = new DisplayMetrics();
+		public Util.DisplayMetrics DisplayMetrics { get; } = new Util.DisplayMetrics();
 
 		public AssetManager Assets { get; } = new AssetManager();
 
@@ -110,11 +110,6 @@ namespace Android.Content.Res
 			{
 			}
 		}
-	}
-
-	public sealed class DisplayMetrics : Java.Lang.Object
-	{
-		public float Density => 1;
 	}
 
 	/// <summary>Values of a view's XML attributes read by the styleable's attribute ids.</summary>
@@ -148,6 +143,16 @@ namespace Android.Content.Res
 
 namespace Android.Util
 {
+	/// <summary>The screen's density and, once a display fills them in, its size in pixels.</summary>
+	public sealed class DisplayMetrics : Java.Lang.Object
+	{
+		public float Density => 1;
+
+		public int WidthPixels { get; internal set; }
+
+		public int HeightPixels { get; internal set; }
+	}
+
 	/// <summary>The system log, kept as logcat.txt in the app's home folder.</summary>
 	public static class Log
 	{

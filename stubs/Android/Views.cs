@@ -363,6 +363,26 @@ namespace Android.Views
 		}
 	}
 
+	public interface IWindowManager
+	{
+		Display DefaultDisplay { get; }
+	}
+
+	sealed class WindowManager : Java.Lang.Object, IWindowManager
+	{
+		public Display DefaultDisplay { get; } = new Display();
+	}
+
+	/// <summary>The phone's screen, 1080 by 1920 pixels.</summary>
+	public sealed class Display : Java.Lang.Object
+	{
+		public void GetMetrics(Util.DisplayMetrics outMetrics)
+		{
+			outMetrics.WidthPixels = 1080;
+			outMetrics.HeightPixels = 1920;
+		}
+	}
+
 	public sealed class Window : Java.Lang.Object
 	{
 		public void SetSoftInputMode(SoftInput mode)

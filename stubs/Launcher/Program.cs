@@ -33,6 +33,7 @@ static class Program
 					case "dialog": Phone.Dialog(Arg(1)); break;
 					case "nfc": Phone.Nfc(Arg(1)); break;
 					case "touch": Phone.Touch(Arg(1), Rest(2).Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Point).ToArray()); break;
+					case "barcode": Phone.ShowBarcode(Rest(1)); break;
 					case "start": Phone.Start(Arg(1)); break;
 					case "ble" when Arg(1) == "add": var device = Arg(2).Split(' ', StringSplitOptions.RemoveEmptyEntries); Phone.AddBleDevice(device[0], device[1], device.Length > 2 ? int.Parse(device[2]) : 0); break;
 					case "wait": Phone.Wait(int.Parse(Arg(1))); break;
