@@ -1,30 +1,20 @@
 using Android.Content;
 using Android.Gms.Vision;
-using Android.Runtime;
 using Android.Util;
 using Android.Views;
 
 namespace LantaTix
 {
     /// <summary>
-    /// The camera preview of the scan screen: the camera source is started into the surface this
-    /// view holds. The Java name lets layout files reference it as lantatix.CameraSourcePreview.
+    /// The camera's preview in a scan screen: starts the camera source that feeds its detector.
     /// </summary>
-    [Register("lantatix.CameraSourcePreview")]
     public class CameraSourcePreview : ViewGroup
     {
-        private readonly SurfaceView surfaceView;
-
-        public CameraSourcePreview(Context context, IAttributeSet attrs)
-            : base(context, attrs)
-        {
-            surfaceView = new SurfaceView(context);
-            AddView(surfaceView);
-        }
+        public CameraSourcePreview(Context context, IAttributeSet attrs) : base(context, attrs) {}
 
         public void Start(CameraSource cameraSource)
         {
-            cameraSource.Start(surfaceView.Holder);
+            cameraSource.Start();
         }
     }
 }

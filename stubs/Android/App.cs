@@ -69,7 +69,7 @@ namespace Android.App
 
 		public Window Window { get; } = new Window();
 
-		public IWindowManager WindowManager { get; } = new PhoneWindowManager();
+		public IWindowManager WindowManager { get; } = new WindowManager();
 
 		/// <summary>The content view set by SetContentView.</summary>
 		internal View Content { get; private set; }

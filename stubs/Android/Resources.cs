@@ -143,6 +143,16 @@ namespace Android.Content.Res
 
 namespace Android.Util
 {
+	/// <summary>The screen's density and, once a display fills them in, its size in pixels.</summary>
+	public sealed class DisplayMetrics : Java.Lang.Object
+	{
+		public float Density => 1;
+
+		public int WidthPixels { get; internal set; }
+
+		public int HeightPixels { get; internal set; }
+	}
+
 	/// <summary>The system log, kept as logcat.txt in the app's home folder.</summary>
 	public static class Log
 	{
@@ -161,15 +171,6 @@ namespace Android.Util
 
 	public interface IAttributeSet
 	{
-	}
-
-	public sealed class DisplayMetrics : Java.Lang.Object
-	{
-		public float Density => 1;
-
-		public int WidthPixels;
-
-		public int HeightPixels;
 	}
 
 	/// <summary>The attributes of one element of a layout file.</summary>

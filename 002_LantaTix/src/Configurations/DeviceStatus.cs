@@ -8,6 +8,7 @@ namespace LantaTix.Configurations
 		Unavailable = 1,
 		Off = 2,
 		On = 3,
+		Magnet = On,
 		Active = On,
 		Double = On,
 		AlarmButtonPressed = On

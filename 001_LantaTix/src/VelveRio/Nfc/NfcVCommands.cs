@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Android.Nfc;
 using Android.Nfc.Tech;
@@ -6,8 +7,8 @@ using Android.Nfc.Tech;
 namespace VelveRio.Nfc
 {
     /// <summary>
-    /// ISO 15693 requests over NfcV. Addresses are given as { high, low }; a reply starts with its
-    /// status byte, 0 for success.
+    /// ISO 15693 requests sent over NfcV. Each call returns the tag's reply as it came: its first
+    /// byte is the response flags, 0 on success, then the data.
     /// </summary>
     public static class NfcVCommands
     {
@@ -15,87 +16,100 @@ namespace VelveRio.Nfc
         private const byte FlagProtocolExtension = 0x08;
 
         /// <summary>
-        /// Asks with the protocol extension first, as tags over 2048 bytes need it; a tag that
-        /// refuses it is asked again without, and then takes one-byte block addresses.
+        /// Tags with two-byte block numbers answer only with the protocol extension flag, and then
+        /// give the memory size in two bytes; the device is marked so before the reply is decoded.
         /// </summary>
         public static byte[] SendGetSystemInfo(Tag tag, out NfcDataDevice device)
         {
-            device = new NfcDataDevice { Tag = tag, IsBasedOnTwoBytesAddress = true };
-            var reply = Transceive(tag, new byte[] { FlagHighDataRate | FlagProtocolExtension, 0x2B });
-            if (reply == null || reply.Length == 0 || reply[0] != 0)
+            device = new NfcDataDevice { Tag = tag };
+
+            var reply = Transceive(tag, new byte[] { FlagHighDataRate, 0x2B });
+            if (reply.Length == 0 || reply[0] != 0)
             {
-                device.IsBasedOnTwoBytesAddress = false;
-                reply = Transceive(tag, new byte[] { FlagHighDataRate, 0x2B });
+                device.IsBasedOnTwoBytesAddress = true;
+                reply = Transceive(tag, new byte[] { FlagHighDataRate | FlagProtocolExtension, 0x2B });
             }
+
             return reply;
         }
 
         public static byte[] SendReadSingleBlock(Tag tag, byte[] address, NfcDataDevice device)
         {
-            return Transceive(tag, Request(0x20, address, device));
+            return Transceive(tag, Request(0x20, address, 0, device));
         }
 
         /// <summary>
-        /// A tag without multiple reads is read one block at a time; the reply keeps a single
-        /// status byte in front.
+        /// Tags without Read Multiple Blocks are read one block at a time, and the blocks are
+        /// joined behind one flags byte as a multiple read returns them; a refused block ends the
+        /// read with the tag's reply.
         /// </summary>
         public static byte[] SendReadMultipleBlocks(Tag tag, byte[] address, int count, NfcDataDevice device)
         {
             if (device.IsMultipleReadSupported)
-                return Transceive(tag, Request(0x23, address, device).Concat(new[] { (byte)(count - 1) }).ToArray());
+                return Transceive(tag, Request(0x23, address, 0, device, (byte)(count - 1)));
 
-            var reply = new byte[] { 0 };
-            for (int i = 0; i < count; i++)
+            var reply = new List<byte> { 0 };
+            for (var i = 0; i < count; i++)
             {
-                var block = SendReadSingleBlock(tag, Offset(address, i), device);
-                if (block == null || block.Length < 1 || block[0] != 0)
+                var block = Transceive(tag, Request(0x20, address, i, device));
+                if (block.Length == 0 || block[0] != 0)
                     return block;
-                reply = reply.Concat(block.Skip(1)).ToArray();
+                reply.AddRange(block.Skip(1));
             }
+
+            return reply.ToArray();
+        }
+
+        /// <summary>
+        /// Writes the data block by block from the last back to the first, so the first block,
+        /// which holds the command, lands once the rest is in place. The last block is padded with
+        /// zeros. Stops at the first block the tag refuses and returns its reply.
+        /// </summary>
+        public static byte[] SendWriteMultipleBlocksReverse(Tag tag, byte[] address, byte[] data, NfcDataDevice device)
+        {
+            byte[] reply = null;
+            for (var i = (data.Length + 3) / 4 - 1; i >= 0; i--)
+            {
+                var block = new byte[4];
+                Array.Copy(data, i * 4, block, 0, Math.Min(4, data.Length - i * 4));
+
+                reply = Transceive(tag, Request(0x21, address, i, device, block));
+                if (reply.Length == 0 || reply[0] != 0)
+                    break;
+            }
+
             return reply;
         }
 
         /// <summary>
-        /// Writes the data a block at a time from the last block back to the first, so the block
-        /// holding the command byte arrives once the rest is in place. A short last block is padded
-        /// with zeros.
+        /// The address holds the block number high byte first; on air it goes low byte first, and
+        /// the high byte only with two-byte addressing.
         /// </summary>
-        public static void SendWriteMultipleBlocksReverse(Tag tag, byte[] address, byte[] data, NfcDataDevice device)
+        private static byte[] Request(byte command, byte[] address, int offset, NfcDataDevice device, params byte[] parameters)
         {
-            for (int i = (data.Length + 3) / 4 - 1; i >= 0; i--)
-            {
-                var block = new byte[4];
-                Array.Copy(data, i * 4, block, 0, Math.Min(4, data.Length - i * 4));
-                var reply = Transceive(tag, Request(0x21, Offset(address, i), device).Concat(block).ToArray());
-                if (reply == null || reply.Length < 1 || reply[0] != 0)
-                    throw new Java.IO.IOException("write of block " + i + " failed");
-            }
-        }
+            var block = (address[0] << 8 | address[1]) + offset;
 
-        private static byte[] Offset(byte[] address, int blocks)
-        {
-            int value = (address[0] << 8 | address[1]) + blocks;
-            return new[] { (byte)(value >> 8), (byte)value };
-        }
+            var request = new List<byte>();
+            if (device.IsBasedOnTwoBytesAddress)
+                request.AddRange(new[] { (byte)(FlagHighDataRate | FlagProtocolExtension), command, (byte)block, (byte)(block >> 8) });
+            else
+                request.AddRange(new[] { FlagHighDataRate, command, (byte)block });
+            request.AddRange(parameters);
 
-        private static byte[] Request(byte command, byte[] address, NfcDataDevice device)
-        {
-            return device.IsBasedOnTwoBytesAddress
-                ? new byte[] { FlagHighDataRate | FlagProtocolExtension, command, address[1], address[0] }
-                : new byte[] { FlagHighDataRate, command, address[1] };
+            return request.ToArray();
         }
 
         private static byte[] Transceive(Tag tag, byte[] request)
         {
-            var nfcv = NfcV.Get(tag);
+            var nfcV = NfcV.Get(tag);
             try
             {
-                nfcv.Connect();
-                return nfcv.Transceive(request);
+                nfcV.Connect();
+                return nfcV.Transceive(request);
             }
             finally
             {
-                nfcv.Close();
+                nfcV.Close();
             }
         }
     }
