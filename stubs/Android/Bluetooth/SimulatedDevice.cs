@@ -83,6 +83,13 @@ namespace Host.Ble
 			{
 				case "1851":
 					return new Device1851(address);
+				case "1321":
+				case "1322":
+				case "1372":
+				case "13S2":
+				case "1521":
+				case "1521LED":
+					return new Module(model, address, firmware);
 				default:
 					throw new ArgumentException("no simulated BLE device of model " + model);
 			}
@@ -126,6 +133,9 @@ namespace Host.Ble
 		{
 		}
 
+		/// <summary>A person holds or lets go of one of the device's buttons (from 1).</summary>
+		protected virtual void Press(int button, bool pressed) => throw new InvalidOperationException("the device has no buttons");
+
 		/// <summary>The last central disconnected.</summary>
 		protected virtual void Disconnected()
 		{
@@ -154,6 +164,12 @@ namespace Host.Ble
 		{
 			lock (this)
 				Heard(advert);
+		}
+
+		internal void Hold(int button, bool pressed)
+		{
+			lock (this)
+				Press(button, pressed);
 		}
 
 		internal void Connect(BluetoothGatt central)

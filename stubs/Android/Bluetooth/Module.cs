@@ -1,0 +1,231 @@
+// Stands in for the 13xx relay and 15xx dimmer modules: their advert, commands, keys, channel configurations and firmware upgrade.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Android.Bluetooth;
+
+namespace Host.Ble
+{
+	/// <summary>
+	/// A module's address is 05:61, its type byte, then three bytes of its own. It advertises 11 bytes
+	/// under 0x0561: type, those three bytes, the dimmer level and its floor (15xx; on a 13S2 from
+	/// version 16 byte 5 is the battery), the channel states (bit 0x01 channel 1, 0x10 channel 2), the
+	/// held buttons (same bits) and at byte 10 the firmware version.
+	/// Writes of 20 bytes continue a frame and a shorter one ends it, as the app chunks them. A frame
+	/// is command byte, counter (4), payload, tag (4); tags are not checked. On e2 the module takes
+	/// 0x50 master key, 0x51 slave key (index at payload 18), 0x52 clear master key, 0x70 check master
+	/// key (the secret's bytes that arrive in the clear); reading e2 gives the status of the last
+	/// frame (0x00 done, 0xFF refused) in 20 bytes. On e3/e4 it keeps the channel record of a 0x01
+	/// frame (23 bytes after the counter); reading gives status, four zero bytes, the record, four
+	/// zero bytes. Firmware: e5 takes the header (0x01, 0, 0, length in 3 bytes, counter, tag,
+	/// 32-bit byte sum) and then blocks (0x02, number from 2, 16 bytes, 8-bit sum); e6 reads type 1
+	/// with 0xFE once the header is taken, then type 2 with 0xFF when the image is whole, its sum
+	/// matches and it is an image for this model (its version then becomes the firmware), else 0x01
+	/// (transfer) or 0x02 (another model's image).
+	/// Adverts the phone sends are heard: one with a tag made by the master or a slave key for this
+	/// address (as Device13xxEncoder.EncodeButton makes them) switches each channel whose bit
+	/// (1 &lt;&lt; channel) is set on while bit 0 is set and off when it is clear; awake adverts carry no
+	/// tag and change nothing, as the module is always awake here.
+	/// </summary>
+	sealed class Module : SimulatedDevice
+	{
+		const int FrameChunk = 20;
+		const byte Done = 0x00, Refused = 0xFF;
+
+		static readonly Guid Service = Uuid(0xe0);
+		static readonly Dictionary<string, byte> Types = new Dictionary<string, byte>
+		{
+			["1372"] = 0x01, ["1322"] = 0x05, ["13S2"] = 0x06, ["1321"] = 0x0b, ["1521"] = 0x07, ["1521LED"] = 0x08,
+		};
+
+		readonly string model;
+		readonly bool dimmer;
+		readonly byte[] address;
+		readonly Characteristic commands, firmwareWrite, firmwareState;
+		readonly Characteristic[] channels;
+		readonly bool[] on, held = new bool[2];
+		readonly Dictionary<Characteristic, byte[]> frames = new Dictionary<Characteristic, byte[]>();
+		readonly Dictionary<int, byte[]> slaves = new Dictionary<int, byte[]>();
+		byte[] master;
+		int firmware;
+		List<byte> image;
+		int imageLength, nextBlock;
+		uint imageSum;
+
+		public Module(string model, string address, int firmware) : base(address)
+		{
+			this.model = model;
+			this.firmware = firmware;
+			this.address = Convert.FromHexString(Address.Replace(":", ""));
+			if (this.address.Length != 6 || this.address[0] != 0x05 || this.address[1] != 0x61 || this.address[2] != Types[model])
+				throw new ArgumentException($"a {model} module's address starts 05:61:{Types[model]:X2}");
+			dimmer = model.StartsWith("15");
+			on = new bool[model == "1321" || dimmer ? 1 : 2];
+			commands = Add(Service, Uuid(0xe2), Reply(Done));
+			channels = Enumerable.Range(1, on.Length).Select(channel => Add(Service, Uuid(0xe2 + channel), Record(Done, FactoryRecord(channel)))).ToArray();
+			firmwareWrite = Add(Service, Uuid(0xe5), Array.Empty<byte>());
+			firmwareState = Add(Service, Uuid(0xe6), new byte[4]);
+			Add(Service, Uuid(0xe7), new byte[1]);
+		}
+
+		static Guid Uuid(int id) => new Guid($"d973f2{id:x2}-b19e-11e2-9e96-0800200c9a66");
+
+		/// <summary>The record a new module holds: 13xx function RI (TP on a 13S2's channel 1), times 1; 15xx dimming rate 5 and function AUTO (LED medium on a 1521LED).</summary>
+		byte[] FactoryRecord(int channel)
+		{
+			var record = new byte[23];
+			if (dimmer)
+			{
+				record[0] = 5;
+				record[2] = (byte)((model == "1521LED" ? 1 : 7) << 4);
+			}
+			else
+			{
+				record[0] = (byte)(model == "13S2" && channel == 1 ? 0xb1 : 0xa2);
+				record[1] = record[2] = 1;
+			}
+			return record;
+		}
+
+		static byte[] Reply(byte status) => new byte[FrameChunk].Select((_, i) => i == 0 ? status : (byte)0).ToArray();
+
+		static byte[] Record(byte status, byte[] record) => new[] { status, (byte)0, (byte)0, (byte)0, (byte)0 }.Concat(record).Concat(new byte[4]).ToArray();
+
+		protected internal override Advert Advert
+		{
+			get
+			{
+				var data = new byte[11];
+				data[0] = address[2];
+				Array.Copy(address, 3, data, 1, 3);
+				if (dimmer)
+					data[4] = (byte)(on[0] ? 100 : 0);
+				else
+				{
+					data[5] = (byte)(model == "13S2" && firmware >= 16 ? 100 : 0);
+					data[6] = (byte)((on[0] ? 0x01 : 0) | (on.Length > 1 && on[1] ? 0x10 : 0));
+				}
+				data[7] = (byte)((held[0] ? 0x01 : 0) | (held[1] ? 0x10 : 0));
+				data[10] = (byte)firmware;
+				return new Advert { ManufacturerId = 0x0561, ManufacturerData = data };
+			}
+		}
+
+		protected override GattStatus Write(Characteristic characteristic, byte[] value)
+		{
+			if (characteristic == firmwareWrite)
+				Stream(value);
+			else if (characteristic == commands || channels.Contains(characteristic))
+			{
+				var frame = (frames.GetValueOrDefault(characteristic) ?? Array.Empty<byte>()).Concat(value).ToArray();
+				frames.Remove(characteristic);
+				if (value.Length == FrameChunk)
+					frames[characteristic] = frame;
+				else if (characteristic == commands)
+					characteristic.Value = Reply(Command(frame));
+				else if (frame.Length == 32 && frame[0] == 0x01)
+					characteristic.Value = Record(Done, frame[5..28]);
+				else
+					characteristic.Value[0] = Refused;
+			}
+			else if (characteristic == firmwareState)
+				return GattStatus.WriteNotPermitted;
+			else
+				characteristic.Value = value;
+			return GattStatus.Success;
+		}
+
+		byte Command(byte[] frame)
+		{
+			var payload = frame.Length > 9 ? frame[5..^4] : Array.Empty<byte>();
+			switch (frame[0])
+			{
+				case 0x50 when payload.Length >= 16:
+					master = payload[..16];
+					return Done;
+				case 0x51 when payload.Length >= 19:
+					slaves[payload[18]] = payload[..16];
+					return Done;
+				case 0x52:
+					master = null;
+					return Done;
+				case 0x70 when payload.Length > 0 && master != null:
+					var clear = Math.Min(16, payload.Length);
+					return payload[..clear].SequenceEqual(master[..clear]) ? Done : Refused;
+				default:
+					return Refused;
+			}
+		}
+
+		void Stream(byte[] value)
+		{
+			if (value.Length >= 18 && value[0] == 0x01)
+			{
+				imageLength = value[3] << 16 | value[4] << 8 | value[5];
+				imageSum = (uint)(value[14] << 24 | value[15] << 16 | value[16] << 8 | value[17]);
+				image = new List<byte>();
+				nextBlock = 2;
+				firmwareState.Value = new byte[] { 0x01, 0, 0, 0xFE };
+			}
+			else if (image != null && value.Length == FrameChunk && value[0] == 0x02)
+			{
+				if ((value[1] << 8 | value[2]) != nextBlock++ || (byte)value[..19].Sum(b => b) != value[19])
+				{
+					Flashed(0x01);
+					return;
+				}
+				image.AddRange(value[3..19]);
+				if (image.Count < imageLength)
+					return;
+				var bytes = image.ToArray();
+				if ((uint)bytes.Sum(b => (long)b) != imageSum)
+					Flashed(0x01);
+				else if (bytes.Length < 16 || Encoding.ASCII.GetString(bytes, 0, 12) != "LTFW" + model.PadRight(8, '\0'))
+					Flashed(0x02);
+				else
+				{
+					firmware = bytes[12];
+					Flashed(0xFF);
+					Changed();
+				}
+			}
+		}
+
+		void Flashed(byte status)
+		{
+			image = null;
+			firmwareState.Value = new byte[] { 0x02, 0, 0, status };
+		}
+
+		protected override void Heard(Advert advert)
+		{
+			var data = advert.ManufacturerData;
+			if (advert.ManufacturerId != 0x0561 || data?.Length != 9 || !slaves.Values.Append(master).Any(key => key != null && Signed(key, data)))
+				return;
+			for (int channel = 1; channel <= on.Length; channel++)
+				if ((data[4] & 1 << channel) != 0)
+					on[channel - 1] = (data[4] & 0x01) != 0;
+			Changed();
+		}
+
+		/// <summary>The advert's tag: AES-CCM over its header, counter and value, the nonce being this address, the counter and three zero bytes.</summary>
+		bool Signed(byte[] key, byte[] data)
+		{
+			var nonce = address.Concat(data[..4]).Concat(new byte[3]).ToArray();
+			var tag = new byte[4];
+			using (var ccm = new AesCcm(key))
+				ccm.Encrypt(nonce, Array.Empty<byte>(), Array.Empty<byte>(), tag, new byte[] { 0x0c, 0xff, 0x61, 0x05 }.Concat(data[..5]).ToArray());
+			return tag.SequenceEqual(data[5..]);
+		}
+
+		protected override void Press(int button, bool pressed)
+		{
+			held[button - 1] = pressed;
+			Changed();
+		}
+
+		protected override void Disconnected() => frames.Clear();
+	}
+}
