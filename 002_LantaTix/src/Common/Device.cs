@@ -13,6 +13,8 @@ namespace LantaTix.Common {
         /// </summary>
         public const int AddressLength = 6;
 
+        public const string Tag1321 = DeviceInfo.Finder1321, Tag1322 = DeviceInfo.Finder1322, Tag1372 = DeviceInfo.Finder1372, Tag13S2 = DeviceInfo.Finder13S2, Tag1521 = DeviceInfo.Finder1521;
+
         [Column("_id"), PrimaryKey, AutoIncrement, JsonIgnore]
         public int Id { get; set; }
 

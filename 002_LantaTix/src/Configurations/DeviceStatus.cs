@@ -8,6 +8,9 @@ namespace LantaTix.Configurations
 		Unavailable = 1,
 		Off = 2,
 		On = 3,
-		Magnet = On
+		Magnet = On,
+		AlarmButtonPressed = 4,
+		Double = 5,
+		Active = 6
 	}
 }
