@@ -209,7 +209,7 @@ namespace LantaTix.Configurations {
             byte[] iv = CreateIV();
             // Layout: command byte, 4 counter bytes, payload, zero padding, tag in the final 4
             // bytes; the tag is computed while those bytes are still zero.
-            byte[] plaintext = new byte[length ?? payload.Length + 5];
+            byte[] plaintext = new byte[length ?? payload.Length + 9];
             plaintext[0] = command;
             Array.Copy(iv, 6, plaintext, 1, 4);
             Array.Copy(payload, 0, plaintext, 5, payload.Length);

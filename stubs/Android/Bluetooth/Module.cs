@@ -16,10 +16,13 @@ namespace Host.Ble
 	/// Writes of 20 bytes continue a frame and a shorter one ends it, as the app chunks them. A frame
 	/// is command byte, counter (4), payload, tag (4); tags are not checked. On e2 the module takes
 	/// 0x50 master key, 0x51 slave key (index at payload 18), 0x52 clear master key, 0x70 check master
-	/// key (the secret's bytes that arrive in the clear); reading e2 gives the status of the last
-	/// frame (0x00 done, 0xFF refused) in 20 bytes. On e3/e4 it keeps the channel record of a 0x01
-	/// frame (23 bytes after the counter); reading gives status, four zero bytes, the record, four
-	/// zero bytes. Firmware: e5 takes the header (0x01, 0, 0, length in 3 bytes, counter, tag,
+	/// key (the secret's bytes that arrive in the clear), 0x60 a button's key (secret, channel at 16,
+	/// button bits at 17, index at 18; 2 at 19 binds it to the scenario at 20), 0x61 drops the
+	/// channel's (16) button at an index (18), 0x63 a scenario (its virtual button's secret, index at
+	/// 20, one value a channel from 21), 0x64 clears a scenario and its button; reading e2 gives the
+	/// status of the last frame (0x00 done, 0xFF refused) in 20 bytes. On e3/e4 it keeps the channel
+	/// record of a 0x01 frame (23 bytes after the counter); reading gives status, four zero bytes,
+	/// the record, four zero bytes. Firmware: e5 takes the header (0x01, 0, 0, length in 3 bytes, counter, tag,
 	/// 32-bit byte sum) and then blocks (0x02, number from 2, 16 bytes, 8-bit sum); e6 reads type 1
 	/// with 0xFE once the header is taken, then type 2 with 0xFF when the image is whole, its sum
 	/// matches and it is an image for this model (its version then becomes the firmware), else 0x01
@@ -27,7 +30,9 @@ namespace Host.Ble
 	/// Adverts the phone sends are heard: one with a tag made by the master or a slave key for this
 	/// address (as Device13xxEncoder.EncodeButton makes them) switches each channel whose bit
 	/// (1 &lt;&lt; channel) is set on while bit 0 is set and off when it is clear; awake adverts carry no
-	/// tag and change nothing, as the module is always awake here.
+	/// tag and change nothing, as the module is always awake here. One tagged by a scenario's virtual
+	/// button (nonce address 05:61:00:00:00:00) sets each channel to the scenario's value: 1 on, 0
+	/// off, 0xFF unchanged, 0x80 with a level on above level 0.
 	/// </summary>
 	sealed class Module : SimulatedDevice
 	{
@@ -35,6 +40,7 @@ namespace Host.Ble
 		const byte Done = 0x00, Refused = 0xFF;
 
 		static readonly Guid Service = Uuid(0xe0);
+		static readonly byte[] NoAddress = { 0x05, 0x61, 0, 0, 0, 0 };
 		static readonly Dictionary<string, byte> Types = new Dictionary<string, byte>
 		{
 			["1372"] = 0x01, ["1322"] = 0x05, ["13S2"] = 0x06, ["1321"] = 0x0b, ["1521"] = 0x07, ["1521LED"] = 0x08,
@@ -48,6 +54,8 @@ namespace Host.Ble
 		readonly bool[] on, held = new bool[2];
 		readonly Dictionary<Characteristic, byte[]> frames = new Dictionary<Characteristic, byte[]>();
 		readonly Dictionary<int, byte[]> slaves = new Dictionary<int, byte[]>();
+		readonly List<byte[]> buttons = new List<byte[]>();
+		readonly Dictionary<int, byte[]> scenarios = new Dictionary<int, byte[]>();
 		byte[] master;
 		int firmware;
 		List<byte> image;
@@ -151,6 +159,18 @@ namespace Host.Ble
 				case 0x52:
 					master = null;
 					return Done;
+				case 0x60 when payload.Length >= 21:
+					buttons.Add(payload[..21]);
+					return Done;
+				case 0x61 when payload.Length >= 19:
+					return buttons.RemoveAll(b => b[19] != 2 && b[16] == payload[16] && b[18] == payload[18]) > 0 ? Done : Refused;
+				case 0x63 when payload.Length >= 23:
+					scenarios[payload[20]] = payload[..23];
+					return Done;
+				case 0x64 when payload.Length >= 21:
+					scenarios.Remove(payload[20]);
+					buttons.RemoveAll(b => b[19] == 2 && b[20] == payload[20]);
+					return Done;
 				case 0x70 when payload.Length > 0 && master != null:
 					var clear = Math.Min(16, payload.Length);
 					return payload[..clear].SequenceEqual(master[..clear]) ? Done : Refused;
@@ -202,16 +222,28 @@ namespace Host.Ble
 		protected override void Heard(Advert advert)
 		{
 			var data = advert.ManufacturerData;
-			if (advert.ManufacturerId != 0x0561 || data?.Length != 9 || !slaves.Values.Append(master).Any(key => key != null && Signed(key, data)))
+			if (advert.ManufacturerId != 0x0561 || data?.Length != 9)
 				return;
-			for (int channel = 1; channel <= on.Length; channel++)
-				if ((data[4] & 1 << channel) != 0)
-					on[channel - 1] = (data[4] & 0x01) != 0;
+			var scenario = scenarios.Values.FirstOrDefault(s => Signed(s[..16], data, NoAddress));
+			if (scenario != null)
+				for (int channel = 1; channel <= on.Length; channel++)
+					on[channel - 1] = Switched(scenario[20 + channel], on[channel - 1]);
+			else if (slaves.Values.Append(master).Any(key => key != null && Signed(key, data, address)))
+			{
+				for (int channel = 1; channel <= on.Length; channel++)
+					if ((data[4] & 1 << channel) != 0)
+						on[channel - 1] = (data[4] & 0x01) != 0;
+			}
+			else
+				return;
 			Changed();
 		}
 
-		/// <summary>The advert's tag: AES-CCM over its header, counter and value, the nonce being this address, the counter and three zero bytes.</summary>
-		bool Signed(byte[] key, byte[] data)
+		/// <summary>A scenario's channel value: 1 on, 0 off, 0xFF as it is, else a level in the low seven bits (on above 0).</summary>
+		static bool Switched(byte value, bool on) => value == 0xFF ? on : value == 1 || (value & 0x80) != 0 && (value & 0x7F) > 0;
+
+		/// <summary>The advert's tag: AES-CCM over its header, counter and value, the nonce being the address (this module's, or none for a virtual button), the counter and three zero bytes.</summary>
+		static bool Signed(byte[] key, byte[] data, byte[] address)
 		{
 			var nonce = address.Concat(data[..4]).Concat(new byte[3]).ToArray();
 			var tag = new byte[4];

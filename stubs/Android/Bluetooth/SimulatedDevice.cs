@@ -90,6 +90,10 @@ namespace Host.Ble
 				case "1521":
 				case "1521LED":
 					return new Module(model, address, firmware);
+				case "ENOCEAN":
+					return new EnoceanButton(address);
+				case "1YP2":
+					return new FinderButton(address, firmware);
 				default:
 					throw new ArgumentException("no simulated BLE device of model " + model);
 			}
