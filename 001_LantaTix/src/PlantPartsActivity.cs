@@ -91,6 +91,11 @@ namespace LantaTix
 
                     return true;
 
+                case Resource.Id.menu_plant_devices:
+                    StartPlantActivity(typeof(PlantDevicesActivity));
+
+                    return true;
+
                 case Resource.Id.menu_plant_settings:
                     StartPlantActivity(typeof(PlantSettingsActivity));
 

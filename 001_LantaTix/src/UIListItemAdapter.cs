@@ -22,6 +22,7 @@ namespace LantaTix
         {
             this.context = context;
             this.listViewModel = listViewModel;
+            listViewModel.ModelChanged += (sender, e) => NotifyDataSetChanged();
         }
 
         public override IUIListItem GetItem (int position)
