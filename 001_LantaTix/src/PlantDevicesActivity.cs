@@ -293,6 +293,9 @@ namespace LantaTix
 
 		private void HandleVirtualButtonsClick(object sender, System.EventArgs e)
 		{
+			var intent = new Intent(this, typeof(PlantVirtualButtonsActivity));
+			intent.PutExtra(Parameters.PlantId, Plant.Id);
+			StartActivity(intent);
 		}
 
 		private void HandleRemotesClick(object sender, System.EventArgs e)

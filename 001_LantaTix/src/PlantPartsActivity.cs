@@ -128,6 +128,7 @@ namespace LantaTix
 
             layoutManager = new LinearLayoutManager(this);
             adapter = new PlantPartsListAdapter(this, viewModel);
+            adapter.ItemClick += (sender, e) => HandleItemClick(e.Item);
 
             list = FindViewById<RecyclerView>(Resource.Id.list);
             list.HasFixedSize = true;
@@ -186,6 +187,73 @@ namespace LantaTix
             }
 
             await viewModel.UpdateFromDevice.Execute(plantDevice);
+        }
+
+        /// <summary>
+        /// A header's icon adds a part of its kind; a part opens the screen that reads it.
+        /// </summary>
+        void HandleItemClick(Common.IDisplayItem item)
+        {
+            Intent intent = null;
+
+            switch (item.UIItemType)
+            {
+                case "L10N-HEADER":
+                    switch ((item as Common.PlantItem).Id)
+                    {
+                        case "header-yesly-devices":
+                            intent = new Intent(this, typeof(PlantDevicesScanActivity));
+                            break;
+
+                        case "header-virtual-buttons":
+                            intent = new Intent(this, typeof(PlantVirtualButtonAddActivity));
+                            break;
+
+                        case "header-wireless-buttons":
+                            intent = new Intent(this, typeof(PlantButtonScanActivity));
+                            break;
+
+                        case "header-finder-buttons":
+                            intent = new Intent(this, typeof(BleDeviceInitActivity));
+                            intent.PutExtra(Parameters.DeviceTag, "1YP2");
+                            break;
+                    }
+                    break;
+
+                case "DEVICE":
+                    var device = (item as Common.PlantDevice).Device;
+
+                    intent = new Intent(this, Common.DeviceInfo.Is13xxFamilyTag(device.Tag) ? typeof(Ble13OverviewActivity) : typeof(Ble15OverviewActivity));
+                    intent.PutExtra(Parameters.DeviceId, device.Id);
+                    break;
+
+                case "DEVICE-BUTTON":
+                    intent = ButtonIntent(typeof(PlantDeviceButtonOverviewActivity), item as Common.IDisplayDeviceButton);
+                    break;
+
+                case "FINDER-BUTTON":
+                    intent = ButtonIntent(typeof(PlantFinderButtonOverviewActivity), item as Common.IDisplayDeviceButton);
+                    break;
+
+                case "VIRTUAL-BUTTON":
+                    intent = ButtonIntent(typeof(PlantVirtualButtonOverviewActivity), item as Common.IDisplayDeviceButton);
+                    break;
+            }
+
+            if (intent != null)
+            {
+                intent.PutExtra(Parameters.PlantId, Plant.Id);
+                StartActivity(intent);
+            }
+        }
+
+        Intent ButtonIntent(System.Type activity, Common.IDisplayDeviceButton button)
+        {
+            var intent = new Intent(this, activity);
+            intent.PutExtra(Parameters.PlantHandle, Plant.Handle);
+            intent.PutExtra(Parameters.ButtonId, button.Id);
+            intent.PutExtra(Parameters.ButtonDeviceCount, button.DeviceCount ?? 0);
+            return intent;
         }
 
         string OnOff(DeviceStatus status)

@@ -243,7 +243,7 @@ namespace Host
 			if (named || shown != null)
 			{
 				text.Append(' ', depth * 2).Append(named ? ResourceTable.Name(view.Id).name + " " : "").Append(view.GetType().Name);
-				text.AppendLine((shown != null ? " " + shown : "") + (view.Enabled ? "" : " (disabled)"));
+				text.AppendLine((shown != null ? " " + shown : "") + (view.Enabled ? "" : " (disabled)") + (view.BackgroundResource != 0 ? " [" + ResourceTable.Name(view.BackgroundResource).name + "]" : ""));
 				depth++;
 			}
 			var all = view.Children.ToList();

@@ -217,9 +217,10 @@ namespace Android.Views
 		{
 		}
 
-		public void SetBackgroundResource(int resid)
-		{
-		}
+		public void SetBackgroundResource(int resid) => BackgroundResource = resid;
+
+		/// <summary>The colour or drawable resource last set as background, which some screens show state by.</summary>
+		internal int BackgroundResource { get; private set; }
 	}
 
 	public class ViewGroup : View
