@@ -350,9 +350,7 @@ namespace LantaTix
 
             toolbar = FindViewById<AndroidX.AppCompat.Widget.Toolbar>(Resource.Id.toolbar);
 
-            // The wizard opens at the virtual button step; the name step is reached only if
-            // something else adds it with tag STEP1.
-            SupportFragmentManager.BeginTransaction().Add(Resource.Id.content, new ScenarioVirtualButtonFragment(), "STEP2").Commit();
+            SupportFragmentManager.BeginTransaction().Add(Resource.Id.content, new ScenarioNameFragment(), "STEP1").Commit();
 
             UXUtils.SetToolbarAsDefaultSupportActionBar(this, toolbar);
         }
