@@ -159,8 +159,8 @@ namespace Host.Ble
 				case 0x52:
 					master = null;
 					return Done;
-				case 0x60 when payload.Length >= 21:
-					buttons.Add(payload[..21]);
+				case 0x60 when payload.Length >= 20:
+					buttons.Add(payload);
 					return Done;
 				case 0x61 when payload.Length >= 19:
 					return buttons.RemoveAll(b => b[19] != 2 && b[16] == payload[16] && b[18] == payload[18]) > 0 ? Done : Refused;
@@ -169,7 +169,7 @@ namespace Host.Ble
 					return Done;
 				case 0x64 when payload.Length >= 21:
 					scenarios.Remove(payload[20]);
-					buttons.RemoveAll(b => b[19] == 2 && b[20] == payload[20]);
+					buttons.RemoveAll(b => b[19] == 2 && b.Length > 20 && b[20] == payload[20]);
 					return Done;
 				case 0x70 when payload.Length > 0 && master != null:
 					var clear = Math.Min(16, payload.Length);
