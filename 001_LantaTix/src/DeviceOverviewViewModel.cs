@@ -84,6 +84,14 @@ namespace LantaTix
                                 UIItemType = "L10N-ITEM-DELETE"
                             },
                             new UIListItem<MenuItemData> {
+                                Id = "action-clone",
+                                UITitle = "deviceoverview_menu_clone_title",
+                                UIText = "deviceoverview_menu_clone_subtitle",
+                                UIIcon = "ic_list_link",
+                                UIItemType = "L10N-ITEM-DELETE",
+                                UIAction = "ic_chevron_right"
+                            },
+                            new UIListItem<MenuItemData> {
                                 Id = "action-become-master",
                                 UITitle = "deviceoverview_menu_become_master_title",
                                 UIText = "deviceoverview_menu_become_master_subtitle",
@@ -168,6 +176,14 @@ namespace LantaTix
                                 UIItemType = "L10N-ITEM-DELETE"
                             },
                             new UIListItem<MenuItemData> {
+                                Id = "action-clone",
+                                UITitle = "deviceoverview_menu_clone_title",
+                                UIText = "deviceoverview_menu_clone_subtitle",
+                                UIIcon = "ic_list_link",
+                                UIItemType = "L10N-ITEM-DELETE",
+                                UIAction = "ic_chevron_right"
+                            },
+                            new UIListItem<MenuItemData> {
                                 Id = "action-become-master",
                                 UITitle = "deviceoverview_menu_become_master_title",
                                 UIText = "deviceoverview_menu_become_master_subtitle",
@@ -248,6 +264,14 @@ namespace LantaTix
                                 UITitle = "action_reset",
                                 UIIcon = "ic_list_restore",
                                 UIItemType = "L10N-ITEM-DELETE"
+                            },
+                            new UIListItem<MenuItemData> {
+                                Id = "action-clone",
+                                UITitle = "deviceoverview_menu_clone_title",
+                                UIText = "deviceoverview_menu_clone_subtitle",
+                                UIIcon = "ic_list_link",
+                                UIItemType = "L10N-ITEM-DELETE",
+                                UIAction = "ic_chevron_right"
                             },
                             new UIListItem<MenuItemData> {
                                 Id = "action-become-master",
