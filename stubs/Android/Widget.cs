@@ -629,13 +629,16 @@ namespace Android.Widget
 			set => RawAdapter = value;
 		}
 
-		public int SelectedItemPosition { get; private set; }
+		int selected;
+
+		/// <summary>No position (-1) while the spinner has no items, as on a phone.</summary>
+		public int SelectedItemPosition => RawAdapter?.Count > 0 ? selected : -1;
 
 		public event EventHandler<ItemSelectedEventArgs> ItemSelected;
 
 		public void SetSelection(int position)
 		{
-			SelectedItemPosition = position;
+			selected = position;
 			RequestItems();
 		}
 
