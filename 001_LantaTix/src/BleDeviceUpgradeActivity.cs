@@ -342,7 +342,7 @@ namespace LantaTix
 
                 if (existing == null)
                 {
-                    existing = await db.CreateDevice(Device, Plant.Handle, isTransient: true);
+                    existing = await db.CreateDevice(Device, Plant.Handle, isTransient: false);
                 }
                 else
                 {

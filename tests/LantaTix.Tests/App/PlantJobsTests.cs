@@ -164,7 +164,7 @@ namespace LantaTix.Tests.App
             Assert.Equal(("Home 1", "OWNER"), (plant.Name, plant.Role));
         }
 
-        private static async Task<JsonElement> SignInNewUser()
+        internal static async Task<JsonElement> SignInNewUser()
         {
             var email = NewEmail();
             var user = await CreateUser(email, "secret1", "Ana", "Novak");
@@ -173,7 +173,7 @@ namespace LantaTix.Tests.App
             return user;
         }
 
-        private static void OpenPlants()
+        internal static void OpenPlants()
         {
             Phone.Tap("\"Devices\"");
             Phone.Tap("\"Plants\"");
@@ -187,12 +187,12 @@ namespace LantaTix.Tests.App
             Phone.Menu("menu_save");
         }
 
-        private static async Task<JsonElement[]> ServerPlants(string token)
+        internal static async Task<JsonElement[]> ServerPlants(string token)
         {
             return (await PostJson("/_api/v1.2/plants/check", token, new { plants = new object[0] })).GetProperty("plants").EnumerateArray().ToArray();
         }
 
-        private static async Task<JsonElement> PostJson(string path, string token, object body)
+        internal static async Task<JsonElement> PostJson(string path, string token, object body)
         {
             using (var client = new HttpClient())
                 return await Data(await client.PostAsJsonAsync(new Uri(LanviVex.AppsBase, path + "?token=" + token), body));
