@@ -41,5 +41,26 @@ namespace LantaTix.Tests.Configurations
             Assert.Equal(expected, command);
             Assert.Equal(130, (await db.LoadKeyByDevice(device.Handle, Key.TypeMaster)).Counter);
         }
+
+        [Fact]
+        public async Task AFirmwareHeaderIsSignedWithAnUnstoredKeysOwnCounterAndLeavesRoomForTheImageSum()
+        {
+            var secret = Enumerable.Range(1, 16).Select(x => (byte)x).ToArray();
+            var encoder = BleDeviceEncoder.CreateWithKey(new Device { Tag = "1521", Address = "05:61:07:00:00:02" }, new Key { Type = Key.TypeMaster, Secret = secret });
+            var header = new byte[] { 1, 0, 0, 0, 0x03, 0xF0 };
+
+            await encoder.EncodeFirmwareUpdate(header, 4);
+            var command = await encoder.EncodeFirmwareUpdate(header, 4);
+            BitUtils.PutUInt32Big(BitUtils.Checksum32(Enumerable.Repeat((byte)0xFF, 1000).ToArray()), command, 14);
+
+            // Counter 0 -> 129 -> 130 in memory; the tag covers header and counter only.
+            var expected = header.Concat(new byte[] { 130, 0, 0, 0 }).Concat(new byte[4]).Concat(new byte[] { 0x00, 0x03, 0xE4, 0x18 }).ToArray();
+            var ccm = new CcmBlockCipher(new AesEngine());
+            ccm.Init(true, new AeadParameters(new KeyParameter(secret), 32, new byte[] { 0x05, 0x61, 0x07, 0x00, 0x00, 0x02, 130, 0, 0, 0, 0, 0, 0 }));
+            ccm.ProcessAadBytes(expected, 0, 10);
+            ccm.DoFinal(expected, 10);
+            Assert.Equal(expected, command);
+            Assert.Equal(130, encoder.Key.Counter);
+        }
     }
 }
