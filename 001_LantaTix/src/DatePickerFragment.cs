@@ -8,6 +8,8 @@ using Android.Text;
 using Android.Views;
 using Android.Widget;
 
+using DialogFragment = AndroidX.Fragment.App.DialogFragment;
+
 namespace LantaTix
 {
     /// <summary>

@@ -11,8 +11,6 @@ using Android.Support.V7.Widget;
 using LantaTix.Configurations;
 using LantaTix.Common;
 
-using static LantaTix.AppConstants;
-
 namespace LantaTix
 {
 	/// <summary>
@@ -121,7 +119,7 @@ namespace LantaTix
 
 				// Invisible rather than Gone keeps row layout stable whether or not delete is
 				// offered.
-				delete.Visibility = item.ShowDelete ? ViewStates.Visible : ViewStates.Invisible;
+				delete.Visibility = item.ShowAction ? ViewStates.Visible : ViewStates.Invisible;
 				description.Visibility = ViewStates.Gone;
 				info2.Visibility = ViewStates.Gone;
 			}

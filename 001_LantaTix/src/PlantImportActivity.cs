@@ -59,8 +59,8 @@ namespace LantaTix
                         {
                             // The count of existing home plants fills the default name of the new
                             // one, giving each import a distinct name.
-                            var n = await db.GetPlantsCount(PlantType.Home);
-                            var plant = await db.CreatePlant(PlantType.Home, string.Format(this.Resources.GetString(Resource.String.account_devices_import_default_name), n));
+                            var n = await db.GetPlantsCount();
+                            var plant = await db.CreatePlant(null, string.Format(this.Resources.GetString(Resource.String.account_devices_import_default_name), n));
 
                             // The plant is created first so the restored data has a target to go
                             // into.

@@ -9,6 +9,8 @@ using Android.Text.Format;
 using Android.Views;
 using Android.Widget;
 
+using DialogFragment = AndroidX.Fragment.App.DialogFragment;
+
 namespace LantaTix
 {
     /// <summary>
