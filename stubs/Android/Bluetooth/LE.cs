@@ -127,6 +127,8 @@ namespace Android.Bluetooth.LE
 		public IList<OS.ParcelUuid> ServiceUuids { get; }
 
 		public byte[] GetManufacturerSpecificData(int manufacturerId) => advert.ManufacturerData != null && advert.ManufacturerId == manufacturerId ? advert.ManufacturerData.ToArray() : null;
+
+		public byte[] GetBytes() => advert.GetBytes();
 	}
 }
 

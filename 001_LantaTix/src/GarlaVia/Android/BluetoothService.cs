@@ -46,7 +46,7 @@ namespace GarlaVia.Android
                     else
                         service.Scan(false);
 
-                    Log.Debug(BluetoothService.Tag, "BLE STATE CHANGE({0:X}): OnReceive({1}): state = {2}",
+                    Log.Debug(Tag, "BLE STATE CHANGE({0:X}): OnReceive({1}): state = {2}",
                         this, intent, (global::Android.Bluetooth.State)state);
                 }
             }
@@ -497,7 +497,7 @@ namespace GarlaVia.Android
             if (!IsScanning)
                 return;
 
-            var device = new ScanDevice
+            var device = new Mobile.ScanDevice
             {
                 Tag = tag,
                 Address = DeviceConfig.GetDeviceAddress(tag, data) ?? result.Device.Address,
