@@ -9,7 +9,6 @@ using Android.Widget;
 using Android.Support.V7.App;
 using V4 = Android.Support.V4.App;
 using Android.Support.V4.View;
-using Android.Support.V4.Widget;
 using Android.Support.V7.Widget;
 using Android.Support.Design.Widget;
 using Android.Util;
@@ -17,8 +16,6 @@ using Android.Webkit;
 
 using LantaTix.Configurations;
 using Square.Picasso;
-
-using static LantaTix.AppConstants;
 
 namespace LantaTix
 {

@@ -445,7 +445,7 @@ namespace LantaTix
 
 		readonly byte[] emptyBlock = new byte[2] { 0x00, 0x00 };
 		readonly byte[] blockData = new byte[20];
-		public BleTransactionManager WriteStream(UUID uuid, byte[] data, Action<UUID, byte[], bool> callback = null, UUID uuidCheck = null, Func<byte[], bool> predicate = null, Func<byte[], bool> validityCheck = null, int? delay = null)
+		public BleTransactionManager WriteStream(UUID uuid, byte[] data, Action<UUID, byte[], bool> callback = null, UUID uuidCheck = null, Func<byte[], bool> predicate = null, Func<byte[], bool> validityCheck = null, int? writeDelay = null)
 		{
 			if (uuid == null)
 				throw new ArgumentNullException(nameof(uuid));
@@ -476,7 +476,7 @@ namespace LantaTix
 				StreamWriteId = 1,
 				CheckPredicate = predicate,
 				CheckValidity = validityCheck,
-				Delay = delay,
+				Delay = writeDelay < 0 ? null : writeDelay,
 				Callback = callback
 			};
 			gattQueue.Enqueue(command);

@@ -14,7 +14,7 @@ namespace LantaTix
 {
 	public static class UXUtils
 	{
-		public static void SetToolbarAsDefaultSupportActionBar(AppCompatActivity activity, Toolbar toolbar)
+		public static void SetToolbarAsDefaultSupportActionBar(this AppCompatActivity activity, Toolbar toolbar)
 		{
 			SetToolbarAsDefaultSupportActionBar(activity, toolbar, null);
 		}

@@ -7,6 +7,23 @@ namespace Android.Support.V4.App
 	public class Fragment : AndroidX.Fragment.App.Fragment
 	{
 	}
+
+	public abstract class FragmentStatePagerAdapter : AndroidX.Fragment.App.FragmentStatePagerAdapter
+	{
+		protected FragmentStatePagerAdapter(AndroidX.Fragment.App.FragmentManager fm) : base(fm)
+		{
+		}
+	}
+}
+
+namespace Android.Support.V4.View
+{
+	public class ViewPager : AndroidX.ViewPager.Widget.ViewPager
+	{
+		public ViewPager(Context context, IAttributeSet attrs) : base(context, attrs)
+		{
+		}
+	}
 }
 
 namespace Android.Support.V7.App
@@ -49,6 +66,18 @@ namespace Android.Support.V7.Widget
 
 namespace Android.Support.Design.Widget
 {
+	/// <summary>The tabs of a pager's pages; the pager itself shows and switches the page.</summary>
+	public class TabLayout : Views.ViewGroup
+	{
+		public TabLayout(Context context, IAttributeSet attrs) : base(context, attrs)
+		{
+		}
+
+		public void SetupWithViewPager(AndroidX.ViewPager.Widget.ViewPager viewPager)
+		{
+		}
+	}
+
 	public class FloatingActionButton : Google.Android.Material.FloatingActionButton.FloatingActionButton
 	{
 		public FloatingActionButton(Context context, IAttributeSet attrs) : base(context, attrs)

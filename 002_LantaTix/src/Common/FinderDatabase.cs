@@ -781,7 +781,7 @@ namespace LantaTix.Common
         /// give 3, {1,2,3} give 4, and no keys gives 1. The loop stops below max because max itself
         /// is in use.
         /// </summary>
-        private int GetButtonsFreeIndexByKeys(IEnumerable<Key> keys)
+        public int GetDeviceButtonsFreeIndexByDevice(IEnumerable<Key> keys)
         {
             if (keys == null)
                 throw new ArgumentNullException("keys");
@@ -805,7 +805,7 @@ namespace LantaTix.Common
                 throw new ArgumentNullException("deviceHandle");
             var one = await ListDeviceButtonsByDevice(deviceHandle, channel);
             var two = await ListFinderButtonsByDevice(deviceHandle, channel);
-            return GetButtonsFreeIndexByKeys(one.Select(x => x.Item2).Concat(two.Select(x => x.Item2)));
+            return GetDeviceButtonsFreeIndexByDevice(one.Select(x => x.Item2).Concat(two.Select(x => x.Item2)));
         }
 
         public async Task<VirtualButton> CreateVirtualButton(String plantHandle, String handle)

@@ -103,6 +103,8 @@ namespace LantaTix.Configurations
 			return null;
 		}
 
+		public static Guid GetDeviceUuid(this DeviceInfo deviceInfo) => GetDeviceUuid(deviceInfo.Tag);
+
 		public static Guid GetDeviceUuid(string tag)
 		{
 			switch (tag)
