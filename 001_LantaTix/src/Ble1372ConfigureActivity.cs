@@ -16,8 +16,6 @@ using LantaTix.Configurations;
 
 using V7 = Android.Support.V7.Widget;
 
-using static LantaTix.AppConstants;
-
 namespace LantaTix
 {
 	[Activity (Theme="@style/LantaTix", ScreenOrientation = ScreenOrientation.Portrait, WindowSoftInputMode = SoftInput.StateHidden | SoftInput.AdjustPan)]
@@ -65,7 +63,7 @@ namespace LantaTix
 			// for null to ignore events fired in between.
 			await UpdateData ();
 			UpdateUI ();
-			AwakeDevices (10000);
+			AwakeDevices (interval: 10000);
 		}
 
 		protected override void OnPause ()
@@ -208,7 +206,7 @@ namespace LantaTix
 				// Deserialized once and then edited in place; later UpdateUI calls keep the
 				// pending edits instead of reloading the device.
 				if (data == null)
-					data = Device13xxData.Deserialize (Device);
+					data = Device13xx2ChData.Deserialize (Device);
 
 				if (functionSpinner.Adapter == null)
 					functionSpinner.Adapter = new FunctionListAdapter (this, Device13xxFunction.ByPosition (DeviceInfo.Tag, Channel).ToArray ());
@@ -289,7 +287,7 @@ namespace LantaTix
 				// configuration and saving it at once, because no device write follows in this
 				// case.
 				var channel2Name = data.GetName (2);
-				data = Device13xxData.Deserialize (Device);
+				data = Device13xx2ChData.Deserialize (Device);
 				data.SetName (2, channel2Name);
 
 				using (var db = Platform.GetDatabase (this)) {

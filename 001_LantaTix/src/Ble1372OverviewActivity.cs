@@ -50,7 +50,7 @@ namespace LantaTix
 			await UpdateDeviceData ();
 			UpdateUI ();
 			// Runs after all data is loaded, including when the read failed and Finish was called.
-			AwakeDevices (10000);
+			AwakeDevices (interval: 10000);
 		}
 
 		protected override void OnPause ()
@@ -134,7 +134,7 @@ namespace LantaTix
 			}
 
 			if (Device != null) {
-				var device = Device13xxData.Deserialize (Device);
+				var device = Device13xx2ChData.Deserialize (Device);
 				switch (position) {
 				case 0:
 					var f1 = (this.pager.Adapter as PagerAdapter).GetItem (0) as Ble1372OverviewFragment;

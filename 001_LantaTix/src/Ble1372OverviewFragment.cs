@@ -80,7 +80,7 @@ namespace LantaTix
 			return view;
 		}
 
-		public void UpdateUI (string tag, Device13xxData data, int buttonsCount)
+		public void UpdateUI (string tag, Device13xx2ChData data, int buttonsCount)
 		{
 			// Data is required; callers deserialize it from the stored device before calling.
 			if (data == null) {

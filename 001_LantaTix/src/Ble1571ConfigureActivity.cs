@@ -62,7 +62,7 @@ namespace LantaTix
             await UpdateData();
             UpdateUI();
             // The wake-up runs only after the data has loaded and the UI has been filled.
-            AwakeDevices(10000); // 10 sec
+            AwakeDevices(interval: 10000); // 10 sec
         }
 
         protected override void OnPause()
@@ -97,7 +97,7 @@ namespace LantaTix
             toolbar = FindViewById<Toolbar>(Resource.Id.toolbar);
             // The functions offered depend on the channel number passed in the intent, which
             // defaults to 0.
-            var adapter = new FunctionListAdapter(this, Device15xxFunction.ByPosition(Channel).ToArray());
+            var adapter = new FunctionListAdapter(this, Device15xxFunction.ByPosition("1571", Channel).ToArray());
 
             functionSpinner = FindViewById<Spinner>(Resource.Id.c_1571_e_function);
             functionSpinner.Adapter = adapter;
@@ -314,7 +314,7 @@ namespace LantaTix
             if (data != null) {
                 using (new Platform(this)) {
                     var name = data.GetName(Channel);
-                    var function = data.GetFunction(Channel);
+                    var function = data.GetFunction("1571", Channel);
 
                     // Setting Text fires AfterTextChanged, which calls SetName and then UpdateUI
                     // again. Writing only when the text differs stops that loop and avoids
@@ -335,7 +335,7 @@ namespace LantaTix
                     regulationValue.Text = (data.GetDimRegulation(Channel) + 1).ToString();
                     memory.Checked = data.GetMemory(Channel);
                     blackout.Checked = data.GetBlackout(Channel);
-                    functionSpinner.SetSelection(Device15xxFunction.GetPosition(function, Channel));
+                    functionSpinner.SetSelection(Device15xxFunction.GetPosition(function, "1571", Channel));
                     Ble1571Helpers.DisplayFunction(this, functionImage, functionDescription, function);
                 }
             }

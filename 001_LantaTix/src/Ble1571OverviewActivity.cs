@@ -57,7 +57,7 @@ namespace LantaTix {
             await UpdateData();
             await UpdateDeviceData();
             UpdateUI();
-            AwakeDevices(10000);
+            AwakeDevices(interval: 10000);
         }
 
         protected override void OnPause() {
@@ -105,7 +105,7 @@ namespace LantaTix {
                 UpdateFragment(e.Position);
             };
             FindViewById<Android.Support.Design.Widget.TabLayout>(Resource.Id.tabs).SetupWithViewPager(pager);
-            UXUtils.SetToolbarAsDefaultSupportActionBar((AppCompatActivity)this, toolbar);
+            UXUtils.SetToolbarAsDefaultSupportActionBar(this, toolbar);
         }
 
         async Task UpdateData() {

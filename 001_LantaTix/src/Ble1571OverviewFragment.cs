@@ -66,7 +66,7 @@ namespace LantaTix {
             // Views are null until OnCreateView has run, so updates that come in earlier are
             // ignored.
             if (name == null) return;
-            var function = data.GetFunction(channel);
+            var function = data.GetFunction("1571", channel);
             // Only channel 1 has a name field in the data.
             name.Text = channel == 1 ? data.Ch1Name : "";
             test.SetText(channel == 1 ? Resource.String.device_overview_test_session : Resource.String.device_overview_test_channel);

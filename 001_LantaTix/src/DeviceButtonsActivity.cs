@@ -57,7 +57,7 @@ namespace LantaTix
             await UpdateData();
             UpdateUI();
             // Runs after the first load so Device is set before devices are woken.
-            AwakeDevices(10000);
+            AwakeDevices(interval: 10000);
         }
 
         protected override async void OnResume()

@@ -96,7 +96,7 @@ namespace LantaTix
                 Plant = await db.LoadPlant(Intent.GetIntExtra(Parameters.PlantId, 0));
                 // The shared list is refreshed from the server before being read from the local
                 // database.
-                await LanviVex.UpdatePlantsShared(platform, Plant.Handle);
+                await LanviVex.CheckPlantsShared(platform, Plant.Handle);
                 plantsShared = await db.ListPlantsShared(Plant.Handle);
             }
             HideBusy();
