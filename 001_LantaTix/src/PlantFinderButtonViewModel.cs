@@ -60,15 +60,6 @@ namespace LantaTix
             },
             new UIListItem
             { 
-                Id = "action-replace",
-                UITitle = "finder_button_overview_menu_replace_title",
-                UIText = "finder_button_overview_menu_replace_subtitle",
-                UIIcon = "ic_list_restore",
-                UIItemType = "L10N-ITEM-DELETE",
-                UIAction = "ic_chevron_right"
-            },
-            new UIListItem
-            { 
                 Id = "action-firmware-update",
                 UITitle = "finder_button_overview_menu_firmware_update_title",
                 UIText = "finder_button_overview_menu_firmware_update_subtitle",

@@ -163,7 +163,8 @@ namespace Host.Ble
 					buttons.Add(payload);
 					return Done;
 				case 0x61 when payload.Length >= 19:
-					return buttons.RemoveAll(b => b[19] != 2 && b[16] == payload[16] && b[18] == payload[18]) > 0 ? Done : Refused;
+					buttons.RemoveAll(b => b[19] != 2 && b[16] == payload[16] && b[18] == payload[18]);
+					return Done;
 				case 0x63 when payload.Length >= 23:
 					scenarios[payload[20]] = payload[..23];
 					return Done;
