@@ -58,9 +58,14 @@ namespace Host
 			Run(() => Application.Context.StartActivity(main));
 		}
 
-		/// <summary>Starts a registered activity by its class name, as Android can.</summary>
-		public static void Start(string activity) => Run(() =>
-			Application.Context.StartActivity(Application.AppAssembly.GetTypes().Single(t => t.Name == activity && typeof(Activity).IsAssignableFrom(t))));
+		/// <summary>Starts a registered activity by its class name, as Android can, with whole-number extras given as NAME=VALUE.</summary>
+		public static void Start(string activity, params string[] extras) => Run(() =>
+		{
+			var intent = new Intent(Application.Context, Application.AppAssembly.GetTypes().Single(t => t.Name == activity && typeof(Activity).IsAssignableFrom(t)));
+			foreach (var extra in extras)
+				intent.PutExtra(extra.Split('=')[0], int.Parse(extra.Split('=')[1]));
+			Application.Context.StartActivity(intent);
+		});
 
 		public static Activity Current => ActivityStack.Top;
 

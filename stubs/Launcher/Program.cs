@@ -34,7 +34,7 @@ static class Program
 					case "nfc": Phone.Nfc(Arg(1)); break;
 					case "touch": Phone.Touch(Arg(1), Rest(2).Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Point).ToArray()); break;
 					case "barcode": Phone.ShowBarcode(Rest(1)); break;
-					case "start": Phone.Start(Arg(1)); break;
+					case "start": Phone.Start(Arg(1), Rest(2).Split(' ', StringSplitOptions.RemoveEmptyEntries)); break;
 					case "ble" when Arg(1) == "add": var device = Arg(2).Split(' ', StringSplitOptions.RemoveEmptyEntries); Phone.AddBleDevice(device[0], device[1], device.Length > 2 ? int.Parse(device[2]) : 0); Console.Write(Phone.BleDeviceLabel(device[1]) is string label ? "LABEL: " + label + "\n" : ""); break;
 					case "ble" when Arg(1) == "remove": Phone.RemoveBleDevice(Arg(2)); break;
 					case "ble" when Arg(1) == "press" || Arg(1) == "release": var button = Arg(2).Split(' ', StringSplitOptions.RemoveEmptyEntries); Phone.PressBleButton(button[0], button.Length > 1 ? int.Parse(button[1]) : 1, Arg(1) == "press"); break;
