@@ -110,9 +110,9 @@ namespace LantaTix
             {
                 case StepRecipient:
                     prev.Enabled = false;
-                    // Sharing with one's own address is blocked regardless of the other fields;
+                    // Sharing with one's own address is blocked when typed, regardless of the other fields;
                     // the comparison ignores case and surrounding spaces.
-                    if (LanviVex.Configuration.UserEmail.Trim().ToLower() == ShareInfo.RecipientEmail.Trim().ToLower())
+                    if (!this.Intent.GetBooleanExtra(Parameters.RecipientIsMyYesly, false) && LanviVex.Configuration.UserEmail.Trim().ToLower() == ShareInfo.RecipientEmail.Trim().ToLower())
                     {
                         next.Enabled = false;
                         Toast.MakeText(this, this.Resources.GetString(Resource.String.plant_share_admin_is_user), ToastLength.Long).Show();
@@ -140,8 +140,7 @@ namespace LantaTix
 
         /// <summary>
         /// The "my" flag fills in the current user as recipient and also forces read-only on line
-        /// 416. On the recipient step that recipient matches the user's own address, so Next stays
-        /// disabled.
+        /// 416.
         /// </summary>
         private async Task UpdateData()
         {

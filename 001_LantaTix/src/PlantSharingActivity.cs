@@ -165,10 +165,10 @@ namespace LantaTix
                 this.Plant = await db.LoadPlant(this.Intent.GetIntExtra(Parameters.PlantId, 0));
 
                 var ps = await db.ListPlantsShared(this.Plant.Handle);
-                // Disabled requests and requests addressed to the current user are hidden from the
-                // list.
+                // Disabled requests are hidden from the list, and so are requests addressed to the
+                // current user unless the list was opened for the user's own account.
                 this.plantsShared = ps
-                    .Where(x => x.Status != "DISABLED" && x.RecipientEmail != email)
+                    .Where(x => x.Status != "DISABLED" && (x.RecipientEmail != email || this.Intent.GetBooleanExtra(Parameters.RecipientIsMyYesly, false)))
                     .ToArray();
             }
         }

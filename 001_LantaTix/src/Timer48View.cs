@@ -488,7 +488,7 @@ namespace LantaTix
 
             // Atan2 runs clockwise on screen because y points down. For example, 0 degrees (3
             // o'clock) gives index 11 + 0 = 11; -90 degrees (top) gives 59 - 12 = 47; 180 degrees
-            // gives 11 + 24 = 35.
+            // gives 12 + 24 = 36.
             float angle = (float)(Math.Atan2(dY, dX) * 180.0f / Math.PI);
 
             int index = 0;
@@ -500,10 +500,10 @@ namespace LantaTix
                 index = 59 + (int)(angle / HALF_SWEEP);
 
             if (angle > 0 && angle <= 90)
-                index = 11 + (int)(angle / HALF_SWEEP);
+                index = 12 + (int)(angle / HALF_SWEEP);
 
             if (angle > 90 && angle <= 180)
-                index = 11 + (int)(angle / HALF_SWEEP);
+                index = 12 + (int)(angle / HALF_SWEEP);
 
             Debug.Print("Index: " + index + " for angle " + angle + " radius " + radius);
 

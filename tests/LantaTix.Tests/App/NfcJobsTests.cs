@@ -76,10 +76,10 @@ namespace LantaTix.Tests.App
             Phone.Dialog("1");
             Phone.Select("configure1251_pager", 1);
 
-            // The dial is 1000 px square: its centre unlocks editing; on the ring (877, 686) is
-            // 07:00 and (686, 877) 09:30; the top corners copy and paste.
+            // The dial is 1000 px square: its centre unlocks editing; on the ring (898, 635) is
+            // 07:00 and (733, 849) 09:30; the top corners copy and paste.
             Phone.Touch("timer", (500, 500));
-            Phone.Touch("timer", (877, 686), (686, 877));
+            Phone.Touch("timer", (898, 635), (733, 849));
             Phone.Touch("timer", (500, 500));
             Phone.Touch("timer", (50, 50));
             Phone.Select("configure1251_pager", 2);

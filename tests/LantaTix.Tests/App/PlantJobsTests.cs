@@ -164,6 +164,26 @@ namespace LantaTix.Tests.App
             Assert.Equal(("Home 1", "OWNER"), (plant.Name, plant.Role));
         }
 
+        [Fact]
+        public async Task SharingWithOnesOwnAccountSendsTheHandoverAndListsItAsWaiting()
+        {
+            var user = await SignInNewUser();
+            OpenPlants();
+            Phone.Tap("\"Home 1\"");
+            Phone.Menu("menu_plant_share");
+            Until(() => Phone.Screen().Contains("email EditText \"" + user.GetProperty("email").GetString() + "\""));
+            Phone.Tap("next_btn");
+            Phone.Tap("skip_pin_btn");
+            Phone.Tap("next_btn");
+
+            Until(() => Phone.Current is PlantPartsActivity);
+            var handover = (await Get("/_api/v1.2/plants/handovers", user.GetProperty("mobileToken").GetString())).GetProperty("plantsShared").EnumerateArray().Single();
+            Assert.False(handover.GetProperty("hasPin").GetBoolean());
+            Phone.Menu("menu_plant_share");
+            Until(() => Phone.Screen().Contains(", waiting\""));
+            Assert.IsType<PlantSharingActivity>(Phone.Current);
+        }
+
         internal static async Task<JsonElement> SignInNewUser()
         {
             var email = NewEmail();
