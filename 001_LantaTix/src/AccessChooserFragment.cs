@@ -108,8 +108,8 @@ namespace LantaTix
 
 		private void HandleEmailClick(object sender, EventArgs e)
 		{
-			Activity.StartActivity(typeof(RegisterActivity));
 			Dismiss();
+			Activity.StartActivity(typeof(RegisterActivity));
 		}
 
 		#endregion
@@ -142,6 +142,7 @@ namespace LantaTix
 					await LanviVex.UpdateConfigurationsFromCloud(platform);
 					var message = string.Format(Resources.GetString(Resource.String.message_login_success), res.Data.UserLoginName);
 					Toast.MakeText(Activity, message, ToastLength.Short).Show();
+					Activity.Finish();
 				}
 				else
 				{
@@ -161,7 +162,7 @@ namespace LantaTix
 
 		private void HandleFacebookClick(object sender, EventArgs e)
 		{
-			LoginManager.Instance.LogInWithReadPermissions(Activity, LanviVex.FacebookScopes);
+			LoginManager.Instance.LogInWithReadPermissions(this, LanviVex.FacebookScopes);
 		}
 
 		/// <summary>
@@ -195,6 +196,7 @@ namespace LantaTix
 					await LanviVex.UpdateConfigurationsFromCloud(platform);
 					var message = string.Format(Resources.GetString(Resource.String.message_login_success), res.Data.UserLoginName);
 					Toast.MakeText(Activity, message, ToastLength.Short).Show();
+					Activity.Finish();
 				}
 				else
 				{

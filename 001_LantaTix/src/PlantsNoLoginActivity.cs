@@ -57,12 +57,14 @@ namespace LantaTix
 
         /// <summary>
         /// Finishing on pause removes this screen once another activity covers it, so returning
-        /// from login does not land here again.
+        /// from login does not land here again. While the sheet is up its sign-in answers here, so
+        /// it stays.
         /// </summary>
         protected override void OnPause()
         {
             base.OnPause();
-            Finish();
+            if (SupportFragmentManager.FindFragmentByTag("ACCESS") == null)
+                Finish();
         }
     }
 }

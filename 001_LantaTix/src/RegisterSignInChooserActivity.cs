@@ -15,7 +15,7 @@ namespace LantaTix
 {
     /// <summary>
     /// Entry screen for choosing between login and registration. It finishes itself when paused, so
-    /// it never stays in the back stack.
+    /// it never stays in the back stack, unless the registration sheet is up.
     /// </summary>
     [Activity(ScreenOrientation = ScreenOrientation.Portrait, Theme = "@style/LantaTix")]
     public class RegisterSignInChooserActivity : BaseActivity
@@ -88,12 +88,13 @@ namespace LantaTix
 
         /// <summary>
         /// Finishing on pause means that opening login or a dialog-launched screen removes this
-        /// chooser. Back then skips it.
+        /// chooser. Back then skips it. While the sheet is up its sign-in answers here, so it stays.
         /// </summary>
         protected override void OnPause()
         {
             base.OnPause();
-            Finish();
+            if (SupportFragmentManager.FindFragmentByTag("ACCESS") == null)
+                Finish();
         }
     }
 }

@@ -67,6 +67,8 @@ namespace Xamarin.Facebook.Login
 		public void UnregisterCallback(ICallbackManager callbackManager) => ((CallbackManager)callbackManager).Login = null;
 
 		public void LogInWithReadPermissions(Activity activity, IList<string> permissions) => activity.StartActivityForResult(new Intent(activity, typeof(Host.AccountPickerActivity)).PutExtra(Host.AccountPickerActivity.ExtraTitle, "Log in with Facebook"), RequestCode);
+
+		public void LogInWithReadPermissions(AndroidX.Fragment.App.Fragment fragment, IList<string> permissions) => fragment.StartActivityForResult(new Intent(fragment.Activity, typeof(Host.AccountPickerActivity)).PutExtra(Host.AccountPickerActivity.ExtraTitle, "Log in with Facebook"), RequestCode);
 	}
 
 	public sealed class LoginResult : Java.Lang.Object

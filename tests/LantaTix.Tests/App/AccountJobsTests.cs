@@ -111,6 +111,20 @@ namespace LantaTix.Tests.App
         }
 
         [Fact]
+        public void FacebookFromTheRegisterSheetSignsInThePhonesAccount()
+        {
+            Phone.AccountEmail = NewEmail();
+            Phone.Tap("\"Sign in\"");
+            Phone.Tap("activityChooserButtonRegister");
+            Phone.Tap("buttonFacebook");
+
+            Phone.Tap("\"" + Phone.AccountEmail + "\"");
+
+            Until(() => Phone.Current is MainActivity && LanviVex.IsAuthenticated);
+            Assert.Contains("cabTextName TextView \"" + Phone.AccountEmail + "\"", Phone.Screen());
+        }
+
+        [Fact]
         public async Task LogOutClearsTheProfileTokenAndLocalPlants()
         {
             var email = NewEmail();
