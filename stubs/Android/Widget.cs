@@ -633,7 +633,7 @@ namespace Android.Widget
 		/// <summary>As on a phone, the listener hears of the selection after the layout pass, the first one included.</summary>
 		internal override void OnItemsLaid()
 		{
-			if (RawAdapter.Count > 0 && notified != SelectedItemPosition)
+			if (RawAdapter?.Count > 0 && notified != SelectedItemPosition)
 			{
 				notified = SelectedItemPosition;
 				ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, Children.ElementAtOrDefault(SelectedItemPosition), SelectedItemPosition, SelectedItemPosition));

@@ -109,6 +109,15 @@ namespace LantaTix.Tests.App
             Phone.Tap("\"Hall light\"");
             Phone.Tap("\"Scenarios\"");
             Phone.Tap("\"Evening on\"");
+            var mark = Phone.Printed.Count;
+            Phone.Tap("\"Edit\"");
+            Phone.Tap("next");
+            Phone.Tap("Next");
+            Phone.Tap("\"Evening\"");
+            Phone.Tap("buttonNext");
+            Phone.Tap("ScenarioDeviceButtonFragmentSkip");
+            Within(30, "BleScenarioOverviewActivity");
+            Assert.DoesNotContain(Phone.Printed.Skip(mark), line => line.StartsWith("CRASH"));
             Phone.Tap("\"Unpair\"");
             Phone.Dialog("positive");
             Within(30, "name TextView \"Scenario 1\"");
