@@ -12,9 +12,9 @@ namespace LantaTix.Server
 	{
 		const int Size = 1024;
 
-		// the levels the app's own checks look for: 0x10 on 13xx, 13 on 15xx (forced upgrade), 4 on 1YP2 (button configuration)
+		// the levels the app's own checks look for: 0x10 on 13xx, 13 on 15xx and 5 on 1YP2 (forced upgrade)
 		static readonly Dictionary<string, int> Newest = new Dictionary<string, int> {
-			["1321"] = 16, ["1322"] = 16, ["1372"] = 16, ["13S2"] = 16, ["1571"] = 13, ["1521"] = 13, ["1521LED"] = 13, ["1YP2"] = 4,
+			["1321"] = 16, ["1322"] = 16, ["1372"] = 16, ["13S2"] = 16, ["1571"] = 13, ["1521"] = 13, ["1521LED"] = 13, ["1YP2"] = 5,
 		};
 
 		public static bool TryNewest(string model, out int version)

@@ -1,4 +1,4 @@
-// Stands in for a 1YP2 two-button finder button: its advert, the master key and button modes written to it.
+// Stands in for a 1YP2 two-button finder button: its advert, the master key and button modes written to it and its firmware upgrade.
 using System;
 using System.Linq;
 using Android.Bluetooth;
@@ -13,7 +13,8 @@ namespace Host.Ble
 	/// modules' one: e2 takes commands in 20-byte chunks (command byte, counter, payload, tag; tags
 	/// are not checked): 0x50 master key, 0x10 a button's mode (button at payload 16, mode at 19);
 	/// reading e2 gives the last command's status (0x00 done, 0xFF refused). e3 and e4 read as
-	/// status, four zero bytes, then the mode of button 1 or 2, in 32 bytes.
+	/// status, four zero bytes, then the mode of button 1 or 2, in 32 bytes. e5 and e6 take a
+	/// firmware upgrade as the modules' do (FirmwareUpgrade).
 	/// </summary>
 	sealed class FinderButton : EnoceanButton
 	{
@@ -23,8 +24,9 @@ namespace Host.Ble
 		static readonly Guid Service = Uuid(0xe0);
 
 		readonly byte[] address;
-		readonly int firmware;
+		int firmware;
 		readonly Characteristic commands;
+		readonly FirmwareUpgrade upgrade;
 		readonly Characteristic[] modes;
 		byte[] frame, master;
 
@@ -36,6 +38,7 @@ namespace Host.Ble
 			this.firmware = firmware;
 			commands = Add(Service, Uuid(0xe2), Reply(Done));
 			modes = new[] { Add(Service, Uuid(0xe3), Mode(0)), Add(Service, Uuid(0xe4), Mode(0)) };
+			upgrade = new FirmwareUpgrade("1YP2", Add(Service, Uuid(0xe5), Array.Empty<byte>()), Add(Service, Uuid(0xe6), new byte[4]));
 		}
 
 		static Guid Uuid(int id) => new Guid($"d973f2{id:x2}-b19e-11e2-9e96-0800200c9a66");
@@ -57,6 +60,15 @@ namespace Host.Ble
 
 		protected override GattStatus Write(Characteristic characteristic, byte[] value)
 		{
+			if (characteristic == upgrade.Write)
+			{
+				if (upgrade.Stream(value) is int version)
+				{
+					firmware = version;
+					Changed();
+				}
+				return GattStatus.Success;
+			}
 			if (characteristic != commands)
 				return GattStatus.WriteNotPermitted;
 			frame = (frame ?? Array.Empty<byte>()).Concat(value).ToArray();

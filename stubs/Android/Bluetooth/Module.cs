@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 using Android.Bluetooth;
 
 namespace Host.Ble
@@ -22,11 +21,7 @@ namespace Host.Ble
 	/// 20, one value a channel from 21), 0x64 clears a scenario and its button; reading e2 gives the
 	/// status of the last frame (0x00 done, 0xFF refused) in 20 bytes. On e3/e4 it keeps the channel
 	/// record of a 0x01 frame (23 bytes after the counter); reading gives status, four zero bytes,
-	/// the record, four zero bytes. Firmware: e5 takes the header (0x01, 0, 0, length in 3 bytes, counter, tag,
-	/// 32-bit byte sum) and then blocks (0x02, number from 2, 16 bytes, 8-bit sum); e6 reads type 1
-	/// with 0xFE once the header is taken, then type 2 with 0xFF when the image is whole, its sum
-	/// matches and it is an image for this model (its version then becomes the firmware), else 0x01
-	/// (transfer) or 0x02 (another model's image).
+	/// the record, four zero bytes. Firmware: e5 and e6 take an upgrade as FirmwareUpgrade describes.
 	/// Adverts the phone sends are heard: one with a tag made by the master or a slave key for this
 	/// address (as Device13xxEncoder.EncodeButton makes them) switches each channel whose bit
 	/// (1 &lt;&lt; channel) is set on while bit 0 is set and off when it is clear; awake adverts carry no
@@ -49,7 +44,8 @@ namespace Host.Ble
 		readonly string model;
 		readonly bool dimmer;
 		readonly byte[] address;
-		readonly Characteristic commands, firmwareWrite, firmwareState;
+		readonly Characteristic commands;
+		readonly FirmwareUpgrade upgrade;
 		readonly Characteristic[] channels;
 		readonly bool[] on, held = new bool[2];
 		readonly Dictionary<Characteristic, byte[]> frames = new Dictionary<Characteristic, byte[]>();
@@ -58,9 +54,6 @@ namespace Host.Ble
 		readonly Dictionary<int, byte[]> scenarios = new Dictionary<int, byte[]>();
 		byte[] master;
 		int firmware;
-		List<byte> image;
-		int imageLength, nextBlock;
-		uint imageSum;
 
 		public Module(string model, string address, int firmware) : base(address)
 		{
@@ -73,8 +66,7 @@ namespace Host.Ble
 			on = new bool[model == "1321" || dimmer ? 1 : 2];
 			commands = Add(Service, Uuid(0xe2), Reply(Done));
 			channels = Enumerable.Range(1, on.Length).Select(channel => Add(Service, Uuid(0xe2 + channel), Record(Done, FactoryRecord(channel)))).ToArray();
-			firmwareWrite = Add(Service, Uuid(0xe5), Array.Empty<byte>());
-			firmwareState = Add(Service, Uuid(0xe6), new byte[4]);
+			upgrade = new FirmwareUpgrade(model, Add(Service, Uuid(0xe5), Array.Empty<byte>()), Add(Service, Uuid(0xe6), new byte[4]));
 			Add(Service, Uuid(0xe7), new byte[1]);
 		}
 
@@ -123,8 +115,14 @@ namespace Host.Ble
 
 		protected override GattStatus Write(Characteristic characteristic, byte[] value)
 		{
-			if (characteristic == firmwareWrite)
-				Stream(value);
+			if (characteristic == upgrade.Write)
+			{
+				if (upgrade.Stream(value) is int version)
+				{
+					firmware = version;
+					Changed();
+				}
+			}
 			else if (characteristic == commands || channels.Contains(characteristic))
 			{
 				var frame = (frames.GetValueOrDefault(characteristic) ?? Array.Empty<byte>()).Concat(value).ToArray();
@@ -138,7 +136,7 @@ namespace Host.Ble
 				else
 					characteristic.Value[0] = Refused;
 			}
-			else if (characteristic == firmwareState)
+			else if (characteristic == upgrade.State)
 				return GattStatus.WriteNotPermitted;
 			else
 				characteristic.Value = value;
@@ -178,46 +176,6 @@ namespace Host.Ble
 				default:
 					return Refused;
 			}
-		}
-
-		void Stream(byte[] value)
-		{
-			if (value.Length >= 18 && value[0] == 0x01)
-			{
-				imageLength = value[3] << 16 | value[4] << 8 | value[5];
-				imageSum = (uint)(value[14] << 24 | value[15] << 16 | value[16] << 8 | value[17]);
-				image = new List<byte>();
-				nextBlock = 2;
-				firmwareState.Value = new byte[] { 0x01, 0, 0, 0xFE };
-			}
-			else if (image != null && value.Length == FrameChunk && value[0] == 0x02)
-			{
-				if ((value[1] << 8 | value[2]) != nextBlock++ || (byte)value[..19].Sum(b => b) != value[19])
-				{
-					Flashed(0x01);
-					return;
-				}
-				image.AddRange(value[3..19]);
-				if (image.Count < imageLength)
-					return;
-				var bytes = image.ToArray();
-				if ((uint)bytes.Sum(b => (long)b) != imageSum)
-					Flashed(0x01);
-				else if (bytes.Length < 16 || Encoding.ASCII.GetString(bytes, 0, 12) != "LTFW" + model.PadRight(8, '\0'))
-					Flashed(0x02);
-				else
-				{
-					firmware = bytes[12];
-					Flashed(0xFF);
-					Changed();
-				}
-			}
-		}
-
-		void Flashed(byte status)
-		{
-			image = null;
-			firmwareState.Value = new byte[] { 0x02, 0, 0, status };
 		}
 
 		protected override void Heard(Advert advert)

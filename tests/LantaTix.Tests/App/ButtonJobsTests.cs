@@ -266,13 +266,19 @@ namespace LantaTix.Tests.App
         }
 
         [Fact]
-        public async Task ANewFinderButtonGetsItsMasterKeyAndModesAndIsStored()
+        public async Task ANewFinderButtonIsUpgradedGetsItsMasterKeyAndModesAndIsStored()
         {
             var token = await SignInWithPlant(plant => new ApiPlantData());
-            Phone.AddBleDevice("1YP2", DoorButton, 5);
+            Phone.AddBleDevice("1YP2", DoorButton);
             Phone.Tap("list_home_icon#1");
             Within(10, "05:61:09:00:09:03");
             Phone.Tap("\"05:61:09:00:09:03\"");
+            Within(10, "The device runs version 0 and needs version 5");
+            Phone.Tap("button_right");
+            Phone.PressBleButton(DoorButton, 1, true);
+            Within(30, "Update complete");
+            Phone.PressBleButton(DoorButton, 1, false);
+            Phone.Tap("button_right");
             Within(10, "viewStepNameInputName");
             Phone.Type("EditText", "Door button");
             Phone.Tap("button_right");
@@ -289,6 +295,10 @@ namespace LantaTix.Tests.App
             Assert.True(await database.HasMasterKey(stored.Handle));
             Until(() => ServerPlant(token).Result.GetProperty("devices").GetArrayLength() == 1);
             Assert.Equal("Door button", ServerPlant(token).Result.GetProperty("devices")[0].GetProperty("Name").GetString());
+
+            Phone.Tap("\"Door button\"");
+            Phone.Tap("\"Firmware update\"");
+            Within(10, "The device is up to date (latest version 5).");
         }
     }
 }
