@@ -66,9 +66,11 @@ namespace Xamarin.Facebook.Login
 
 		public void UnregisterCallback(ICallbackManager callbackManager) => ((CallbackManager)callbackManager).Login = null;
 
-		public void LogInWithReadPermissions(Activity activity, IList<string> permissions) => activity.StartActivityForResult(new Intent(activity, typeof(Host.AccountPickerActivity)).PutExtra(Host.AccountPickerActivity.ExtraTitle, "Log in with Facebook"), RequestCode);
+		public void LogInWithReadPermissions(Activity activity, IList<string> permissions) => activity.StartActivityForResult(Picker(activity), RequestCode);
 
-		public void LogInWithReadPermissions(AndroidX.Fragment.App.Fragment fragment, IList<string> permissions) => fragment.StartActivityForResult(new Intent(fragment.Activity, typeof(Host.AccountPickerActivity)).PutExtra(Host.AccountPickerActivity.ExtraTitle, "Log in with Facebook"), RequestCode);
+		public void LogInWithReadPermissions(AndroidX.Fragment.App.Fragment fragment, IList<string> permissions) => fragment.StartActivityForResult(Picker(fragment.Activity), RequestCode);
+
+		static Intent Picker(Context context) => new Intent(context, typeof(Host.AccountPickerActivity)).PutExtra(Host.AccountPickerActivity.ExtraTitle, "Log in with Facebook");
 	}
 
 	public sealed class LoginResult : Java.Lang.Object
