@@ -167,8 +167,9 @@ namespace LantaTix
                 var ps = await db.ListPlantsShared(this.Plant.Handle);
                 // Disabled requests are hidden from the list, and so are requests addressed to the
                 // current user unless the list was opened for the user's own account.
+                var mine = this.Intent.GetBooleanExtra(Parameters.RecipientIsMyYesly, false);
                 this.plantsShared = ps
-                    .Where(x => x.Status != "DISABLED" && (x.RecipientEmail != email || this.Intent.GetBooleanExtra(Parameters.RecipientIsMyYesly, false)))
+                    .Where(x => x.Status != "DISABLED" && (x.RecipientEmail != email || mine))
                     .ToArray();
             }
         }
