@@ -7,6 +7,7 @@ using LantaTix.Common;
 using Newtonsoft.Json;
 using Xunit;
 using static LantaTix.Tests.App.AccountJobsTests;
+using static LantaTix.Tests.App.ModuleJobsTests;
 using static LantaTix.Tests.App.PlantJobsTests;
 
 namespace LantaTix.Tests.App
@@ -35,14 +36,6 @@ namespace LantaTix.Tests.App
             foreach (var address in new[] { Relay, Rocker, DoorButton })
                 Phone.RemoveBleDevice(address);
             SignOut(phone);
-        }
-
-        /// <summary>Waits for the app's Bluetooth transactions, which pause seconds around each connection.</summary>
-        private static void Within(int seconds, string shown)
-        {
-            for (int i = 0; i < seconds * 10 && !Phone.Screen().Contains(shown); i++)
-                Phone.Wait(100);
-            Assert.True(Phone.Screen().Contains(shown), Phone.Screen());
         }
 
         /// <summary>
@@ -274,11 +267,7 @@ namespace LantaTix.Tests.App
             Within(10, "05:61:09:00:09:03");
             Phone.Tap("\"05:61:09:00:09:03\"");
             Within(10, "The device runs version 0 and needs version 5");
-            Phone.Tap("button_right");
-            Phone.PressBleButton(DoorButton, 1, true);
-            Within(30, "Update complete");
-            Phone.PressBleButton(DoorButton, 1, false);
-            Phone.Tap("button_right");
+            UpgradeHoldingButton(DoorButton);
             Within(10, "viewStepNameInputName");
             Phone.Type("EditText", "Door button");
             Phone.Tap("button_right");

@@ -37,12 +37,22 @@ namespace LantaTix.Tests.App
         }
 
         /// <summary>Waits for the app's Bluetooth transactions, which pause seconds around each connection.</summary>
-        private static void Within(int seconds, string shown, bool idle = false)
+        internal static void Within(int seconds, string shown, bool idle = false)
         {
             Func<bool> done = () => Phone.Screen().Contains(shown) && !(idle && Phone.Screen().Contains("busy_text"));
             for (int i = 0; i < seconds * 10 && !done(); i++)
                 Phone.Wait(100);
             Assert.True(done(), Phone.Screen());
+        }
+
+        /// <summary>Goes on from the forced upgrade's first step, holding the device's button 1 until the update completes.</summary>
+        internal static void UpgradeHoldingButton(string address)
+        {
+            Phone.Tap("button_right");
+            Phone.PressBleButton(address, 1, true);
+            Within(30, "Update complete");
+            Phone.PressBleButton(address, 1, false);
+            Phone.Tap("button_right");
         }
 
         /// <summary>Signs in a new user whose plant "Villa" holds the module, with its master key, as another phone left it.</summary>
@@ -108,12 +118,7 @@ namespace LantaTix.Tests.App
             Phone.AddBleDevice("1521", Dimmer, 12);
             Phone.Tap("\"15.21\"");
             Within(10, "The device runs version 12 and needs version 13");
-            Phone.Tap("button_right");
-
-            Phone.PressBleButton(Dimmer, 1, true);
-            Within(30, "Update complete");
-            Phone.PressBleButton(Dimmer, 1, false);
-            Phone.Tap("button_right");
+            UpgradeHoldingButton(Dimmer);
             Phone.Type("Name", "Hall dimmer");
             Phone.Tap("Next");
             Phone.Tap("Next");
