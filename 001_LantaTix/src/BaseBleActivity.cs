@@ -43,7 +43,8 @@ namespace LantaTix
             // end the loop. Setting the interval to 0 stops it at the next tick.
             if (CanUpdateUI && awakeDevicesInterval > 0 && AdvertiseHelper != null)
             {
-                handler = awakeDevicesHandler ?? new Handler();
+                handler = awakeDevicesHandler ?? (awakeDevicesHandler = new Handler());
+                handler.RemoveCallbacksAndMessages(null);
                 handler.PostDelayed(new Action(ExecuteAwakeDevices), awakeDevicesInterval);
 
                 if (!AdvertiseHelper.IsAdvertising)

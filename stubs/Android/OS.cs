@@ -139,6 +139,7 @@ namespace Android.OS
 	public class Handler : Java.Lang.Object
 	{
 		readonly Looper looper;
+		int generation;
 
 		public Handler() : this(Looper.MainLooper)
 		{
@@ -149,17 +150,17 @@ namespace Android.OS
 			this.looper = looper;
 		}
 
-		public bool Post(Action action)
-		{
-			looper.Post(action);
-			return true;
-		}
+		public bool Post(Action action) => PostDelayed(action, 0);
 
 		public bool PostDelayed(Action action, long delayMillis)
 		{
-			looper.Post(action, delayMillis);
+			int posted = generation;
+			looper.Post(() => { if (posted == generation) action(); }, delayMillis);
 			return true;
 		}
+
+		/// <summary>What this handler posted and is still waiting does not run.</summary>
+		public void RemoveCallbacksAndMessages(Java.Lang.Object token) => generation++;
 
 	}
 
