@@ -275,6 +275,9 @@ namespace LantaTix
 		}
 
 		private async void HandleSaveClick (object sender, EventArgs e) {
+			if (data == null)
+				return;
+
 			ShowBusy (Resource.String.message_saving);
 
 			// Force R to 0 when not using time proximity.
