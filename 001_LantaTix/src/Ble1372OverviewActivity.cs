@@ -297,12 +297,13 @@ namespace LantaTix
 				await btm.Start ();
 			} catch (System.Exception e) {
 				ShowError (e);
+				HideBusy ();
+				return;
 			} finally {
 				this.btm = null;
 			}
 
-			// The local record is deleted even when the reset write failed, since errors are only
-			// shown, not rethrown.
+			// The local record is deleted only after the reset write succeeded.
 			using (var db = Platform.GetDatabase (this)) {
 				await db.DeleteDevice (this.Device.Id);
 			}
