@@ -145,7 +145,7 @@ namespace LantaTix
 				((Ble1372OverviewActivity)Activity).SendTest (channel, true);
 				e.Handled = true;
 			}
-			if (e.Event.Action == MotionEventActions.Up) {
+			if (e.Event.Action == MotionEventActions.Up || e.Event.Action == MotionEventActions.Cancel) {
 				((Ble1372OverviewActivity)Activity).SendTest (channel, false);
 				e.Handled = true;
 			}
