@@ -297,6 +297,7 @@ namespace LantaTix {
 		}
 
 		private async void HandleSaveClick(object sender, EventArgs e) {
+			if(data == null) { return; }
 			ShowBusy(Resource.String.progress_saving);
 
 			// Repeat count is kept only for function TP on a 13S2; everything else saves 0.
