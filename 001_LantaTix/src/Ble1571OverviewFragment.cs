@@ -100,7 +100,7 @@ namespace LantaTix {
                 (Activity as Ble1571OverviewActivity).SendTest(channel, true);
                 e.Handled = true;
             }
-            if (e.Event.Action == MotionEventActions.Up) {
+            if (e.Event.Action == MotionEventActions.Up || e.Event.Action == MotionEventActions.Cancel) {
                 (Activity as Ble1571OverviewActivity).SendTest(channel, false);
                 e.Handled = true;
             }
