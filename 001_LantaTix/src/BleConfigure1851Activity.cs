@@ -492,7 +492,7 @@ namespace LantaTix
 
         void AskPinDialogFragment.ISetPin.SetPin(string value)
         {
-            // A PIN of the wrong length leaves an all-zero buffer in pin and keeps STATE_NEED_PIN.
+            // A PIN of the wrong length clears pin and returns to STATE_RUN, so the next change asks again.
             pin = new byte[Configurations.Device1851Data.PinLength];
             value = value.Trim();
             if (System.Text.Encoding.UTF8.GetByteCount(value) == Configurations.Device1851Data.PinLength)
@@ -503,6 +503,11 @@ namespace LantaTix
                 state = STATE_WRITE_PIN;
 
                 Step(null, null, false);
+            }
+            else
+            {
+                pin = null;
+                state = STATE_RUN;
             }
         }
 
