@@ -134,9 +134,14 @@ namespace LantaTix
             var fragment = new BleConfigure1851Fragment();
             SupportFragmentManager.BeginTransaction().Add(Resource.Id.fragment, fragment, "BleConfigure1851Fragment").Commit();
 
-            RandomizeDeviceData();
             RandomizeConfiguration();
-            UpdateConfiguration();
+            // The fragment has its views only once the screen has started, so the values are
+            // shown from the message queue.
+            new Handler(Looper.MainLooper).Post(() =>
+            {
+                RandomizeDeviceData();
+                UpdateConfiguration();
+            });
         }
 
         void UpdateConfiguration()
