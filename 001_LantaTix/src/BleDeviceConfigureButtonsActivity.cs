@@ -235,7 +235,7 @@ namespace LantaTix
                         UpdateStep(UiStepWrite);
                         // The step is switched before the write starts, so the progress screen
                         // shows while the commands are being sent.
-                        ExecuteWrite();
+                        ExecuteWrite().ContinueWith(t => RunOnUiThread(() => ShowError(t.Exception)), TaskContinuationOptions.OnlyOnFaulted);
                     }
                     break;
 
