@@ -339,7 +339,7 @@ namespace LantaTix
             // A negative FirmwareVersion means the scan has not reported a version yet, so the
             // step keeps waiting. Scan data and version are copied into Device before the check
             // below.
-            if ((uiStep == UiStep1YP2SearchVersion) && (device.Device.FirmwareVersion >= 0))
+            if ((uiStep == UiStep1YP2SearchVersion) && (Device.Address == device.Device.Address) && (device.Device.FirmwareVersion >= 0))
             {
                 Device.Data = device.Device.Data;
                 Device.FirmwareVersion = device.Device.FirmwareVersion;
