@@ -67,9 +67,10 @@ namespace LantaTix
 		{
 			base.OnStop();
 
-			// The scanner is disposed on stop, but the field keeps the instance, so OnResume calls
-			// Resume on that same object afterwards.
+			// The scanner is disposed on stop and the field is cleared, so OnResume builds a new
+			// one through SetupBLE.
 			scannerHelper?.Dispose();
+			scannerHelper = null;
 
 			if (Btm != null)
 			{
@@ -94,6 +95,11 @@ namespace LantaTix
 			await UpdateData();
 
 			UpdateUI();
+
+			if (scannerHelper == null)
+			{
+				SetupBLE();
+			}
 
 			if (scannerHelper != null)
 			{
