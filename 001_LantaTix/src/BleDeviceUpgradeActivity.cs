@@ -47,11 +47,11 @@ namespace LantaTix
         public string DeviceAddress { get; private set; }
 
         /// <summary>
-        /// True only when firmware was offered and the device reports a higher version than the
-        /// offered one; this decides whether the version step may be skipped.
+        /// True only when firmware was offered and the offered version is higher than the one
+        /// the device reports; this decides whether the version step may be skipped.
         /// </summary>
         private bool isUpgrade => firmwareVersion > 0 &&
-          Device?.FirmwareVersion > firmwareVersion;
+          firmwareVersion > Device?.FirmwareVersion;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
