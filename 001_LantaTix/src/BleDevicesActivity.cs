@@ -174,8 +174,7 @@ namespace LantaTix
 
 			recever = new BluetoothStateChangeReceiver(this);
 
-			// Registered here, so the receiver stays active for as long as the activity exists.
-			RegisterReceiver(recever, new IntentFilter(BluetoothAdapter.ActionStateChanged));
+			// Registered in OnResume and unregistered in OnPause, so the receiver is active only while the activity is resumed.
 
 			SetupUI();
 		}
@@ -188,6 +187,7 @@ namespace LantaTix
 		protected override void OnResume()
 		{
 			base.OnResume();
+			RegisterReceiver(recever, new IntentFilter(BluetoothAdapter.ActionStateChanged));
 			// If the adapter had to be turned on, the scan is left to the state-change receiver
 			// and not started here.
 			if (!btAdapter.IsEnabled)
@@ -206,6 +206,7 @@ namespace LantaTix
 		protected override void OnPause()
 		{
 			base.OnPause();
+			UnregisterReceiver(recever);
 			Scan(false);
 		}
 
@@ -279,7 +280,7 @@ namespace LantaTix
 			{
 				if (useLollipop)
 				{
-					btAdapter.BluetoothLeScanner.StopScan(lollipopScanCallback);
+					btAdapter.BluetoothLeScanner?.StopScan(lollipopScanCallback);
 				}
 				else
 				{
