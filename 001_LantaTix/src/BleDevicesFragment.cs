@@ -107,7 +107,12 @@ namespace LantaTix
 
                 // The item is looked up by the row's current adapter position at click time,
                 // because rows are reused and reordered after each sort.
-                view.Click += (sender, e) => fragment.ItemClick(items[fragment.list.GetChildAdapterPosition(view)]);
+                view.Click += (sender, e) =>
+                {
+                    var position = fragment.list.GetChildAdapterPosition(view);
+                    if (position != RecyclerView.NoPosition)
+                        fragment.ItemClick(items[position]);
+                };
 
                 return new BleDeviceViewHolder(view);
             }
