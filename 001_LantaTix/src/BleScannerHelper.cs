@@ -95,6 +95,7 @@ namespace LantaTix
 					// Scanning restarts whenever the adapter reports On, even if no scan was
 					// running before Bluetooth went off.
 					if (state == (int)State.On) {
+						helper.Scanning = false;
 						helper.Scan (true);
 					}
 					Platform.Debug ("BLE STATE CHANGE({0:X}): OnReceive({1}): state = {2}", this, intent, (State)state);
