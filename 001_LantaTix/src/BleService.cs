@@ -405,7 +405,10 @@ namespace LantaTix
             //  close without broadcasting disconnect message
             Close();
 
-            // Opens a new client without closing the old handle, which is replaced here.
+            if (Gatt != null)
+                Gatt.Close();
+
+            // Opens a new client after closing the old handle, which is replaced here.
             Gatt = btDevice.ConnectGatt(this, false, gattCallback, BluetoothTransports.Le);
         }
 
