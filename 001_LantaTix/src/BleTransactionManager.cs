@@ -269,11 +269,11 @@ namespace LantaTix
 		{
 			Platform.Debug("BTM({0:X}): ProcessAction: {1} {2} {3} {4}", GetHashCode(), action, status, uuid, data?.Length);
 
-			// A failed GATT status is only logged. The in-flight command stays pending and no next
-			// step is issued.
+			// A failed GATT status is logged and ends the transaction with an error.
 			if (status != GattStatus.Success)
 			{
 				Platform.Error(action);
+				Finish(new InvalidOperationException($"GATT operation failed with status {status}"));
 				return;
 			}
 
@@ -610,7 +610,7 @@ namespace LantaTix
 						}
 					}
 				}
-				else if (cmdxx.IsWrite || !cmdxx.IsMultipleChunksRead)
+				else if (cmdxx.IsWrite || (cmdxx.IsRead && !cmdxx.IsMultipleChunksRead))
 				{
 					ExecuteCallback(cmdxx, uuid, data, false);
 				}
