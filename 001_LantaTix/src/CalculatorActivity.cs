@@ -31,11 +31,13 @@ namespace LantaTix
 			var toolBar = FindViewById<AndroidX.AppCompat.Widget.Toolbar> (Resource.Id.toolbar);
 			UXUtils.SetToolbarAsDefaultSupportActionBar (this, toolBar, Title);
 
-			// Runs again when the activity is recreated, which adds another fragment on top of any
-			// restored one.
-			SupportFragmentManager.BeginTransaction ()
-				.Add (Resource.Id.calculator_layout, new CalculatorFragment ())
-				.Commit ();
+			// Adds the fragment only on first creation; a recreated activity keeps its restored
+			// one.
+			if (savedInstanceState == null) {
+				SupportFragmentManager.BeginTransaction ()
+					.Add (Resource.Id.calculator_layout, new CalculatorFragment ())
+					.Commit ();
+			}
 		}
 
 		public override bool OnOptionsItemSelected (IMenuItem item)
