@@ -9,6 +9,11 @@ namespace LantaTix
 {
 	public class ConfigurationDateDialogFragment : AndroidX.Fragment.App.DialogFragment, DatePickerDialog.IOnDateSetListener
 	{
+		public ConfigurationDateDialogFragment()
+		    : base()
+		{
+		}
+
 		public ConfigurationDateDialogFragment(string title, string value, Action<string> select)
 		    : base()
 		{
@@ -37,7 +42,7 @@ namespace LantaTix
 
 		public void OnDateSet(DatePicker view, int year, int monthOfYear, int dayOfMonth)
 		{
-			mSelect(new DateTime(year, monthOfYear + 1, dayOfMonth).ToShortDateString());
+			mSelect?.Invoke(new DateTime(year, monthOfYear + 1, dayOfMonth).ToShortDateString());
 		}
 
 		private readonly Action<string> mSelect;
