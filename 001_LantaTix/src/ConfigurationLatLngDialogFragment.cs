@@ -14,6 +14,11 @@ namespace LantaTix
 	/// </summary>
 	public class ConfigurationLatLngDialogFragment : AndroidX.Fragment.App.DialogFragment, IDialogInterfaceOnClickListener
 	{
+		public ConfigurationLatLngDialogFragment()
+		    : base()
+		{
+		}
+
 		public ConfigurationLatLngDialogFragment(string title, string value, string mode, Action<string, int> select)
 		    : base()
 		{
@@ -60,7 +65,7 @@ namespace LantaTix
 			{
 				// The first hemisphere entry maps to +1 and every other entry to -1, which the
 				// caller multiplies into the number.
-				mSelect(mEdit.Text, mSpinner.SelectedItemPosition == 0 ? 1 : -1);
+				mSelect?.Invoke(mEdit.Text, mSpinner.SelectedItemPosition == 0 ? 1 : -1);
 			}
 		}
 
