@@ -12,6 +12,11 @@ namespace LantaTix
 	/// </summary>
 	public class ConfigurationListDialogFragment : AndroidX.Fragment.App.DialogFragment, IDialogInterfaceOnClickListener
 	{
+		public ConfigurationListDialogFragment()
+		    : base()
+		{
+		}
+
 		public ConfigurationListDialogFragment(string title, string[] entries, Action<int> select)
 		    : base()
 		{
@@ -51,7 +56,7 @@ namespace LantaTix
 
 			if (mPosition >= 0)
 			{
-				mSelect(mPosition);
+				mSelect?.Invoke(mPosition);
 			}
 		}
 
