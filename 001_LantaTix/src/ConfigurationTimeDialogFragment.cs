@@ -13,6 +13,11 @@ namespace LantaTix
 {
 	public class ConfigurationTimeDialogFragment : AndroidX.Fragment.App.DialogFragment, TimePickerDialog.IOnTimeSetListener
 	{
+		public ConfigurationTimeDialogFragment()
+		    : base()
+		{
+		}
+
 		public ConfigurationTimeDialogFragment(string title, string value, Action<string> select)
 		    : base()
 		{
@@ -43,7 +48,7 @@ namespace LantaTix
 		public void OnTimeSet(Android.Widget.TimePicker view, int hourOfDay, int minute)
 		{
 			// Minutes are padded to two digits and hours are not, for example 7:05.
-			mSelect(string.Format("{0}:{1:D2}", hourOfDay, minute));
+			mSelect?.Invoke(string.Format("{0}:{1:D2}", hourOfDay, minute));
 		}
 
 		private readonly Action<string> mSelect;
