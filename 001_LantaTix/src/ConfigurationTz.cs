@@ -118,8 +118,8 @@ namespace LantaTix
 			set
 			{
 				// Counts the zones below the offset, so an unlisted offset picks the next higher
-				// zone. Example: 45 gives 24, the +60 zone; above 660 the index runs past the end.
-				position = value == null ? -1 : TimeZones.Count(x => x.Offset < value) + (nullEntry != null ? 1 : 0);
+				// zone. Example: 45 gives 24, the +60 zone; above 660 the last zone is picked.
+				position = value == null ? (nullEntry != null ? 0 : -1) : Math.Min(TimeZones.Count(x => x.Offset < value), TimeZones.Length - 1) + (nullEntry != null ? 1 : 0);
 				UpdateUI();
 
 				if (mFragment != null)
