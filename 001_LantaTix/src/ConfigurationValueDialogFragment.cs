@@ -14,6 +14,11 @@ namespace LantaTix
 	/// </summary>
 	public class ConfigurationValueDialogFragment : AndroidX.Fragment.App.DialogFragment, IDialogInterfaceOnClickListener
 	{
+		public ConfigurationValueDialogFragment()
+		    : base()
+		{
+		}
+
 		public ConfigurationValueDialogFragment(string title, string value, Action<string> select)
 		    : base()
 		{
@@ -59,7 +64,7 @@ namespace LantaTix
 			if (which == (int)DialogButtonType.Positive)
 			{
 				// The text is passed on unchecked, and may be empty.
-				mSelect(mEdit.Text);
+				mSelect?.Invoke(mEdit.Text);
 			}
 		}
 
