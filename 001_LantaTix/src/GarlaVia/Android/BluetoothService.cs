@@ -459,10 +459,13 @@ namespace GarlaVia.Android
                     isCommand = true;
             }
 
-            // Noise keeps the full raw record; isNoise itself is never set here, so noise entries
-            // never pass the delivery filter.
+            // Noise keeps the full raw record; untagged entries are marked as noise so they pass
+            // the delivery filter.
             if (!isCommand && IncludeNoise && data == null)
+            {
                 data = result.ScanRecord.GetBytes();
+                isNoise = tag == null;
+            }
 
             // If no specific BLE tag found(?) then ignore it.
             // Or if it is repeater then deliver it only if we are asked for it.
