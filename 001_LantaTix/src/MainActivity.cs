@@ -15,7 +15,7 @@ using View = Android.Views.View;
 namespace LantaTix
 {
     [Activity(Label = "@string/app_name", Theme = "@style/LantaTix.Splash", LaunchMode = LaunchMode.SingleTop, MainLauncher = true, ScreenOrientation = ScreenOrientation.Portrait)]
-    [IntentFilter(new[] { Intent.ActionView }, Categories = new[] { Intent.CategoryLauncher, Intent.CategoryBrowsable }, DataScheme = "https", DataHost = "toolbox.example")]
+    [IntentFilter(new[] { Intent.ActionView }, Categories = new[] { Intent.CategoryDefault, Intent.CategoryBrowsable }, DataScheme = "https", DataHost = "toolbox.example")]
     public class MainActivity : AppCompatActivity
     {
         private ConstraintLayout loggedHeader;

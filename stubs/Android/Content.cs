@@ -141,6 +141,7 @@ namespace Android.Content
 	{
 		public const string ActionView = "android.intent.action.VIEW";
 		public const string ActionSend = "android.intent.action.SEND";
+		public const string CategoryDefault = "android.intent.category.DEFAULT";
 		public const string CategoryLauncher = "android.intent.category.LAUNCHER";
 		public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
 		public const string ExtraText = "android.intent.extra.TEXT";
