@@ -373,8 +373,8 @@ namespace LantaTix {
 		}
 
 		/// <summary>
-		/// Each exit through Error only logs. It leaves isUsingNfc as it was, so a failure after it
-		/// is set keeps NFC paused until the progress dialog or a cancel resets it.
+		/// Each exit through Error logs and clears isUsingNfc, unless the actions or progress dialog
+		/// is open, in which case that dialog or a cancel resets it.
 		/// </summary>
 		protected override async void OnNewIntent (Android.Content.Intent intent)
 		{
@@ -501,6 +501,9 @@ namespace LantaTix {
 
 		Error:
 			Platform.Error ("unable to decode NFC system information");
+			if (nfcActionsDialog == null && NfcProgressDialog == null) {
+				isUsingNfc = false;
+			}
 		}
 
 		protected abstract Task ExecuteNfcAction (Tag tag, NfcDataDevice device, NfcAction action);
