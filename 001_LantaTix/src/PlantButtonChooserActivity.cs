@@ -77,11 +77,10 @@ namespace LantaTix
             scannerHelper?.Pause();
         }
 
-        protected override void OnStop()
+        protected override void OnDestroy()
         {
-            base.OnStop();
-            // The helper is disposed on stop but only created in OnCreate, so a restarted activity
-            // resumes with the disposed helper.
+            base.OnDestroy();
+            // The helper is created in OnCreate, so it is disposed only when the activity is destroyed.
             scannerHelper?.Dispose();
         }
 
