@@ -80,10 +80,9 @@ namespace LantaTix
             base.OnActivityResult (requestCode, resultCode, data);
 
             // Init Ble Result
-            if (requestCode == RESULT_BUTTON_ID && resultCode == Result.Ok) {
-                // Reads the button id from this activity's own Intent, not from the returned data,
-                // so the id the pairing screen sent back is not used here.
-                StartBleDeviceConfigureButtonActivity (Intent.GetIntExtra (Parameters.ButtonId, 0));
+            if (requestCode == RESULT_BUTTON_ID && resultCode == Result.Ok && Device != null) {
+                // Reads the button id the pairing screen sent back in the returned data.
+                StartBleDeviceConfigureButtonActivity (data?.GetIntExtra (Parameters.ButtonId, 0) ?? 0);
             }
 
             // Ble button has been configured
