@@ -49,9 +49,18 @@ namespace LantaTix
             {
                 if (resultCode == Android.App.Result.Ok)
                 {
-                    // The scanned text is Base64; a malformed value throws from FromBase64String
-                    // after the plant has already been created.
+                    // The scanned text is Base64; it is decoded before the plant is created,
+                    // and a malformed value is ignored.
                     var scanData = data.GetStringExtra("SCAN_RESULT");
+                    byte[] scanBytes;
+                    try
+                    {
+                        scanBytes = Convert.FromBase64String(scanData);
+                    }
+                    catch (FormatException)
+                    {
+                        return;
+                    }
 
                     using (var platform = new Platform(this))
                     {
@@ -64,7 +73,7 @@ namespace LantaTix
 
                             // The plant is created first so the restored data has a target to go
                             // into.
-                            await PlantSupport.RestorePlant(platform, plant, Convert.FromBase64String(scanData));
+                            await PlantSupport.RestorePlant(platform, plant, scanBytes);
 
                             this.Finish();
                         }
