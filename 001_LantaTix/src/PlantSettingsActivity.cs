@@ -135,6 +135,7 @@ namespace LantaTix
             if (!Plant.CanShowInHome)
             {
                 Android.Widget.Toast.MakeText(this, this.Resources.GetString(Resource.String.plant_share_not_allowed), ToastLength.Long).Show();
+                this.showInDorririaSwitch.Checked = Plant.ShowInHome;
                 this.setAsOwnerSwitch.Enabled = false;
                 this.showInDorririaSwitch.Enabled = false;
                 return;
@@ -147,6 +148,7 @@ namespace LantaTix
             if (!Plant.CanBecomeOwner)
             {
                 Android.Widget.Toast.MakeText(this, this.Resources.GetString(Resource.String.plant_share_not_allowed), ToastLength.Long).Show();
+                this.setAsOwnerSwitch.Checked = Plant.IsOwner;
                 this.setAsOwnerSwitch.Enabled = false;
                 this.showInDorririaSwitch.Enabled = false;
                 return;
