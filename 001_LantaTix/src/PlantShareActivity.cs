@@ -39,6 +39,7 @@ namespace LantaTix
         Button next;
 
         int step = 0;
+        bool sharing;
 
         /// <summary>
         /// async void: the first fragment is attached by UpdateUI only after the plant has loaded.
@@ -132,6 +133,7 @@ namespace LantaTix
                     break;
                 case StepSummary:
                     next.SetText(Resource.String.finish);
+                    next.Enabled = !sharing;
                     break;
                 default:
                     break;
@@ -199,6 +201,7 @@ namespace LantaTix
         /// </summary>
         private async void ExecuteShare()
         {
+            sharing = true;
             this.ShareInfo.PlantHandle = Plant.Handle;
             using (var platform = new Platform(this))
                 await LanviVex.HandoverPlant(platform, this.ShareInfo);
