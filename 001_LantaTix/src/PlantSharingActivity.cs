@@ -115,7 +115,11 @@ namespace LantaTix
                     var header = this.FindViewById<TextView>(Resource.Id.header);
                     header.SetText(Resource.String.plant_sharing_header);
                 }
-                // The share button stays hidden after a failed refresh, even if the stored plant
+                else
+                {
+                    this.FindViewById<TextView>(Resource.Id.header).Text = string.Empty;
+                }
+                // The share button is hidden after a failed refresh, even if the stored plant
                 // allows a handover.
                 UXUtils.SetVisible(share, this.Plant.CanHandover && !networkError);
             }
@@ -154,9 +158,9 @@ namespace LantaTix
                     error = !r2.IsSuccess;
                 }
 
+                this.networkError = error;
                 if (error)
                 {
-                    this.networkError = true;
                     return;
                 }
 
@@ -284,7 +288,7 @@ namespace LantaTix
             }
 
             /// <summary>
-            /// LastUpdate.Value throws when LastUpdate is null. Any status other than the three
+            /// A null LastUpdate leaves info1 empty. Any status other than the three
             /// cases leaves info1 with the text from the previous item bound to this recycled
             /// holder.
             /// </summary>
@@ -292,6 +296,12 @@ namespace LantaTix
             {
                 this.name.Text = item.RecipientGivenName + " " + item.RecipientLastName;
                 this.description.Text = item.RecipientEmail;
+
+                if (!item.LastUpdate.HasValue)
+                {
+                    info1.Text = string.Empty;
+                    return;
+                }
 
                 var d = item.LastUpdate.Value;
                 switch (item.Status)
