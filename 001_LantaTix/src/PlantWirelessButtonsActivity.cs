@@ -64,12 +64,13 @@ namespace LantaTix
             scannerHelper?.Pause();
         }
 
-        protected override void OnStop()
+        protected override void OnDestroy()
         {
-            base.OnStop();
+            base.OnDestroy();
 
-            // The helper is disposed when the activity stops.
+            // The helper is disposed when the activity is destroyed.
             scannerHelper?.Dispose();
+            scannerHelper = null;
         }
 
         public override bool OnOptionsItemSelected(Android.Views.IMenuItem item)
