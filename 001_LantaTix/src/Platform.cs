@@ -400,13 +400,14 @@ namespace LantaTix
                 return new ApiResponse1(ex);
             }
             ApiResponse1 result = null;
-            // If the body cannot be read, the exception is only printed and null is returned, so
-            // callers must handle a null result.
+            // If the body cannot be read, the exception is printed and returned inside the
+            // response object.
             using (StreamReader sr = new StreamReader(rs, Encoding.UTF8)) {
                 try {
                     result = new ApiResponse1((Int32)answer.StatusCode, answer.StatusDescription, sr.ReadToEnd());
                 } catch (Exception ex) {
                     System.Console.WriteLine(ex);
+                    result = new ApiResponse1(ex);
                 }
             }
             answer.Close();
