@@ -50,11 +50,17 @@ namespace LantaTix
         protected override void OnPause()
         {
             base.OnPause();
+            cameraSource?.Stop();
         }
 
         protected override void OnDestroy()
         {
             base.OnDestroy();
+            if (cameraSource != null)
+            {
+                cameraSource.Release();
+                cameraSource = null;
+            }
             if (detector != null)
             {
                 detector.Release();

@@ -112,6 +112,14 @@ namespace Android.Gms.Vision
 			return this;
 		}
 
+		public void Stop()
+		{
+			lock (started)
+				started.Remove(this);
+		}
+
+		public void Release() => Stop();
+
 		/// <summary>The picture is held in front of the phone for a second: every camera started takes its frames of it.</summary>
 		internal static void See(byte[] picture)
 		{
