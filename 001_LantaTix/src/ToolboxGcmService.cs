@@ -31,13 +31,17 @@ namespace LantaTix
 		}
 
 		/// <summary>
-		/// This is async void. Exceptions from the upload are not caught by OnHandleIntent's try
-		/// block, and the lock is released before the upload finishes.
+		/// This is async void, so it catches the upload's exceptions itself; the lock is released
+		/// before the upload finishes.
 		/// </summary>
 		async void SendRegistrationToAppServer (string token)
 		{
-			using (new Platform (this)) {
-				await Common.LanviVex.UpdateGcmToken (token);
+			try {
+				using (new Platform (this)) {
+					await Common.LanviVex.UpdateGcmToken (token);
+				}
+			} catch (Exception e) {
+				Platform.Error ("Exception while trying to send GCM token:\n" + e);
 			}
 		}
 	}
