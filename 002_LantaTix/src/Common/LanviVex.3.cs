@@ -122,36 +122,6 @@ namespace LantaTix.Common
 			},
 
 			new DeviceInfo {
-				Tag = "1321",
-				Name = "device_1321_name",
-				Description = "device_1321_description",
-				Series = "device_serie_13",
-				Hardware = "BLE",
-			},
-			new DeviceInfo {
-				Tag = "1322",
-				Name = "device_1322_name",
-				Description = "device_1322_description",
-				Series = "device_serie_13",
-				Hardware = "BLE",
-			},
-			new DeviceInfo {
-				Tag = "13S2",
-				Name = "device_13S2_name",
-				Description = "device_13S2_description",
-				Series = "device_serie_13",
-				Hardware = "BLE",
-			},
-            new DeviceInfo
-            {
-                Tag = "1521",
-                Name = "device_1521_name",
-                Description = "device_1521_description",
-                Series = "device_serie_15",
-                Hardware = "BLE",
-            },
-
-			new DeviceInfo {
 				Tag = "1YP2",
 				Name = "device_1YP2_name",
 				Description = "device_1YP2_description",
