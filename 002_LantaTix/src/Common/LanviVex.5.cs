@@ -79,9 +79,11 @@ namespace LantaTix.Common
 				return ApiResult.Failure(ErrorNetwork, x);
 			}
 
-			if (res.IsSuccess && res.Data.PlantsShared != null) {
-				var updater = new PlantSharedUpdater (database);
-				await updater.Update (plantHandle, res.Data.PlantsShared);
+			if (res.IsSuccess) {
+				if (res.Data.PlantsShared != null) {
+					var updater = new PlantSharedUpdater (database);
+					await updater.Update (plantHandle, res.Data.PlantsShared);
+				}
 
 				return res;
 			}
