@@ -402,7 +402,7 @@ namespace LantaTix.Configurations {
                     TimeZoneInfo tz = null;
                     if (tzs != null) {
                         if (data.IsLegalTimeZone(NfcCommonFlags.LegalTimeEurope)) {
-                            tz = tzs.FirstOrDefault(x => x.DisplayName == "CET");
+                            tz = tzs.FirstOrDefault(x => x.StandardName == "CET");
                         }
                         if (data.IsLegalTimeZone(NfcCommonFlags.LegalTimeBrazil)) {
                             tz = tzs.FirstOrDefault(x => x.StandardName == "BRT");
