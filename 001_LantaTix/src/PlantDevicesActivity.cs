@@ -77,13 +77,9 @@ namespace LantaTix
 			scannerHelper?.Pause();
 		}
 
-		/// <summary>
-		/// The scanner is disposed in OnStop but never recreated in OnResume, so after a stop the
-		/// Resume call above acts on a disposed helper.
-		/// </summary>
-		protected override void OnStop()
+		protected override void OnDestroy()
 		{
-			base.OnStop();
+			base.OnDestroy();
 			scannerHelper?.Dispose();
 		}
 
