@@ -79,9 +79,9 @@ namespace LantaTix
             this.scannerHelper?.Pause();
         }
 
-        protected override void OnStop()
+        protected override void OnDestroy()
         {
-            base.OnStop();
+            base.OnDestroy();
 
             this.scannerHelper?.Dispose();
         }
