@@ -292,7 +292,8 @@ namespace LantaTix
 
             if (this.CanUpdateUI)
             {
-                handler = this.awakeDevicesHandler ?? new Handler();
+                handler = this.awakeDevicesHandler ?? (this.awakeDevicesHandler = new Handler());
+                handler.RemoveCallbacksAndMessages(null);
                 handler.PostDelayed(this.AwakeDevices, 10 * 1000);
                 if (this.advertiseHelper != null && !this.advertiseHelper.IsAdvertising)
                 {
