@@ -124,6 +124,24 @@ namespace LantaTix.Tests.App
         }
 
         [Fact]
+        public void AstroSwitch1281SetToUtcPlus12IsReadAndWrittenAtTheLastListedZone()
+        {
+            var device = Phone.NfcTag("1281");
+            // Location by coordinates, time zone +12:00 in 6-minute steps, past the list's last
+            // zone of +11:00
+            device.Memory[32 + 10] = 16;
+            device.Memory[32 + 12] = 120;
+            OpenHub("Astronomical switch 1281");
+            Phone.Tap("button_read");
+            Phone.Nfc("1281");
+            CloseWhenDone();
+            Phone.Select("configure1251_pager", 1);
+            Write("configure1251_button", "1281");
+
+            Assert.Equal(110, new Device1281Data(device.Memory[256..288]).TimeZone);
+        }
+
+        [Fact]
         public void Timer12A2StepsAreWrittenAndAStepWithoutTimeIsDropped()
         {
             var device = Phone.NfcTag("12A2");
