@@ -123,6 +123,26 @@ namespace LantaTix.Tests.App
         }
 
         [Fact]
+        public async Task ARefusedOwnershipIsTurnedBackAndNotSavedToTheServer()
+        {
+            await SignInNewUser();
+            OpenPlants();
+            var database = Platform.GetDatabase(Phone.Current);
+            var plant = (await database.ListPlants()).Single();
+            plant.Role = "USER";
+            await database.UpdatePlant(plant);
+            Phone.Tap("\"Home 1\"");
+            Phone.Menu("menu_plant_settings");
+
+            Phone.Check("setAsOwnerSwitch");
+            Assert.Contains("setAsOwnerSwitch Switch [ ] \"Make me the owner\" (disabled)", Phone.Screen());
+            Phone.Menu("menu_refresh");
+
+            Until(() => Phone.Current is PlantPartsActivity);
+            Assert.Equal("TECH", (await ServerPlants(LanviVex.Configuration.MobileToken)).Single().GetProperty("role").GetString());
+        }
+
+        [Fact]
         public async Task AHandoverReachesTheServerAndTheRecipientOpensItWithThePinAndReceivesThePlant()
         {
             var recipientEmail = NewEmail();
