@@ -259,6 +259,38 @@ namespace LantaTix.Tests.App
         }
 
         [Fact]
+        public async Task AFinderButtonAddedFromTheModuleIsPairedThenConfiguredOnTheModule()
+        {
+            await SignInWithPlant(plant => WithRelay(plant));
+            Phone.AddBleDevice("1321", Relay, 20);
+            Phone.AddBleDevice("1YP2", DoorButton, 5);
+            Until(() => Phone.Screen().Contains("Buttons: Off/Off"));
+            Phone.Tap("\"Hall light\"");
+            Phone.Tap("\"Bluetooth buttons\"");
+            Phone.Tap("list_home_icon");
+            Phone.Tap("fab");
+            Within(10, "05:61:09:00:09:03");
+            Phone.Tap("\"05:61:09:00:09:03\"");
+            Within(10, "viewStepNameInputName");
+            Phone.Type("EditText", "Door button");
+            Phone.Tap("button_right");
+            Phone.Tap("button_right");
+            Phone.PressBleButton(DoorButton, 1, true);
+            Phone.PressBleButton(DoorButton, 1, false);
+            Within(30, "button 1YP2 added");
+            Phone.Tap("button_right");
+            Within(10, "Searching for Hall light");
+            Phone.Tap("button_right");
+            Phone.PressBleButton(DoorButton, 2, true);
+            Phone.PressBleButton(DoorButton, 2, false);
+            Phone.Tap("fragment_bledevice_chooser_buttons_button2");
+            Phone.Tap("button_right");
+            Within(30, "button_right Button");
+            Phone.Tap("button_right");
+            Within(10, "item_subtitle TextView \"Button 2\"");
+        }
+
+        [Fact]
         public async Task ANewFinderButtonIsUpgradedGetsItsMasterKeyAndModesAndIsStored()
         {
             var token = await SignInWithPlant(plant => new ApiPlantData());
