@@ -244,7 +244,7 @@ namespace LantaTix
                 SendTest(channel, true);
                 e.Handled = true;
             }
-            if (e.Event.Action == MotionEventActions.Up)
+            if (e.Event.Action == MotionEventActions.Up || e.Event.Action == MotionEventActions.Cancel)
             {
                 SendTest(channel, false);
                 e.Handled = true;
