@@ -111,7 +111,7 @@ namespace LantaTix
 		private BluetoothManager btManager;
 		private BluetoothAdapter btAdapter;
 		private BluetoothAdapter.ILeScanCallback jellyBeanScanCallback;
-		private BluetoothStateChangeReceiver recever;
+		private BluetoothStateChangeReceiver receiver;
 		private LollipopScanCallback lollipopScanCallback;
 
 		private bool scanning;
@@ -172,7 +172,7 @@ namespace LantaTix
 				jellyBeanScanCallback = new JellyBeanScanCallback(this);
 			}
 
-			recever = new BluetoothStateChangeReceiver(this);
+			receiver = new BluetoothStateChangeReceiver(this);
 
 			// Registered in OnResume and unregistered in OnPause, so the receiver is active only while the activity is resumed.
 
@@ -187,7 +187,7 @@ namespace LantaTix
 		protected override void OnResume()
 		{
 			base.OnResume();
-			RegisterReceiver(recever, new IntentFilter(BluetoothAdapter.ActionStateChanged));
+			RegisterReceiver(receiver, new IntentFilter(BluetoothAdapter.ActionStateChanged));
 			// If the adapter had to be turned on, the scan is left to the state-change receiver
 			// and not started here.
 			if (!btAdapter.IsEnabled)
@@ -206,7 +206,7 @@ namespace LantaTix
 		protected override void OnPause()
 		{
 			base.OnPause();
-			UnregisterReceiver(recever);
+			UnregisterReceiver(receiver);
 			Scan(false);
 		}
 
