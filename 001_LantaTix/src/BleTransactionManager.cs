@@ -560,37 +560,37 @@ namespace LantaTix
 			{
 				// Take the in-flight command and clear the slot. Branches that need another round
 				// on the same command put it in nextCommand.
-				var cmdxx = gattCommand;
+				var command = gattCommand;
 				gattCommand = null;
 
-				if (cmdxx.IsCheck)
+				if (command.IsCheck)
 				{
 					// Empty or invalid reads are retried indefinitely and do not consume
 					// CheckCount.
-					if (data == null || data.Length == 0 || !cmdxx.CheckValidity(data))
+					if (data == null || data.Length == 0 || !command.CheckValidity(data))
 					{
 						// invalid data
 						Platform.Debug("BTM({0:X}): read isn't valid", GetHashCode());
-						nextCommand = cmdxx;
+						nextCommand = command;
 					}
 					else
 					{
-						var checkResult = cmdxx.CheckPredicate(data);
+						var checkResult = command.CheckPredicate(data);
 						if (!checkResult)
 						{
 							// failed predicate
-							Platform.Debug("BTM({0:X}): read check failed (check count = {1})", GetHashCode(), cmdxx.CheckCount);
+							Platform.Debug("BTM({0:X}): read check failed (check count = {1})", GetHashCode(), command.CheckCount);
 							// With count 3, the third failing read ends the check. With a callback
 							// the chain continues and the callback gets false; without one the
 							// transaction fails.
-							if (--cmdxx.CheckCount > 0)
+							if (--command.CheckCount > 0)
 							{
 								// try again
-								nextCommand = cmdxx;
+								nextCommand = command;
 							}
 							else
 							{
-								if (cmdxx.Callback == null)
+								if (command.Callback == null)
 								{
 									Finish(new InvalidOperationException("Check failed"));
 									return;
@@ -606,17 +606,17 @@ namespace LantaTix
 						// execute the command callback regardless of the outcome
 						if (nextCommand == null)
 						{
-							ExecuteCallback(cmdxx, uuid, data, checkResult);
+							ExecuteCallback(command, uuid, data, checkResult);
 						}
 					}
 				}
-				else if (cmdxx.IsWrite || (cmdxx.IsRead && !cmdxx.IsMultipleChunksRead))
+				else if (command.IsWrite || (command.IsRead && !command.IsMultipleChunksRead))
 				{
-					ExecuteCallback(cmdxx, uuid, data, false);
+					ExecuteCallback(command, uuid, data, false);
 				}
-				else if (cmdxx.IsRead)
+				else if (command.IsRead)
 				{
-					if (cmdxx.MultipleChunksLength == 0)
+					if (command.MultipleChunksLength == 0)
 					{
 						// first chunk for multiple chunks read should report total length
 						if (data.Length != 2)
@@ -627,49 +627,49 @@ namespace LantaTix
 						}
 
 						// multiple chunks first package (length)
-						cmdxx.MultipleChunksLength = data[0] * 256 + data[1];
-						cmdxx.Data = new byte[0];
-						nextCommand = cmdxx;
+						command.MultipleChunksLength = data[0] * 256 + data[1];
+						command.Data = new byte[0];
+						nextCommand = command;
 					}
 					else
 					{
 						// multiple chunks subsequent packages, append data
-						var dataResult = cmdxx.Data;
+						var dataResult = command.Data;
 						var resultLength = dataResult.Length;
 						Array.Resize(ref dataResult, resultLength + data.Length);
 						Array.Copy(data, 0, dataResult, resultLength, data.Length);
-						cmdxx.Data = dataResult;
+						command.Data = dataResult;
 						// Completes only on an exact length match. Overshooting the announced
 						// length keeps reading.
-						if (cmdxx.MultipleChunksLength == cmdxx.Data.Length)
+						if (command.MultipleChunksLength == command.Data.Length)
 						{
 							// got the data! 
-							ExecuteCallback(cmdxx, uuid, cmdxx.Data, false);
+							ExecuteCallback(command, uuid, command.Data, false);
 						}
 						else
 						{
-							nextCommand = cmdxx;
+							nextCommand = command;
 						}
 					}
 				}
 
-				if (cmdxx.IsStreamWrite)
+				if (command.IsStreamWrite)
 				{
 					// A stream write advances to its next block only when no retry is pending;
 					// null from StreamWriteUpdate means all data was sent.
 					if (nextCommand == null)
 					{
-						nextCommand = StreamWriteUpdate(cmdxx);
+						nextCommand = StreamWriteUpdate(command);
 					}
 
 					if (nextCommand == null)
 					{
 						// complete of stream write
-						ExecuteCallback(cmdxx, uuid, cmdxx.Data, false);
+						ExecuteCallback(command, uuid, command.Data, false);
 					}
 				}
 
-				OnProgress(cmdxx);
+				OnProgress(command);
 			}
 
 			// write callback is ignored if we didn't queue another command...
