@@ -234,9 +234,9 @@ namespace LantaTix
 
 			// The handler is copied to a local first, so an unsubscribe in between cannot cause a
 			// null invoke.
-			var argv = ScanResultReceived;
-			if (argv != null)
-				argv (this, new ScanResultEventArgs (result, new Common.ScanDevice (dev, null, result.Rssi)));
+			var handler = ScanResultReceived;
+			if (handler != null)
+				handler (this, new ScanResultEventArgs (result, new Common.ScanDevice (dev, null, result.Rssi)));
 		}
 	}
 
