@@ -803,9 +803,9 @@ namespace LantaTix.Common
         {
             if (deviceHandle == null)
                 throw new ArgumentNullException("deviceHandle");
-            var one = await ListDeviceButtonsByDevice(deviceHandle, channel);
-            var two = await ListFinderButtonsByDevice(deviceHandle, channel);
-            return GetDeviceButtonsFreeIndexByDevice(one.Select(x => x.Item2).Concat(two.Select(x => x.Item2)));
+            var deviceButtons = await ListDeviceButtonsByDevice(deviceHandle, channel);
+            var finderButtons = await ListFinderButtonsByDevice(deviceHandle, channel);
+            return GetDeviceButtonsFreeIndexByDevice(deviceButtons.Select(x => x.Item2).Concat(finderButtons.Select(x => x.Item2)));
         }
 
         public async Task<VirtualButton> CreateVirtualButton(String plantHandle, String handle)
