@@ -50,14 +50,14 @@ namespace LantaTix.Configurations
 					result.WriteByte((byte)data.Length);
 					result.Write(data, 0, data.Length);
 
-					foreach (var ke in keys)
+					foreach (var key in keys)
 					{
 						// Each key points to its device by its position in this file, not by its
 						// handle.
-						result.WriteByte((byte)devicesIndex[ke.DeviceHandle]);
-						result.WriteByte((byte)ke.Index);
-						result.WriteByte((byte)ke.Channel);
-						result.WriteByte((byte)ke.Button);
+						result.WriteByte((byte)devicesIndex[key.DeviceHandle]);
+						result.WriteByte((byte)key.Index);
+						result.WriteByte((byte)key.Channel);
+						result.WriteByte((byte)key.Button);
 					}
 				}
 
