@@ -587,8 +587,8 @@ namespace LantaTix.Configurations {
 			config[20] = this.DayOn;
 			config[21] = (byte)this.steps.Count;
 			for (int i = 0; i < this.steps.Count; i++) {
-				var ste = this.steps[i].GetData();
-				Array.Copy(ste, 0, config, 22 + i * 4, ste.Length);
+				var stepData = this.steps[i].GetData();
+				Array.Copy(stepData, 0, config, 22 + i * 4, stepData.Length);
 			}
 			size = 22 + (this.steps.Count * 4);
 		}
