@@ -98,14 +98,14 @@ namespace LantaTix.Configurations {
                 nameLength = ChannelNameLength;
             }
                 
-            int commnibble = data[6].MostSignificantNibble();
+            int highNibble = data[6].MostSignificantNibble();
 
             if (channel == 1) {
                 Ch1F1 = data[5];
                 // High nibble of byte 6: bits 0-1 hold DimOnOff and bits 2-3 hold DimScene; e.g.
                 // 0b1001 gives DimOnOff 1 and DimScene 2.
-                Ch1T1DimOnOff = commnibble & 0b011;
-                Ch1T1DimScene = (commnibble & 0b1100) >> 2;
+                Ch1T1DimOnOff = highNibble & 0b011;
+                Ch1T1DimScene = (highNibble & 0b1100) >> 2;
                 Ch1T1DimRegulation = data[6].LeastSignificantNibble();
                 Ch1T2Function = f.Code;
                 Ch1T2Memory = data[7].Bit(0);
