@@ -52,16 +52,16 @@ namespace LantaTix
 		void ItemClick (Menu.Item item)
 		{
 			switch (item.Id) {
-			case 1:
+			case Menu.ItemNews:
 				this.Activity.StartActivity (new Android.Content.Intent (this.Activity, typeof (NewsActivity)));
 				break;
-			case 2:
+			case Menu.ItemProducts:
 				this.Activity.StartActivity (new Android.Content.Intent (this.Activity, typeof (ProductsActivity)));
 				break;
-			case 3:
+			case Menu.ItemConfigure:
 				this.Activity.StartActivity (new Android.Content.Intent (this.Activity, typeof (DevicesActivity)));
 				break;
-			case 5:
+			case Menu.ItemLogout:
 				this.Activity.StartActivity (new Android.Content.Intent (this.Activity, typeof (LogoutActivity)));
 				break;
 			}
