@@ -69,8 +69,8 @@ namespace LantaTix
             using (var platform = new Platform(this))
             {
                 LantaTix.Common.Menu.Item[] items = LantaTix.Common.Menu.GetSettingsItems(platform).ToArray();
-                // Single throws unless exactly one item has Id 7.
-                items.Single(x => x.Id == 7).Text = string.Format("{0} (build: {1})", PackageManager.GetPackageInfo(PackageName, 0).VersionName, PackageManager.GetPackageInfo(PackageName, 0).VersionCode);
+                // Single throws unless exactly one item has Id ItemVersion.
+                items.Single(x => x.Id == LantaTix.Common.Menu.ItemVersion).Text = string.Format("{0} (build: {1})", PackageManager.GetPackageInfo(PackageName, 0).VersionName, PackageManager.GetPackageInfo(PackageName, 0).VersionCode);
 
                 adapter = new MenuAdapter(this, items);
             }
@@ -81,10 +81,10 @@ namespace LantaTix
         {
             switch (item.Id)
             {
-                case 5: // Logout
+                case LantaTix.Common.Menu.ItemLogout:
                     StartActivity(new Intent(this, typeof(LogoutActivity)));
                     break;
-                case 8: // Privacy policy
+                case LantaTix.Common.Menu.ItemPrivacyPolicy:
                     StartActivity(new Intent(this, typeof(PrivacyPolicyActivity)));
                     break;
                 default:
