@@ -96,8 +96,8 @@ namespace LantaTix
         // Adapter
         private class MenuAdapter : RecyclerView.Adapter
         {
-            private const int VIEW_TYPE_ITEM1 = 0;
-            private const int VIEW_TYPE_ITEM2 = 1;
+            private const int VIEW_TYPE_ITEM = 0;
+            private const int VIEW_TYPE_ITEM_WITH_TEXT = 1;
 
             private readonly SettingsActivity activity;
             private readonly LantaTix.Common.Menu.Item[] items;
@@ -112,14 +112,14 @@ namespace LantaTix
 
             public override int GetItemViewType(int position)
             {
-                return (items[position].HasText) ? VIEW_TYPE_ITEM2 : VIEW_TYPE_ITEM1;
+                return (items[position].HasText) ? VIEW_TYPE_ITEM_WITH_TEXT : VIEW_TYPE_ITEM;
             }
 
             public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
             {
                 View view;
 
-                if (viewType == VIEW_TYPE_ITEM1)
+                if (viewType == VIEW_TYPE_ITEM)
                 {
                     view = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.row_settings_item1, parent, false);
                 }
