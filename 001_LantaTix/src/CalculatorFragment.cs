@@ -167,7 +167,7 @@ namespace LantaTix
 		{
 			switch (country)
 			{
-				case 6:
+				case LantaTix.Configurations.NfcDeviceData.CountryUk:
 					return "Two-letter code";
 				default:
 					return "00";
@@ -196,7 +196,7 @@ namespace LantaTix
 			{
 				// Country code 16 (0x10) means coordinates are entered by hand rather than taken
 				// from a postal code.
-				get { return Country == 16; }
+				get { return Country == LantaTix.Configurations.NfcDeviceData.CountryManual; }
 			}
 
 			/// <summary>
@@ -213,7 +213,7 @@ namespace LantaTix
 		private void UpdateTotals()
 		{
 			// Copy settings to mData
-			mData.Country = (byte)(mFilter.Position == 0 ? mCountry.Position : 0x10);
+			mData.Country = (byte)(mFilter.Position == 0 ? mCountry.Position : LantaTix.Configurations.NfcDeviceData.CountryManual);
 
 			if (mData.IsManualModeEnabled)
 			{
