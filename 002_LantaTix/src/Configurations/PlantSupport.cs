@@ -31,12 +31,12 @@ namespace LantaTix.Configurations
 					// The high bit tells devices from buttons, so indexes above 127 would be read
 					// as buttons; counts wrap at 256.
 					result.WriteByte((byte)i);
-					result.Write(devices[i].AddressBytes, 0, 6);
+					result.Write(devices[i].AddressBytes, 0, Device.AddressLength);
 
 					if (key != null)
-						result.Write(key.Secret, 0, 16);
+						result.Write(key.Secret, 0, Key.MasterKeySize);
 					else
-						result.Write(new byte[16], 0, 16);
+						result.Write(new byte[Key.MasterKeySize], 0, Key.MasterKeySize);
 
 					devicesIndex.Add(devices[i].Handle, i);
 				}
@@ -68,9 +68,9 @@ namespace LantaTix.Configurations
 		public static async Task RestorePlant(IFinderPlatform platform, Plant plant, byte[] data)
 		{
 			var db = LanviVex.GetDatabase();
-			var deviceAddress = new byte[6];
+			var deviceAddress = new byte[Device.AddressLength];
 			var devices = new List<Device>();
-			var deviceKey = new byte[16];
+			var deviceKey = new byte[Key.MasterKeySize];
 
 			using (MemoryStream stream = new MemoryStream(data))
 			{
@@ -83,8 +83,8 @@ namespace LantaTix.Configurations
 				{
 					if ((r & 0x80) == 0)
 					{
-						if (stream.Read(deviceAddress, 0, 6) != 6 ||
-							stream.Read(deviceKey, 0, 16) != 16)
+						if (stream.Read(deviceAddress, 0, Device.AddressLength) != Device.AddressLength ||
+							stream.Read(deviceKey, 0, Key.MasterKeySize) != Key.MasterKeySize)
 							return;
 
 						// Every restored device is created as "1372", whatever its real model.
