@@ -326,7 +326,7 @@ namespace GarlaVia.Android
                 var data = new AdvertiseData.Builder()
                     .SetIncludeDeviceName(false)
                     .SetIncludeTxPowerLevel(false)
-                    .AddManufacturerData(manufacturerId ?? 0x0561, payload)
+                    .AddManufacturerData(manufacturerId ?? DeviceConfig.FinderBluetoothManufacturerId, payload)
                     .Build();
 
                 Log.Warn(Tag, "BLE SERVICE({0:X}) SendAdvertise({1}, {2} ms)",
@@ -421,19 +421,19 @@ namespace GarlaVia.Android
 
             if (result.ScanRecord.ServiceUuids == null || result.ScanRecord.ServiceUuids.Count == 0)
             {
-                data = result.ScanRecord.GetManufacturerSpecificData(0x0561);
+                data = result.ScanRecord.GetManufacturerSpecificData(DeviceConfig.FinderBluetoothManufacturerId);
                 // Payloads under 8 bytes under id 0x0561, or 9 bytes under 0x3DA, are too short to
                 // decode and fall through to the next check.
                 if (data != null && data.Length >= 8)
                 {
-                    tag = DeviceConfig.GetDeviceTag(0x0561, data, out isRepeater);
+                    tag = DeviceConfig.GetDeviceTag(DeviceConfig.FinderBluetoothManufacturerId, data, out isRepeater);
                 }
                 else
                 {
-                    data = result.ScanRecord.GetManufacturerSpecificData(0x3DA);
+                    data = result.ScanRecord.GetManufacturerSpecificData(DeviceConfig.EnoceanBluetoothManufacturerId);
                     if (data != null && data.Length >= 9)
                     {
-                        tag = DeviceConfig.GetDeviceTag(0x3DA, data, out var isNonStandard);
+                        tag = DeviceConfig.GetDeviceTag(DeviceConfig.EnoceanBluetoothManufacturerId, data, out var isNonStandard);
                         // Under 0x3DA a device counts as a repeater if it advertises the name "R",
                         // or if it has a tag and a hardware address starting with 05:61:03.
                         isRepeater = isRepeater || result.Device.Name == "R";
@@ -454,7 +454,7 @@ namespace GarlaVia.Android
             // Untagged 0x0561 payloads of any length become commands when commands are requested.
             if (tag == null && IncludeCommands)
             {
-                data = result.ScanRecord.GetManufacturerSpecificData(0x0561);
+                data = result.ScanRecord.GetManufacturerSpecificData(DeviceConfig.FinderBluetoothManufacturerId);
                 if (data != null)
                     isCommand = true;
             }
