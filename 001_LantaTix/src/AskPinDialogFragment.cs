@@ -55,7 +55,7 @@ namespace LantaTix
 
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
-            var layout = new FrameLayout((Android.Content.Context)Activity);
+            var layout = new FrameLayout(Activity);
             // Read before the text listener is attached, because that listener consults this flag
             // on every edit.
             allowEmptyPin = Arguments.GetBoolean(ParamAllowEmptyPin);
@@ -63,7 +63,7 @@ namespace LantaTix
             var pad = UXUtils.DpToPx(Activity, 32);
             layoutParams.SetMargins(pad, pad, pad, pad);
             layoutParams.Gravity = GravityFlags.Center;
-            edit = new EditText((Android.Content.Context)Activity);
+            edit = new EditText(Activity);
             edit.LayoutParameters = layoutParams;
             edit.Text = Arguments.GetString(ParamOldPin) ?? "";
             edit.InputType = Android.Text.InputTypes.ClassNumber;
@@ -77,11 +77,11 @@ namespace LantaTix
                 ok.Enabled = (len == 4 || (allowEmptyPin && len == 0)) && e.Editable.All(char.IsDigit);
             };
             layout.AddView(edit);
-            var builder = new AlertDialog.Builder((Android.Content.Context)Activity)
+            var builder = new AlertDialog.Builder(Activity)
                 .SetTitle(Arguments.GetString(ParamTitle))
                 .SetView(layout)
-                .SetPositiveButton(Resource.String.button_ok, (IDialogInterfaceOnClickListener)this)
-                .SetNegativeButton(Resource.String.button_cancel, (IDialogInterfaceOnClickListener)this);
+                .SetPositiveButton(Resource.String.button_ok, this)
+                .SetNegativeButton(Resource.String.button_cancel, this);
             dialog = builder.Create();
             return dialog;
         }
