@@ -160,9 +160,7 @@ namespace LantaTix.Common
 
             // Every division here is integer division. The result is a whole number, the Julian
             // day number at noon. For example, 2000-01-01 gives 2451545.
-            double fraq = day + ((153 * month) - 457) / 5 + 365 * year + year / 4 - year / 100 + year / 400 + 1721119;
-
-            return fraq; // julian day
+            return day + ((153 * month) - 457) / 5 + 365 * year + year / 4 - year / 100 + year / 400 + 1721119; // julian day
         }
 
         private static double GetSunTrueLong(double t)
