@@ -42,7 +42,6 @@ namespace LantaTix
 					// Finder payloads shorter than 8 bytes fall through to the EnOcean check
 					// instead of being treated as Finder devices.
 					if ((data != null) && (data.Length >= 8)) {
-						bool _;
 						tag = BleDeviceSupport.GetDeviceTag (Common.LanviVex.FinderBluetoothManufacturerId, data, out _);
 					} else {
 						data = result.ScanRecord.GetManufacturerSpecificData (Common.LanviVex.EnoceanBluetoothManufacturerId);
