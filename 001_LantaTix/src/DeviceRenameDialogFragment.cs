@@ -14,7 +14,7 @@ namespace LantaTix
     public class DeviceRenameDialogFragment : AndroidX.Fragment.App.DialogFragment, IDialogInterfaceOnClickListener
     {
         const string ParamOldName = "com.zentavik.Toolbox.DeviceRenameDialogFragment.OldName";
-        const string ParamMaxength = "com.zentavik.Toolbox.DeviceRenameDialogFragment.Maxength";
+        const string ParamMaxLength = "com.zentavik.Toolbox.DeviceRenameDialogFragment.Maxength";
 
         public interface IRename
         {
@@ -48,7 +48,7 @@ namespace LantaTix
 
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
-            maxLength = Arguments.GetInt(ParamMaxength);
+            maxLength = Arguments.GetInt(ParamMaxLength);
 
             var frameLayout = new FrameLayout(Activity);
 
@@ -117,7 +117,7 @@ namespace LantaTix
                 dialog.Arguments = new Bundle();
             }
             dialog.Arguments.PutString(ParamOldName, oldName);
-            dialog.Arguments.PutInt(ParamMaxength, maxLength);
+            dialog.Arguments.PutInt(ParamMaxLength, maxLength);
             return dialog;
         }
     }
