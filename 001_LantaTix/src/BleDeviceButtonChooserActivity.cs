@@ -170,7 +170,7 @@ namespace LantaTix
             this.selectedButtonNumber = selectedButtonNumber;
             this.isAutoPair = isAutoPair;
 
-            // Next stays visible only while the selected number is 0.
+            // Next is disabled while the selected number is 0.
             ShowNext(selectedButtonNumber == 0);
         }
     }
