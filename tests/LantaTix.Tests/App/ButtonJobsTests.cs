@@ -224,23 +224,9 @@ namespace LantaTix.Tests.App
                 data.Keys = data.Keys.Append(MasterKey(button)).ToArray();
                 return data;
             }));
-            Phone.AddBleDevice("1321", Relay, 20);
-            Phone.AddBleDevice("1YP2", DoorButton, 5);
-            Until(() => Phone.Screen().Contains("Buttons: Off/Off"));
-            Phone.Tap("\"Hall light\"");
-            Phone.Tap("\"Bluetooth buttons\"");
-            Phone.Tap("list_home_icon");
+            OpenTheRelaysBluetoothButtons();
             Phone.Tap("\"Door button\"");
-            Within(10, "Searching for Hall light");
-            Phone.Tap("button_right");
-            Phone.PressBleButton(DoorButton, 2, true);
-            Assert.Contains("fragment_bledevice_chooser_buttons_button2 Button \"Button 2\" [gui_bledevice_button_filled_done]", Phone.Screen());
-            Phone.PressBleButton(DoorButton, 2, false);
-            Phone.Tap("fragment_bledevice_chooser_buttons_button2");
-            Phone.Tap("button_right");
-            Within(30, "button_right Button");
-            Phone.Tap("button_right");
-            Within(10, "item_subtitle TextView \"Button 2\"");
+            PairDoorButton2WithTheRelay();
 
             Phone.Back();
             Phone.Back();
@@ -262,12 +248,7 @@ namespace LantaTix.Tests.App
         public async Task AFinderButtonAddedFromTheModuleIsPairedThenConfiguredOnTheModule()
         {
             await SignInWithPlant(plant => WithRelay(plant));
-            Phone.AddBleDevice("1321", Relay, 20);
-            Phone.AddBleDevice("1YP2", DoorButton, 5);
-            Until(() => Phone.Screen().Contains("Buttons: Off/Off"));
-            Phone.Tap("\"Hall light\"");
-            Phone.Tap("\"Bluetooth buttons\"");
-            Phone.Tap("list_home_icon");
+            OpenTheRelaysBluetoothButtons();
             Phone.Tap("fab");
             Within(10, "05:61:09:00:09:03");
             Phone.Tap("\"05:61:09:00:09:03\"");
@@ -279,9 +260,27 @@ namespace LantaTix.Tests.App
             Phone.PressBleButton(DoorButton, 1, false);
             Within(30, "button 1YP2 added");
             Phone.Tap("button_right");
+            PairDoorButton2WithTheRelay();
+        }
+
+        /// <summary>Puts the relay and the door button in range and opens the relay's Bluetooth buttons.</summary>
+        void OpenTheRelaysBluetoothButtons()
+        {
+            Phone.AddBleDevice("1321", Relay, 20);
+            Phone.AddBleDevice("1YP2", DoorButton, 5);
+            Until(() => Phone.Screen().Contains("Buttons: Off/Off"));
+            Phone.Tap("\"Hall light\"");
+            Phone.Tap("\"Bluetooth buttons\"");
+            Phone.Tap("list_home_icon");
+        }
+
+        /// <summary>From the search for the relay, pairs the door button's button 2 as the relay's button 2.</summary>
+        void PairDoorButton2WithTheRelay()
+        {
             Within(10, "Searching for Hall light");
             Phone.Tap("button_right");
             Phone.PressBleButton(DoorButton, 2, true);
+            Assert.Contains("fragment_bledevice_chooser_buttons_button2 Button \"Button 2\" [gui_bledevice_button_filled_done]", Phone.Screen());
             Phone.PressBleButton(DoorButton, 2, false);
             Phone.Tap("fragment_bledevice_chooser_buttons_button2");
             Phone.Tap("button_right");
