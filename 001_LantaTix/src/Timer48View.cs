@@ -632,9 +632,7 @@ namespace LantaTix
                 {
                     if (index == StartIndex)
                     {
-                        // This stores the index itself, not 1 or 2. It is only 1 or 2 when the
-                        // index happens to be 1 or 2.
-                        ActiveEdge = StartIndex;
+                        ActiveEdge = 1;
                         return true;
                     }
                 }
@@ -736,7 +734,7 @@ namespace LantaTix
                     if (current == null)
                         current = new Interval(i);
 
-                    current.StopIndex = i + 1;
+                    current.StopIndex = (i + 1) % 48;
                 }
                 else
                 {
@@ -761,7 +759,7 @@ namespace LantaTix
                 Interval first = intervals[intervals.Count - 1];
                 Interval second = intervals[0];
 
-                if (first.StopIndex == 48 && second.StartIndex == 0)
+                if (first.StopIndex == 0 && second.StartIndex == 0)
                 {
                     first.StopIndex = second.StopIndex;
                     intervals.Remove(second);

@@ -84,6 +84,23 @@ namespace LantaTix.Tests.App
             Phone.Touch("timer", (50, 50));
             Phone.Select("configure1251_pager", 2);
             Phone.Touch("timer", (950, 50));
+            // (527, 81) is 00:00 and (473, 81) 23:30; the bottom right corner adds 30 minutes to
+            // the grabbed edge. Wednesday is grown to a full day, then starts at 00:30; pasted on
+            // Thursday, its end at midnight is moved to 00:30, which fills the day again.
+            Phone.Select("configure1251_pager", 3);
+            Phone.Touch("timer", (500, 500));
+            Phone.Touch("timer", (527, 81), (912, 418), (686, 877), (184, 777), (151, 267), (473, 81));
+            Phone.Touch("timer", (950, 950));
+            Phone.Touch("timer", (527, 81));
+            Phone.Touch("timer", (950, 950));
+            Phone.Touch("timer", (500, 500));
+            Phone.Touch("timer", (50, 50));
+            Phone.Select("configure1251_pager", 4);
+            Phone.Touch("timer", (950, 50));
+            Phone.Touch("timer", (500, 500));
+            Phone.Touch("timer", (473, 81));
+            Phone.Touch("timer", (950, 950));
+            Phone.Touch("timer", (500, 500));
             Phone.Tap("configure1251_button");
             Phone.Nfc("1251");
             Phone.Type("action_pin", "123");
@@ -94,7 +111,7 @@ namespace LantaTix.Tests.App
 
             var written = new Device1251Data(device.Memory[256..316]);
             Assert.Equal((byte)NfcCommand.UpdateProgWeekly, device.Memory[256]);
-            Assert.Equal(new[] { 0L, 0b11111L << 14, 0b11111L << 14, 0, 0, 0, 0, 0 }, written.Program);
+            Assert.Equal(new[] { 0L, 0b11111L << 14, 0b11111L << 14, 0xFFFFFFFFFFFE, 0xFFFFFFFFFFFF, 0, 0, 0 }, written.Program);
             Assert.True(written.ChronoRegFlags.HasFlag(NfcCommonFlags.PinEnabled));
         }
 
