@@ -285,9 +285,9 @@ namespace LantaTix
                 // The free slot is looked up per device and channel each time a write starts, so a
                 // retry after an error reads it again.
                 freeButtonIndex = await db.GetButtonsFreeIndexByDevice(Device.Handle, Channel);
-                // Only a Finder button has a stored master key to hand over; for any other button
-                // type secret stays null here.
-                secret = this.finderButton != null ? (await db.LoadKeyByDevice(this.finderButton.Handle, Key.TypeMaster)).Secret : null;
+                // A Finder button hands over its stored master key; an EnOcean button the secret
+                // in its label data.
+                secret = this.finderButton != null ? (await db.LoadKeyByDevice(this.finderButton.Handle, Key.TypeMaster)).Secret : Key.ExtractSecret(this.enoceanButton.Data, Key.TypeEnocean);
             }
 
            

@@ -215,6 +215,33 @@ namespace LantaTix.Tests.App
         }
 
         [Fact]
+        public async Task AWirelessButtonIsPairedWithTheModuleFromTheButtonsWizardWithItsOwnSecret()
+        {
+            Phone.AddBleDevice("ENOCEAN", Rocker);
+            var label = Phone.BleDeviceLabel(Rocker);
+            await SignInWithPlant(plant => WithRelay(plant, data =>
+            {
+                data.DeviceButtons = new[] { new DeviceButton { Handle = Guid.NewGuid().ToString(), PlantHandle = plant, Type = DeviceButton.TypeEnocean4, Name = "Kitchen rocker", Data = label } };
+                return data;
+            }));
+            Phone.AddBleDevice("1321", Relay, 20);
+            var database = Platform.GetDatabase(Phone.Current);
+            var plant = (await database.ListPlants()).Single();
+            var relay = await database.LoadDeviceByAddress(plant.Handle, Relay);
+            var rocker = (await database.ListDeviceButtonsByPlant(plant.Handle)).Single();
+            Phone.Start("BleDeviceConfigureButtonsActivity", $"{Parameters.PlantId}={plant.Id}", $"{Parameters.DeviceId}={relay.Id}", $"{Parameters.ButtonId}={rocker.Id}", $"{Parameters.DeviceChannel}=1");
+            Within(10, "Searching for Hall light");
+            Phone.Tap("button_right");
+            Phone.Tap("fragment_bledevice_chooser_buttons_button3");
+            Phone.Tap("button_right");
+            Within(30, "button_right Button");
+
+            var key = (await database.ListDeviceButtonsByDevice(relay.Handle, 1)).Single().Item2;
+            Assert.Equal(3, key.Button);
+            Assert.Equal(Key.ExtractSecret(label, Key.TypeEnocean), key.Secret);
+        }
+
+        [Fact]
         public async Task AFinderButtonIsPairedWithTheModuleAndItsModesWrittenAndReadBack()
         {
             await SignInWithPlant(plant => WithRelay(plant, data =>
