@@ -94,6 +94,8 @@ namespace LantaTix
             using (var platform = new Platform(this))
             using (var db = platform.GetDatabase()) {
                 Plant = await db.LoadPlant(Intent.GetIntExtra(Parameters.PlantId, 0));
+                // Without its plant the screen has nothing to show, so it closes.
+                if (Plant == null) { Finish(); return; }
                 // The shared list is refreshed from the server before being read from the local
                 // database.
                 await LanviVex.CheckPlantsShared(platform, Plant.Handle);

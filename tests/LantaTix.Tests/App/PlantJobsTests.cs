@@ -46,6 +46,13 @@ namespace LantaTix.Tests.App
         }
 
         [Fact]
+        public void PlantDetailsWithoutItsPlantCloses()
+        {
+            Phone.Start("PlantDetailsActivity");
+            Assert.IsType<MainActivity>(Phone.Current);
+        }
+
+        [Fact]
         public async Task PlantsListCreatesAFirstPlantAndAddsNamedOnesAllOnTheServer()
         {
             await SignInNewUser();
