@@ -363,6 +363,8 @@ namespace LantaTix
 
         async void HandleSaveClick(object sender, EventArgs e)
         {
+            // Save does nothing until the configuration has loaded.
+            if (data == null) return;
             ShowBusy(Resource.String.process_writing_configuration);
 
             // Values are normalized before the channel bytes are encoded, so the device receives
