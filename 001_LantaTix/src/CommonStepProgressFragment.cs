@@ -35,6 +35,7 @@ namespace LantaTix
         {
             // Invisible rather than gone keeps the layout height stable when switching.
             UXUtils.SetVisible(progressContainer, false, ViewStates.Invisible);
+            UXUtils.SetVisible(Image, true);
 
             if (imageResource.HasValue)
             {
