@@ -167,6 +167,7 @@ namespace LantaTix.Common
 						{
 							await database.UpdateDeviceConfiguration (DeviceConfiguration.Create ((JObject)value));
 						}
+						return new ApiResult1(res);
 					}
 				}
 				return new ApiResult1(res, ErrorServer);
