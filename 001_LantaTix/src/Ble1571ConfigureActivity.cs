@@ -343,6 +343,7 @@ namespace LantaTix
 
         private async void HandleSaveClick(object sender, EventArgs e)
         {
+            if (data == null) return;
             ShowBusy(Resource.String.static_transfering);
 
             data.Normalize();
