@@ -66,6 +66,20 @@ namespace LantaTix.Tests.App
             return more?.Invoke(data) ?? data;
         }
 
+        /// <summary>Signs in with the relay and the rocker "Kitchen rocker" in the plant and puts both in range; returns the rocker's label.</summary>
+        private static async Task<string> SignInWithTheRockerAndTheRelayInRange()
+        {
+            Phone.AddBleDevice("ENOCEAN", Rocker);
+            var label = Phone.BleDeviceLabel(Rocker);
+            await SignInWithPlant(plant => WithRelay(plant, data =>
+            {
+                data.DeviceButtons = new[] { new DeviceButton { Handle = Guid.NewGuid().ToString(), PlantHandle = plant, Type = DeviceButton.TypeEnocean4, Name = "Kitchen rocker", Data = label } };
+                return data;
+            }));
+            Phone.AddBleDevice("1321", Relay, 20);
+            return label;
+        }
+
         private static async Task<JsonElement> ServerPlant(string token) => (await ServerPlants(token)).Single().GetProperty("data");
 
         [Fact]
@@ -182,14 +196,7 @@ namespace LantaTix.Tests.App
         [Fact]
         public async Task AWirelessButtonShowsItsPressedRockerAndIsPairedWithTheModuleAndRemoved()
         {
-            Phone.AddBleDevice("ENOCEAN", Rocker);
-            var label = Phone.BleDeviceLabel(Rocker);
-            await SignInWithPlant(plant => WithRelay(plant, data =>
-            {
-                data.DeviceButtons = new[] { new DeviceButton { Handle = Guid.NewGuid().ToString(), PlantHandle = plant, Type = DeviceButton.TypeEnocean4, Name = "Kitchen rocker", Data = label } };
-                return data;
-            }));
-            Phone.AddBleDevice("1321", Relay, 20);
+            var label = await SignInWithTheRockerAndTheRelayInRange();
             Phone.Tap("\"Hall light\"");
             Phone.Tap("\"Wireless buttons\"");
             Phone.Tap("list_home_icon");
@@ -217,14 +224,7 @@ namespace LantaTix.Tests.App
         [Fact]
         public async Task AWirelessButtonIsPairedWithTheModuleFromTheButtonsWizardWithItsOwnSecret()
         {
-            Phone.AddBleDevice("ENOCEAN", Rocker);
-            var label = Phone.BleDeviceLabel(Rocker);
-            await SignInWithPlant(plant => WithRelay(plant, data =>
-            {
-                data.DeviceButtons = new[] { new DeviceButton { Handle = Guid.NewGuid().ToString(), PlantHandle = plant, Type = DeviceButton.TypeEnocean4, Name = "Kitchen rocker", Data = label } };
-                return data;
-            }));
-            Phone.AddBleDevice("1321", Relay, 20);
+            var label = await SignInWithTheRockerAndTheRelayInRange();
             var database = Platform.GetDatabase(Phone.Current);
             var plant = (await database.ListPlants()).Single();
             var relay = await database.LoadDeviceByAddress(plant.Handle, Relay);
